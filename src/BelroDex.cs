@@ -1,0 +1,2023 @@
+namespace WPC40
+{
+    using System;
+    using System.IO.Ports;
+    using System.Text;
+    using System.Text.RegularExpressions;
+    using System.Timers;
+    using System.Windows;
+    using System.Xml;
+    using System.Linq;
+    using System.Threading;
+
+
+    using Tomers.WPF.Localization;
+
+    /// <summary>
+    /// contains methods to communicate with and control the modules
+    /// </summary>
+    public class BelroDex : ObjectDictionary
+    {
+        
+        private int _NoOfObjects;
+
+        private readonly int[] _baudrates = { 9600, 19200, 38400, 57600, 115200, 256000 };
+
+        private int _baud; // actual used baudrate
+
+        private int _comTimerTicks; // ComTimer for timeouts
+
+        private int _comTimerTicksbusy; // ComTimer for busytimeouts
+
+        private string[] stringSeparators = new string[] { "|" };
+
+        private string[] stringSeparators_space = new string[] { " " };
+
+        private string[] stringSeparators_2space = new string[] { " ", "  " };
+
+        private string _ActualCommand;
+
+        private bool _flgAutobaud = false;
+
+        private bool _flgTimeoutAutoB = false;
+
+        private bool _shellMode;
+
+        private bool _commandMode;
+
+        private bool _readoutMode;
+
+        private bool _fwUpdateMode;
+
+        private bool _halfDuplex;
+
+        private bool _HdRecieved;
+
+        private string _HdOutString;
+
+        private bool _HdPreCommand;
+
+        private char _HdOutChar;
+
+        private bool HdGarbage;
+
+        private string _inbuf = "";
+
+        private string _returnbuf = "";
+
+        private bool _waitingForAnswer = false;
+
+        private bool _RemoteControlCapable;
+
+        private int _timeoutLimit = 5;
+
+        private int _timeoutLimitAct;
+
+        private bool _fwUflashing;
+
+        private System.Timers.Timer autobaudtimer;
+
+        private System.Timers.Timer Comtimer;
+
+        private SerialPort myserP;
+
+        /// <summary>
+        /// Raw answer of the last readout command
+        /// </summary>
+        public string ReadOut = "";
+
+        /// <summary>
+        /// Creates a new class with an instance of the serial comport control
+        /// </summary>
+        public BelroDex()
+        {
+            // softwaretimer for ports with autobaudrate
+            this.autobaudtimer = new System.Timers.Timer(20);
+            this.autobaudtimer.Elapsed += new ElapsedEventHandler(this.OnAutobaudTimeoutEvent);
+            this.autobaudtimer.Enabled = false;
+
+            // softwaretimer for communication timeouts
+            this.Comtimer = new System.Timers.Timer(900);
+            this.Comtimer.Elapsed += new ElapsedEventHandler(this.OnComTimeoutEvent);
+            this.Comtimer.Enabled = false;
+
+            // serial comport
+            this.myserP = new SerialPort
+            {
+                StopBits = StopBits.One, 
+                Parity = Parity.None, 
+                DataBits = 8, 
+                Encoding = System.Text.Encoding.GetEncoding("iso-8859-1")
+            };
+
+            this.myserP.DataReceived += this.DataReceivedHandler;
+        }
+
+        /// <summary>
+        /// Event that occurs when anything is received in shell mode
+        /// </summary>
+        public event ByteReceivedEventHandler ByteReceived;
+
+        public event ByteReceivedEventHandler FwUByteReceived;
+
+        /// <summary>
+        /// Gets the value of Baudrate which is used by the PC-software
+        /// </summary>
+        public int Baud
+        {
+            get { return this._baud; }
+        }
+        
+        /// <summary>
+        /// Gets a value indicating whether the port is open or closed.
+        /// </summary>
+        public bool IsOpen
+        {
+            get { return this.myserP.IsOpen; }
+        }
+        
+        /// <summary>
+        /// Gets the number of ObjectDictionary contents received by the readout command
+        /// </summary>
+        public int NoOfObjects
+        {
+            get { return this._NoOfObjects; }
+        }
+
+        /// <summary>
+        /// enables or disables half duplex mode
+        /// </summary>
+        public bool HalfDuplex
+        {
+            get { return this._halfDuplex; }
+            set { this._halfDuplex = value; }
+        }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether shell mode is activated
+        /// </summary>
+        public bool ShellMode
+        {
+            get
+            {
+                return this._shellMode;
+            }
+
+            set
+            {
+                this._shellMode = value;
+                if (value)
+                {
+                    this._fwUpdateMode = false;
+                    this._commandMode = false;
+                    this._flgAutobaud = false;
+
+                    this._readoutMode = false;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether FirmwareUpdateMode is activated
+        /// </summary>
+        public bool FirmwareUpdateMode
+        {
+            get
+            {
+                return this._fwUpdateMode;
+            }
+
+            set
+            {
+                this._fwUpdateMode = value;
+                if (value)
+                {
+                    this._shellMode = false;
+                    this._commandMode = false;
+                    this._flgAutobaud = false;
+
+                    this._readoutMode = false;
+                }
+            }
+        }
+        
+        /// <summary>
+        /// Gets a value indicating whether the device supports remote control
+        /// Remote control needs extra commands in the ObjectDictionary 
+        /// </summary>
+        public bool RemoteControlCapable
+        {
+            get { return this._RemoteControlCapable; }
+        }
+
+        /// <summary>
+        /// Gets or sets a value indicating whether fw-updating is in progress
+        /// </summary>
+        public bool Fwuflashing
+        {
+            get
+            {
+                return this._fwUflashing;
+            }
+
+            set
+            {
+                this._fwUflashing = value;
+            }
+        }
+
+        /// <summary>
+        /// flushs the current ObjectDictionary
+        /// </summary>
+        /// <returns>Result code</returns>
+        public int FlushOD()
+        {
+            this._listeCommands.Clear();
+            this._listeProzessData.Clear();
+            this._listeStatusInfo.Clear();
+            this._listeRemote.Clear();
+            this._listeRCio.Clear();
+            Array.Clear(this._AnalogRcNames, 0, this._AnalogRcNames.Length);
+            Array.Clear(this._DigitalRcNames, 0, this._DigitalRcNames.Length);
+            Array.Clear(this._DigitalRcHeaders, 0, this._DigitalRcHeaders.Length);
+            this._DigitalRcNoOfBoxes1 = 0;
+            this._DigitalRcNoOfBoxes2 = 0;
+            this._RemoteControlCapable = false;
+
+            return 0;
+        }
+
+        /// <summary>
+        /// writes ObjectDictionary and connection information into an WIN file
+        /// </summary>
+        /// <param name="path">path of the file</param>
+        /// <param name="moduleIndex">id of the module</param>
+        /// <param name="id">id of the connected module</param>
+        /// <param name="comment">optional user text to store in the file</param>
+        /// <returns>Result code</returns>
+        public int WriteOffline(string path, int moduleIndex, string id, string comment)
+        {
+            var xDocument = new XmlDocument();
+            xDocument.XmlResolver = null;
+            xDocument.Load(path);
+
+            var tpl = xDocument["GARRORIO-ModulCmdList"];
+
+            if (tpl != null && tpl.ChildNodes.Count > 0)
+            {
+                while (tpl.ChildNodes.Count > 0)
+                {
+                    tpl.RemoveChild(tpl.FirstChild);
+                }
+            }
+
+            if (xDocument.DocumentElement.ChildNodes[moduleIndex] != null)
+            {
+                // modul exists
+                var np4 = xDocument.DocumentElement.ChildNodes[moduleIndex];
+                var np3 = np4.FirstChild;
+                var np2 = np3.NextSibling;
+                var np1 = np2.NextSibling;
+                var np0 = np1.NextSibling;
+                var npr = np0.NextSibling;
+
+                var el = (XmlElement)np4;
+                el.SetAttribute("ID", id);
+                el.SetAttribute("Note", comment);
+
+                foreach (var command in MainWindow.cBelroDex.ListeCommands)
+                {
+                    if (command.Type != 5)
+                    {
+                        XmlNode node = null;
+                        foreach (XmlElement candidate in xDocument.DocumentElement.ChildNodes[moduleIndex].FirstChild.SelectNodes("descendant::CCmd"))
+                        {
+                            if (candidate.GetAttribute("Name") == command.Name)
+                            {
+                                node = candidate;
+                                break;
+                            }
+                        }
+
+                        el = (XmlElement)node;
+                        var el2 = (XmlElement)node.FirstChild;
+
+                        if (command.Type == 2 || command.Type == 1)
+                        {
+                            el.SetAttribute("Name", command.Name);
+                            el.SetAttribute("AType", command.AType.ToString());
+                            el.SetAttribute("Type", command.Type.ToString());
+                            el.SetAttribute("Name", command.Name);
+                            el.SetAttribute("VList", command.VList);
+                            el.SetAttribute("Help", command.Help);
+                            el.SetAttribute("VType", command.VType.ToString());
+                            el.SetAttribute("Min", command.Min.ToString());
+                            el.SetAttribute("Max", command.Max.ToString());
+                            el.SetAttribute("GCode", command.GCode.ToString());
+                            if (command.Type == 2)
+                                el2.SetAttribute("Val", command.TextPara);
+                            if (command.Type == 1)
+                                el2.SetAttribute("Txt", command.TextPara);
+                        }
+                        else if (command.Type == 7)
+                        {
+                            el2.SetAttribute("A", command.AinPara[0].ToString());
+                            el2.SetAttribute("B", command.AinPara[1].ToString());
+                            el2.SetAttribute("C", command.AinPara[2].ToString());
+                            el2.SetAttribute("X", command.AinMode);
+                        }
+                        else if (command.Type == 6)
+                        {
+                            var n = command.Min / 1000;
+                            var j = 0;
+                            for (var i1 = -10; i1 <= 10; i1++)
+                            {
+                                int ix, iy;
+                                if (i1 >= n)
+                                {
+                                    ix = command.Points[j - 10 - n].Xpoint;
+                                    iy = command.Points[j - 10 - n].Ypoint;
+                                }
+                                else
+                                {
+                                    ix = i1 * 1000;
+                                    iy = i1 * 1000;
+                                }
+
+                                el2.SetAttribute("X" + j, ix.ToString());
+                                el2.SetAttribute("Y" + j, iy.ToString());
+
+                                j++;
+                            }
+                        }
+                    }
+                }
+            }
+            else
+            {
+                XmlElement em1 = xDocument.CreateElement("Modul");
+                var em1Attribute = xDocument.CreateAttribute("Note");
+                em1Attribute.Value = comment;
+                em1.Attributes.Append(em1Attribute);
+                em1Attribute = xDocument.CreateAttribute("ID");
+                em1Attribute.Value = id + "(" + moduleIndex + ")";
+                em1.Attributes.Append(em1Attribute);
+
+                XmlElement em2 = xDocument.CreateElement("Commands");
+                foreach (var command in MainWindow.cBelroDex.ListeCommands)
+                {
+                    if (command.Type != 5)
+                    {
+                        XmlElement em3 = xDocument.CreateElement("CCmd");
+                        em1Attribute = xDocument.CreateAttribute("Name");
+                        em1Attribute.Value = command.Name;
+                        em3.Attributes.Append(em1Attribute);
+                        em1Attribute = xDocument.CreateAttribute("Type");
+                        em1Attribute.Value = command.Type.ToString();
+                        em3.Attributes.Append(em1Attribute);
+                        em1Attribute = xDocument.CreateAttribute("AType");
+                        em1Attribute.Value = command.AType.ToString();
+                        em3.Attributes.Append(em1Attribute);
+                        em1Attribute = xDocument.CreateAttribute("VList");
+                        em1Attribute.Value = command.VList;
+                        em3.Attributes.Append(em1Attribute);
+                        em1Attribute = xDocument.CreateAttribute("VType");
+                        em1Attribute.Value = command.VType.ToString();
+                        em3.Attributes.Append(em1Attribute);
+                        em1Attribute = xDocument.CreateAttribute("GCode");
+                        em1Attribute.Value = command.GCode.ToString();
+                        em3.Attributes.Append(em1Attribute);
+                        em1Attribute = xDocument.CreateAttribute("Min");
+                        em1Attribute.Value = command.Min.ToString();
+                        em3.Attributes.Append(em1Attribute);
+                        em1Attribute = xDocument.CreateAttribute("Max");
+                        em1Attribute.Value = command.Max.ToString();
+                        em3.Attributes.Append(em1Attribute);
+                        em1Attribute = xDocument.CreateAttribute("Help");
+                        em1Attribute.Value = command.Help;
+                        em3.Attributes.Append(em1Attribute);
+
+                        XmlElement em4 = xDocument.CreateElement("Para");
+                        if (command.Type == 2)
+                        {
+                            em1Attribute = xDocument.CreateAttribute("Val");
+                            em1Attribute.Value = command.TextPara;
+                            em4.Attributes.Append(em1Attribute);
+                        }
+                        else if (command.Type == 1)
+                        {
+                            em1Attribute = xDocument.CreateAttribute("Txt");
+                            em1Attribute.Value = command.TextPara;
+                            em4.Attributes.Append(em1Attribute);
+                        }
+                        else if (command.Type == 7)
+                        {
+                            em1Attribute = xDocument.CreateAttribute("A");
+                            em1Attribute.Value = command.AinPara[0].ToString();
+                            em4.Attributes.Append(em1Attribute);
+                            em1Attribute = xDocument.CreateAttribute("B");
+                            em1Attribute.Value = command.AinPara[1].ToString();
+                            em4.Attributes.Append(em1Attribute);
+                            em1Attribute = xDocument.CreateAttribute("C");
+                            em1Attribute.Value = command.AinPara[2].ToString();
+                            em4.Attributes.Append(em1Attribute);
+                            em1Attribute = xDocument.CreateAttribute("X");
+                            em1Attribute.Value = command.AinMode;
+                            em4.Attributes.Append(em1Attribute);
+                        }
+                        else if (command.Type == 6)
+                        {
+                            var n = command.Min / 1000;
+                            var j = 0;
+                            for (var i1 = -10; i1 <= 10; i1++)
+                            {
+                                int ix, iy;
+                                if (i1 >= n)
+                                {
+                                    ix = command.Points[j - 10 - n].Xpoint;
+                                    iy = command.Points[j - 10 - n].Ypoint;
+                                }
+                                else
+                                {
+                                    ix = i1 * 1000;
+                                    iy = 0;
+                                }
+
+                                em1Attribute = xDocument.CreateAttribute("X" + j);
+                                em1Attribute.Value = ix.ToString();
+                                em4.Attributes.Append(em1Attribute);
+
+                                em1Attribute = xDocument.CreateAttribute("Y" + j);
+                                em1Attribute.Value = iy.ToString();
+                                em4.Attributes.Append(em1Attribute);
+
+                                j++;
+                            }
+                        }
+
+                        em3.AppendChild(em4);
+                        em2.AppendChild(em3);
+                    }
+                }
+
+                em1.AppendChild(em2);
+
+                XmlElement em5 = xDocument.CreateElement("ProzessData");
+                foreach (var prozData in MainWindow.cBelroDex.ListeProzessData)
+                {
+                    XmlElement em6 = xDocument.CreateElement("PCmd");
+                    em1Attribute = xDocument.CreateAttribute("Name");
+                    em1Attribute.Value = prozData.Name;
+                    em6.Attributes.Append(em1Attribute);
+                    em1Attribute = xDocument.CreateAttribute("Type");
+                    em1Attribute.Value = prozData.Type.ToString();
+                    em6.Attributes.Append(em1Attribute);
+                    em1Attribute = xDocument.CreateAttribute("AType");
+                    em1Attribute.Value = prozData.AType.ToString();
+                    em6.Attributes.Append(em1Attribute);
+                    em1Attribute = xDocument.CreateAttribute("PhysUnit");
+                    em1Attribute.Value = prozData.PhysUnit;
+                    em6.Attributes.Append(em1Attribute);
+                    em1Attribute = xDocument.CreateAttribute("VType");
+                    em1Attribute.Value = prozData.VType.ToString();
+                    em6.Attributes.Append(em1Attribute);
+                    em1Attribute = xDocument.CreateAttribute("GCode");
+                    em1Attribute.Value = prozData.GCode.ToString();
+                    em6.Attributes.Append(em1Attribute);
+                    em1Attribute = xDocument.CreateAttribute("CompFactor");
+                    em1Attribute.Value = prozData.CompFactor.ToString();
+                    em6.Attributes.Append(em1Attribute);
+                    em1Attribute = xDocument.CreateAttribute("Help");
+                    em1Attribute.Value = prozData.Help;
+                    em6.Attributes.Append(em1Attribute);
+
+                    em5.AppendChild(em6);
+                }
+
+                em1.AppendChild(em5);
+
+                XmlElement em7 = xDocument.CreateElement("StatusInfo");
+                foreach (var statusInfo in MainWindow.cBelroDex.ListeStatusInfo)
+                {
+                    XmlElement em8 = xDocument.CreateElement("SCmd");
+                    em1Attribute = xDocument.CreateAttribute("Name");
+                    em1Attribute.Value = statusInfo.Name;
+                    em8.Attributes.Append(em1Attribute);
+                    em1Attribute = xDocument.CreateAttribute("Type");
+                    em1Attribute.Value = statusInfo.Type.ToString();
+                    em8.Attributes.Append(em1Attribute);
+                    em1Attribute = xDocument.CreateAttribute("AType");
+                    em1Attribute.Value = statusInfo.AType.ToString();
+                    em8.Attributes.Append(em1Attribute);
+                    em1Attribute = xDocument.CreateAttribute("GCode");
+                    em1Attribute.Value = statusInfo.GCode.ToString();
+                    em8.Attributes.Append(em1Attribute);
+                    em1Attribute = xDocument.CreateAttribute("BIndex");
+                    em1Attribute.Value = statusInfo.BIndex.ToString();
+                    em8.Attributes.Append(em1Attribute);
+                    em1Attribute = xDocument.CreateAttribute("BActive");
+                    em1Attribute.Value = statusInfo.BActive.ToString();
+                    em8.Attributes.Append(em1Attribute);
+                    em1Attribute = xDocument.CreateAttribute("BInvers");
+                    em1Attribute.Value = statusInfo.BInvers.ToString();
+                    em8.Attributes.Append(em1Attribute);
+                    em1Attribute = xDocument.CreateAttribute("BColor");
+                    em1Attribute.Value = statusInfo.BColor.ToString();
+                    em8.Attributes.Append(em1Attribute);
+                    em1Attribute = xDocument.CreateAttribute("Help");
+                    em1Attribute.Value = statusInfo.Help;
+                    em8.Attributes.Append(em1Attribute);
+
+                    em7.AppendChild(em8);
+                }
+
+                em1.AppendChild(em7);
+
+                XmlElement em9 = xDocument.CreateElement("RemoteCtrl");
+                foreach (var remotecontrol in MainWindow.cBelroDex.ListeRemote)
+                {
+                    XmlElement emA = xDocument.CreateElement("RCmd");
+                    em1Attribute = xDocument.CreateAttribute("Name");
+                    em1Attribute.Value = remotecontrol.Name;
+                    emA.Attributes.Append(em1Attribute);
+                    em1Attribute = xDocument.CreateAttribute("Type");
+                    em1Attribute.Value = remotecontrol.Type.ToString();
+                    emA.Attributes.Append(em1Attribute);
+                    em1Attribute = xDocument.CreateAttribute("AType");
+                    em1Attribute.Value = remotecontrol.AType.ToString();
+                    emA.Attributes.Append(em1Attribute);
+                    em1Attribute = xDocument.CreateAttribute("VType");
+                    em1Attribute.Value = remotecontrol.VType.ToString();
+                    emA.Attributes.Append(em1Attribute);
+                    em1Attribute = xDocument.CreateAttribute("GCode");
+                    em1Attribute.Value = remotecontrol.GCode.ToString();
+                    emA.Attributes.Append(em1Attribute);
+                    em1Attribute = xDocument.CreateAttribute("Help");
+                    em1Attribute.Value = remotecontrol.Help;
+                    emA.Attributes.Append(em1Attribute);
+
+                    em9.AppendChild(emA);
+                }
+
+                em1.AppendChild(em9);
+
+                xDocument.DocumentElement.AppendChild(em1);
+            }
+
+            xDocument.Save(path);
+
+            return 0;
+        }
+
+        /// <summary>
+        /// Reads an object dictionary file
+        /// </summary>
+        /// <param name="path">filename</param>
+        /// <param name="ModuleIndex">Index</param>
+        /// <returns>IDString</returns>
+        public string ReadOffline(string path, int ModuleIndex)
+        {
+            this.FlushOD();
+
+            var xDocument = new XmlDocument();
+            xDocument.XmlResolver = null;
+            xDocument.Load(path);
+
+            var xw5 = xDocument.DocumentElement.ChildNodes[ModuleIndex];
+            var xw4 = xw5.FirstChild;
+            var xw3 = xw4.NextSibling;
+            var xw2 = xw3.NextSibling;
+            var xw1 = xw2.NextSibling;
+            var xw0 = xw1.NextSibling;
+
+            var sid = string.Empty;
+            if (xw5 != null)
+            {
+                sid = ((XmlElement)xw5).Attributes["ID"].Value;
+
+                if (sid.Reverse().FirstOrDefault() == ')')
+                {
+                    var j = sid.LastIndexOf("(");
+                    sid = sid.Substring(0, j);
+                }
+            }
+
+            foreach (XmlNode loe in xw4.ChildNodes)
+            {
+                if (loe.Attributes.Count > 0)
+                {
+                    this._listeCommands.Add(new LiCommands
+                    {
+                        AType = int.Parse(loe.Attributes["AType"]?.InnerText),
+                        Type = int.Parse(loe.Attributes["Type"]?.InnerText),
+                        Name = loe.Attributes["Name"]?.InnerText,
+                        VList = loe.Attributes["VList"]?.InnerText,
+                        Help = loe.Attributes["Help"]?.InnerText,
+                        VType = int.Parse(loe.Attributes["VType"]?.InnerText),
+                        Min = int.Parse(loe.Attributes["Min"]?.InnerText), // Min and Max have to be re-casted to int when readoutting
+                        Max = int.Parse(loe.Attributes["Max"]?.InnerText),
+                        GCode = int.Parse(loe.Attributes["GCode"]?.InnerText)
+                    });
+                    var pos = this._listeCommands[this._listeCommands.Count - 1];
+
+                    if (pos.Type == 2)
+                    {
+                        int res;
+                        int.TryParse(loe.FirstChild.Attributes["Val"]?.InnerText, out res);
+                        pos.NumPara = res;
+                        pos.TextPara = loe.FirstChild.Attributes["Val"]?.InnerText;
+                    }
+
+                    if (pos.Type == 1)
+                    {
+                        pos.TextPara = loe.FirstChild.Attributes["Txt"]?.InnerText;
+                        pos.Options = pos.VList.Split(this.stringSeparators, StringSplitOptions.None);
+                        pos.NoOfOptions = pos.Options.Length;
+                    }
+
+                    if (pos.Type == 7)
+                    {
+                        pos.AinPara[0] = short.Parse(loe.FirstChild.Attributes["A"]?.InnerText);
+                        pos.AinPara[1] = short.Parse(loe.FirstChild.Attributes["B"]?.InnerText);
+                        pos.AinPara[2] = short.Parse(loe.FirstChild.Attributes["C"]?.InnerText);
+                        if (loe.FirstChild.Attributes["X"]?.InnerText == "0")
+                        {
+                            pos.AinMode = "V";
+                        }
+                        else
+                        {
+                            pos.AinMode = "C";
+                        }
+
+                        pos.TextPara = loe.FirstChild.Attributes["A"]?.InnerText + "  "
+                                       + loe.FirstChild.Attributes["B"]?.InnerText + "  "
+                                       + loe.FirstChild.Attributes["C"]?.InnerText + "  "
+                                       + loe.FirstChild.Attributes["X"]?.InnerText;
+                    }
+
+                    if (pos.Type == 6)
+                    {
+                        var n = pos.Min / 1000;
+                        for (var i = -10; i <= 10; i++)
+                        {
+                            if (i >= n)
+                            {
+                                pos.Points.Add(
+                                    new LiPoints
+                                    {
+                                        Name = pos.Name + ":" + i,
+                                        Xpoint =
+                                            short.Parse(
+                                                loe.FirstChild.Attributes["X" + (i + 10)]
+                                                   ?.InnerText),
+                                        Ypoint =
+                                            short.Parse(
+                                                loe.FirstChild.Attributes["Y" + (i + 10)]?.InnerText)
+                                    });
+                            }
+                        }
+
+                        pos.TextPara = "characteristic curve";
+                    }
+                }
+            }
+
+            foreach (XmlNode loe2 in xw3.ChildNodes)
+            {
+                this._listeProzessData.Add(
+                    new LiProzessdaten
+                    {
+                        AType = int.Parse(loe2.Attributes["AType"]?.InnerText),
+                        Type = int.Parse(loe2.Attributes["Type"]?.InnerText),
+                        Name = loe2.Attributes["Name"]?.InnerText,
+                        PhysUnit = loe2.Attributes["PhysUnit"]?.InnerText,
+                        Help = loe2.Attributes["Help"]?.InnerText,
+                        VType = int.Parse(loe2.Attributes["VType"]?.InnerText),
+                        CompFactor = int.Parse(loe2.Attributes["CompFactor"]?.InnerText),
+                        GCode = 65468,
+                        Value = 0
+                    });
+            }
+
+            foreach (XmlNode loe3 in xw2.ChildNodes)
+            {
+                this._listeStatusInfo.Add(
+                    new LiStatusinfo
+                    {
+                        AType = int.Parse(loe3.Attributes["AType"]?.InnerText),
+                        Type = int.Parse(loe3.Attributes["Type"]?.InnerText),
+                        Name = loe3.Attributes["Name"]?.InnerText,
+                        BIndex = byte.Parse(loe3.Attributes["BIndex"]?.InnerText),
+                        BActive = bool.Parse(loe3.Attributes["BActive"]?.InnerText),
+                        BInvers = bool.Parse(loe3.Attributes["BInvers"]?.InnerText),
+                        BColor = byte.Parse(loe3.Attributes["BColor"]?.InnerText),
+                        Help = loe3.Attributes["Help"]?.InnerText
+                    });
+            }
+
+            foreach (XmlNode loe4 in xw1.ChildNodes)
+            {
+                this._listeRemote.Add(
+                    new LiRemotecontrol
+                    {
+                        AType = int.Parse(loe4.Attributes["AType"]?.InnerText),
+                        Type = int.Parse(loe4.Attributes["Type"]?.InnerText),
+                        Name = loe4.Attributes["Name"]?.InnerText,
+                        VType = int.Parse(loe4.Attributes["VType"]?.InnerText),
+                        Help = loe4.Attributes["Help"]?.InnerText
+                    });
+            }
+
+            if (xw0 != null)
+            {
+                foreach (XmlNode loe5 in xw0.ChildNodes)
+                {
+                    this._listeRCio.Add(
+                        new LiRCio
+                        {
+                            AType = int.Parse(loe5.Attributes["AType"]?.InnerText),
+                            Type = int.Parse(loe5.Attributes["Type"]?.InnerText),
+                            Name = loe5.Attributes["Name"]?.InnerText,
+                            VType = int.Parse(loe5.Attributes["VType"]?.InnerText),
+                            Help = loe5.Attributes["Help"]?.InnerText
+                        });
+                }
+            }
+
+            return sid;
+        }
+
+        /// <summary>
+        /// Gets  all serial ports
+        /// </summary>
+        /// <returns>array of string</returns>
+        public string[] GetPorts()
+        {
+            return System.IO.Ports.SerialPort.GetPortNames();
+        }
+
+        /// <summary>
+        /// Gets the port. which is used by pc-software
+        /// </summary>
+        /// <returns>array of string</returns>
+        public string GetPort()
+        {
+            return this.myserP.PortName;
+        }
+
+        /// <summary>
+        /// Starts the serial port connection with a module.
+        /// </summary>
+        /// <param name="port">used serial port</param>
+        /// <param name="chosenBaudRate">baudrate id faster then 19200</param>
+        /// <param name="autoBaud">true = uses automatic baudrate detection</param>
+        /// <param name="autoID">true = send ID command after establishing connection</param>
+        /// <returns>Baudrate or Errorcode</returns>
+        public int Open(string port, int chosenBaudRate, bool autoBaud, bool autoID)
+        {
+            if (this.myserP.IsOpen)
+            {
+                this.myserP.Close();
+            }
+
+            this.myserP.PortName = port;
+
+            if (autoBaud)
+            {
+                this._flgAutobaud = true;
+
+                try
+                {
+                    this.myserP.Open();
+                    int i1 = 0;
+                    for (; i1 < 5; i1++)
+                    {
+                        this._inbuf = "";
+                        this.myserP.DiscardInBuffer();
+                        this.myserP.BaudRate = this._baudrates[i1];
+                        this.myserP.Write("\r");
+
+                        Thread.Sleep(150);
+                        if (this.myserP.BaudRate == 19200 && this._inbuf.Contains(">"))
+                        {
+                            this.myserP.DiscardInBuffer();
+                            this._baud = this.myserP.BaudRate;
+                            this._flgAutobaud = false;
+                            this._inbuf = "";
+                            this.CalcTimeoutLimit(this._baud);
+                            this._halfDuplex = true;
+
+                            if (autoID)
+                            {
+                                this._returnbuf = "";
+                                this.SendCommand("ID");
+
+                                this.autobaudtimer.Start();
+                                while (this._flgTimeoutAutoB == false)
+                                {
+                                }
+
+                                this._flgTimeoutAutoB = false;
+
+                                this.autobaudtimer.Stop();
+
+                                var tpt = new LiPorts
+                                {
+                                    Port = $"{port,-5}",
+                                    ID = this._returnbuf.Replace("\n", "")
+                                };
+                                tpt.ID = tpt.ID.Replace("\r", "");
+                                tpt.ID = tpt.ID.Replace("ID ", "");
+                                tpt.ID = tpt.ID.Replace(">", "");
+                                if (tpt.ID.Length > 30)
+                                {
+                                    tpt.ID = "No ID";
+                                }
+
+                                this.ListePorts.Add(tpt);
+                            }
+                            else
+                            {
+                                var tpt = new LiPorts
+                                {
+                                    Port = $"{port,-5}"
+                                };
+                                this.ListePorts.Add(tpt);
+                            }
+
+                            return this._baud;
+                        }
+
+                        if (this._inbuf.Contains("\r\n"))
+                        {
+                            var c = this.myserP.BaudRate;
+                            this._halfDuplex = false;
+
+                            if (autoID)
+                            {
+                                this._inbuf = "";
+
+                                this.myserP.Write("ID\r");
+                                this.autobaudtimer.Enabled = true;
+                                while (this._flgTimeoutAutoB == false)
+                                {
+                                }
+
+                                this._flgTimeoutAutoB = false;
+                                this.autobaudtimer.Enabled = false;
+
+                                var tpt = new LiPorts
+                                {
+                                    Port = $"{port,-5}",
+                                    ID = this._inbuf.Replace("\n", "")
+                                };
+
+                                tpt.ID = tpt.ID.Replace("\r", "");
+                                tpt.ID = tpt.ID.Replace("ID ", "");
+                                tpt.ID = tpt.ID.Replace(">", "");
+                                if (tpt.ID.Length > 30)
+                                {
+                                    tpt.ID = "No ID";
+                                }
+
+                                this.ListePorts.Add(tpt);
+                            }
+                            else
+                            {
+                                var tpt = new LiPorts
+                                {
+                                    Port = $"{port,-5}"
+                                };
+                                this.ListePorts.Add(tpt);
+                            }
+
+                            if (this.myserP.BaudRate != chosenBaudRate && chosenBaudRate > 0)
+                            {
+                                var tempBaudRate = c / 9600;
+                                this.myserP.Close();
+                                this.myserP.Open();
+                                this._inbuf = "";
+                                this.myserP.DiscardInBuffer();
+                                tempBaudRate = chosenBaudRate / 9600;
+                                this.myserP.Write("BR " + tempBaudRate + "\r");
+
+                                this.autobaudtimer.Start();
+                                while (this._flgTimeoutAutoB == false)
+                                {
+                                }
+
+                                this._flgTimeoutAutoB = false;
+                                this.autobaudtimer.Stop();
+
+                                this.myserP.BaudRate = chosenBaudRate;
+
+                                while (this.myserP.BaudRate != chosenBaudRate)
+                                {
+                                }
+
+                                this.myserP.Close();
+
+                                this.myserP.Open();
+                                this.myserP.BaudRate = chosenBaudRate;
+                                this.myserP.DiscardInBuffer();
+                                this._inbuf = "";
+                                this.myserP.Write("\r");
+                                this.autobaudtimer.Start();
+                                while (!this._inbuf.Contains("\r\n") && !this._flgTimeoutAutoB)
+                                {
+                                }
+
+                                this.autobaudtimer.Stop();
+
+                                if (this._flgTimeoutAutoB)
+                                {
+                                    this.myserP.Close();
+                                    this._flgAutobaud = false;
+                                    this._inbuf = "";
+                                    return -5;
+                                }
+
+                                this.myserP.Close();
+
+                                this.myserP.Open();
+                                this.myserP.BaudRate = chosenBaudRate;
+                                this._flgTimeoutAutoB = false;
+                            }
+
+                            this.myserP.DiscardInBuffer();
+                            this._baud = this.myserP.BaudRate;
+                            this._flgAutobaud = false;
+                            this._inbuf = "";
+                            this.CalcTimeoutLimit(this._baud);
+                           return this._baud;
+                        }
+                    }
+
+                    if (i1 == 5)
+                    {
+                        var tpt = new LiPorts
+                        {
+                            Port = port
+                        };
+                        if (autoID)
+                        {
+                            tpt.ID = "No ID";
+                        }
+
+                        this.ListePorts.Add(tpt);
+                    }
+                }
+                catch (Exception)
+                {
+                    return -2;
+                }
+
+                this.myserP.Close();
+                this._flgAutobaud = false;
+                this._inbuf = "";
+                return -1;
+            }
+            else
+            {
+                // no fast Baudrate used
+                try
+                {
+                    this.myserP.BaudRate = chosenBaudRate;
+                    this.myserP.Open();
+                    this._baud = this.myserP.BaudRate;
+                }
+                catch (Exception)
+                {
+                    this._inbuf = "";
+                    return -3;
+                }
+
+                this._inbuf = "";
+                this.CalcTimeoutLimit(this._baud);
+                return this._baud;
+            }
+        }
+
+        private void CalcTimeoutLimit(int baud)
+        {
+            switch (baud)
+            {
+                case 9600:
+                    this._timeoutLimit = 7;
+                    break;
+                case 19200:
+                    this._timeoutLimit = 7;
+                    break;
+                case 38400:
+                    this._timeoutLimit = 4;
+                    break;
+                case 57600:
+                    this._timeoutLimit = 3;
+                    break;
+                case 115200:
+                    this._timeoutLimit = 2;
+                    break;
+                default:
+                    this._timeoutLimit = 6;
+                    break;
+            }
+        }
+
+        /// <summary>
+        /// Stops and closes the serial port which is used by the pc software
+        /// </summary>
+        /// <returns>Code 1 if comport is closed, else ErrorCode -1</returns>
+        public int Close()
+        {
+            try
+            {
+                if (this.myserP.IsOpen)
+                {
+                    this.myserP.Close();
+                    return 1;
+                }
+
+                return -1;
+            }
+            catch
+            {
+                return -1;
+            }
+        }
+
+        /// <summary>
+        /// Discards input buffer of serial port
+        /// </summary>
+        public void DiscardInBuffer()
+        {
+            this.myserP.DiscardInBuffer();
+        }
+
+        /// <summary>
+        /// Sends a command to the module asynchronously and waits for an answer.
+        /// </summary>
+        /// <param name="befehl">the module command</param>
+        /// <returns>the answer of the module</returns>
+        public string SendCommandAsync(string befehl)
+        {
+            this._returnbuf = "";
+
+            this._waitingForAnswer = true;
+
+            try
+            {
+                this._comTimerTicks = 0;
+                if (befehl.ToUpper() == "READOUT")
+                {
+                    this._shellMode = false;
+                    this._commandMode = false;
+                    this._fwUpdateMode = false;
+                    this._readoutMode = true;
+                    this._inbuf = "";
+                    this._timeoutLimitAct = this._timeoutLimit * 2;
+
+                    if (!this._halfDuplex)
+                    {
+                        this.myserP.Write(befehl + "\r");
+                    }
+                    else
+                    {
+                        this.SendHdCommand(befehl);
+                    }
+                }
+                else
+                {
+                    this._shellMode = false;
+                    this._commandMode = true;
+                    this._fwUpdateMode = false;
+                    this._readoutMode = false;
+                    this._ActualCommand = befehl;
+                    this._timeoutLimitAct = this._timeoutLimit;
+
+                    if (!this._halfDuplex)
+                    {
+                        this._inbuf = "";
+                        this.myserP.Write(befehl + "\r");
+                    }
+                    else
+                    {
+                        this._inbuf = string.Empty;
+                        if (this.SendHdCommand(befehl) < 0)
+                        {
+                            return "ERROR!!";
+                        }
+                    }
+                }
+
+                while (this._waitingForAnswer)
+                {
+                    if (this._comTimerTicks > this._timeoutLimitAct)
+                    {
+                        return "ERROR!!";
+                    }
+
+                    Thread.Sleep(5);
+                }
+
+                return this._returnbuf;
+            }
+            catch (Exception)
+            {
+                return "ERROR!!";
+            }
+        }
+
+        /// <summary>
+        /// Sends a command to the module synchronously and waits for an answer.
+        /// </summary>
+        /// <param name="befehl">the module command</param>
+        /// <returns>the answer of the module</returns>
+        public string SendCommandAndWaitForResul(string befehl)
+        {
+            this.myserP.DataReceived -= this.DataReceivedHandler;
+            this.myserP.Write(befehl);
+            var timeBuffer = string.Empty;
+            while (true)
+            {
+                var x = (char)this.myserP.ReadChar();
+                timeBuffer += x;
+
+                if (x == '>')
+                {
+                    break;
+                }
+            }
+
+            this.myserP.DataReceived += this.DataReceivedHandler;
+            return timeBuffer;
+        }
+
+        /// <summary>
+        /// Starts the Comtimer for max busytime
+        /// </summary>
+        public void startComtimer()
+        {
+            this.Comtimer.Enabled = true;
+        }
+
+        /// <summary>
+        /// Stops the Comtimer
+        /// </summary>
+        public void stopComtimer()
+        {
+            this.Comtimer.Enabled = false;
+        }
+
+        /// <summary>
+        /// Check if port is used
+        /// </summary>
+        /// <returns>true if used</returns>
+        public bool PortIsBusy()
+        {
+            return this._waitingForAnswer;
+        }
+
+        /// <summary>
+        /// Sends a command to the module synchronously and waits for an answer. Also starts the Comtimer
+        /// </summary>
+        /// <param name="befehl">the module command</param>
+        /// <returns>the answer of the module</returns>
+        public string SendCommand(string befehl)
+        {
+            this.Comtimer.Enabled = true;
+            this._returnbuf = "";
+            this._comTimerTicksbusy = 0;
+
+            try
+            {
+                this._comTimerTicks = 0;
+                this._waitingForAnswer = true;
+                if (befehl.ToUpper() == "READOUT")
+                {
+                    this.ReadOut = "";
+                    this._shellMode = false;
+                    this._commandMode = false;
+                    this._fwUpdateMode = false;
+                    this._readoutMode = true;
+                    this._inbuf = "";
+                    this._timeoutLimitAct = this._timeoutLimit * 2;
+
+                    if (!this._halfDuplex)
+                    {
+                        this.myserP.Write(befehl + "\r");
+                    }
+                    else
+                    {
+                        this.SendHdCommand(befehl);
+                    }
+                }
+                else
+                {
+                    this._shellMode = false;
+                    this._commandMode = true;
+                    this._fwUpdateMode = false;
+                    this._readoutMode = false;
+                    this._ActualCommand = befehl;
+                    this._timeoutLimitAct = this._timeoutLimit;
+
+                    if (!this._halfDuplex)
+                    {
+                        this._inbuf = "";
+                        this.myserP.Write(befehl + "\r");
+                    }
+                    else
+                    {
+                        this._inbuf = "";
+                        if (this.SendHdCommand(befehl) < 0)
+                        {
+                            return "ERROR!!";
+                        }
+                    }
+                }
+
+                while (this._waitingForAnswer)
+                {
+                    if (this._comTimerTicks > this._timeoutLimitAct)
+                    {
+                        return "ERROR!!";
+                    }
+
+                    if (befehl.ToUpper() == "READOUT")
+                    {
+                        Thread.Sleep(10);
+                    }
+                    else
+                    {
+                        Thread.Sleep(5);
+                    }
+                }
+
+                return this._returnbuf;
+            }
+            catch (Exception)
+            {
+                this.Comtimer.Enabled = false;
+                return "ERROR!!";
+            }
+            finally
+            {
+                this.Comtimer.Enabled = false;
+            }
+        }
+
+        /// <summary>
+        /// Sends commands to half duplex station
+        /// </summary>
+        /// <param name="befehl">Command</param>
+        /// <returns>  0 if success; -1 timeout </returns>
+        public int SendHdCommand(string befehl)
+        {
+            var chars = System.Text.Encoding.ASCII.GetBytes(befehl);
+            this._HdPreCommand = true;
+            this.HdGarbage = false; // if this is set (in shell-mode) this command will be flushed
+            for (var i = 0; i < befehl.Length; i++)
+            {
+                this._HdRecieved = false;
+                this._HdOutChar = (char)chars[i];
+                this.myserP.Write(chars, i, 1);
+
+                for (; (this._HdRecieved == false) && (this._comTimerTicks < this._timeoutLimitAct);
+                Thread.Sleep(5))
+                {
+                    if (this.HdGarbage)
+                    {
+                        break;
+                    }
+                }
+
+                if (this._comTimerTicks >= this._timeoutLimitAct)
+                {
+                    return -1;
+                }
+
+                this._HdRecieved = false;
+            }
+
+            this._inbuf = "";
+            this._HdPreCommand = false;
+            this.myserP.Write("\r");
+            return 0;
+        }
+
+        /// <summary>
+        /// Use to send strings to the comport in shell mode
+        /// </summary>
+        /// <param name="c">one character to send</param>
+        public void SendString(string c)
+        {
+            this._shellMode = true;
+            this._commandMode = false;
+            if (!this._halfDuplex)
+            {
+                try
+                {
+                    this.myserP.Write(c);
+                }
+                catch (Exception)
+                {
+                    throw;
+                }
+            }
+            else
+            {
+                this._timeoutLimitAct = this._timeoutLimit * 2;
+
+                this._comTimerTicks = 0;
+                this._HdRecieved = false;
+                this._HdOutString = c;
+                this.myserP.Write(c);
+
+                while (this._HdRecieved == false)
+                {
+                    Thread.Sleep(5);
+                    if (this._comTimerTicks >= this._timeoutLimitAct)
+                    {
+                        throw new Exception(
+                            LanguageDictionary.Current.Translate<string>("SbiConStatusDisconnectedError", "Content"));
+                    }
+                }
+
+                this._HdRecieved = false;
+            }
+        }
+
+        public void SendFwString(string c)
+        {
+            if (this._halfDuplex)
+            {
+                this.HdGarbage = false;
+                var chars = System.Text.Encoding.ASCII.GetBytes(c);
+                this._HdPreCommand = true;
+                for (var i = 0; i < c.Length; i++)
+                {
+                    this._HdRecieved = false;
+                    this._HdOutChar = (char)chars[i];
+                    this.myserP.Write(chars, i, 1);
+
+                    // sending
+                    while (this._HdRecieved == false)
+                    {
+                        Thread.Sleep(5);
+                    }
+
+                    this._HdRecieved = false;
+                }
+
+                this._inbuf = "";
+                this._HdPreCommand = false;
+            }
+            else
+            {
+                this.myserP.Write(c);
+            }
+        }
+
+        /// <summary>
+        /// Writes a single character
+        /// </summary>
+        /// <param name="c">character</param>
+        public void SendFwSingleChar(string c)
+        {
+            this.HdGarbage = false;
+            this.myserP.Write(c);
+        }
+
+        /// <summary>
+        /// Writes byte array to serial port
+        /// </summary>
+        /// <param name="c">Array</param>
+        /// <param name="i">Offset</param>
+        /// <param name="s">Size</param>
+        public void SendFwArray(byte[] c, int i, int s)
+        {
+            this.HdGarbage = false;
+            this.myserP.Write(c, i, s);
+        }
+
+        /// <summary>
+        /// Asks all Commands in LiCommands and checks all MIN- MAX values of all commands, process data and status information.
+        /// If a command has no min amd max values it is checked if
+        /// the command can be used by the device.
+        /// </summary>
+        /// <param name="DontLookForMode">false too if no mode command is available.</param>
+        /// <returns>count of commands</returns>
+        public int QueeryAllValues(bool DontLookForMode)
+        {
+            string answer;
+            var ModeFound = false;
+            ModeFound = DontLookForMode;
+            try
+            {
+                int ergint;
+                foreach (var cmd in this._listeCommands)
+                {
+                    if (cmd.Type != 5)
+                    {
+                        answer = this.SendCommand(cmd.Name);
+                        cmd.TextPara = answer.Trim();
+
+                        if (cmd.Type == 2)
+                        {
+                            if (int.TryParse(answer, out ergint))
+                            {
+                                cmd.NumPara = ergint;
+                            }
+                        }
+
+                        if (cmd.Type == 7)
+                        {
+                            if (answer != String.Empty)
+                            {
+                                answer = Regex.Replace(answer, @"\s+", " ");
+                                var tem = answer.Split(this.stringSeparators_space, StringSplitOptions.None);
+                                if (int.TryParse(tem[0], out ergint))
+                                {
+                                    cmd.AinPara[0] = (short)ergint;
+                                }
+
+                                if (int.TryParse(tem[1], out ergint))
+                                {
+                                    cmd.AinPara[1] = (short)ergint;
+                                }
+
+                                if (int.TryParse(tem[2], out ergint))
+                                {
+                                    cmd.AinPara[2] = (short)ergint;
+                                }
+
+                                cmd.AinMode = tem[3];
+                                cmd.TextPara = answer;
+                            }
+                        }
+
+                        if (cmd.Type == 6)
+                        {
+                            this.QueeryCCValues(cmd);
+                        }
+
+                        if (cmd.Name == "MODE")
+                        {
+                            ModeFound = true;
+                        }
+                    }
+                }
+
+                if (!ModeFound)
+                {
+                    answer = this.SendCommand("MODE ?");
+                    this._listeCommands.Add(
+                        new LiCommands
+                        {
+                            AType = 3,
+                            Type = 1,
+                            Name = "MODE",
+                            VList = answer,
+                            Help = "",
+                            VType = 8,
+                            Min = 128,
+                            Max = 0,
+                            GCode = int.MaxValue
+                        });
+                    var pos = this._listeCommands[this._listeCommands.Count - 1];
+                    pos.Options = pos.VList.Split(this.stringSeparators_space, StringSplitOptions.None);
+                    pos.NoOfOptions = pos.Options.Length;
+                }
+            }
+            catch (Exception)
+            {
+                return -1;
+            }
+
+            return 1;
+        }
+
+        internal void ReCreateCommands()
+        {
+            var readout = string.Empty;
+            var inbuf = string.Empty;
+            int pos;
+            string[] split;
+            int aType;
+            var includeIo = false;
+            var includePinFunction = false;
+            var semicolon = ' ';
+            var backSlash = '\\';
+
+            try
+            {
+                if (!string.IsNullOrEmpty(this.ReadOut))
+                {
+                    readout = this.ReadOut;
+                }
+
+                this._NoOfObjects = readout.Length - readout.Replace("\n", "").Length; // count of \n characters;
+
+                for (var oNo = 0; oNo < this._NoOfObjects; oNo++)
+                {
+                    Thread.Sleep(5);
+
+                    if (this._NoOfObjects - oNo > 1)
+                    {
+                        pos = readout.IndexOf("\n", StringComparison.Ordinal);
+                    }
+                    else
+                    {
+                        pos = readout.IndexOf("\r", StringComparison.Ordinal);
+                    }
+
+                    if (pos > 0)
+                    {
+                        inbuf = readout.Substring(0, pos);
+
+                        split = inbuf.Split(backSlash);
+
+                        // [0] AType = dez
+                        // [1] Type
+                        // [2] Name / Commandmnemonic
+                        // [3] Physunit/ ValueBlock
+                        // [4] Help
+                        // [5] Value Type
+                        // [6] Min 
+                        // [7] Max
+                        // [8] GCode
+                        // [9] CompFactor
+                        aType = string.IsNullOrEmpty(split[1]) ? 0 : int.Parse(split[1]);
+
+                        if (aType == 0)
+                        {
+                            // process data
+                            this._listeProzessData.Add(
+                                new LiProzessdaten
+                                {
+                                    AType = string.IsNullOrEmpty(split[0]) ? 0 : int.Parse(split[0]),
+                                    Type = aType,
+                                    Name = split[2],
+                                    PhysUnit = split[3],
+                                    Help = split[4],
+                                    VType = string.IsNullOrEmpty(split[5]) ? 0 : int.Parse(split[5]),
+                                    CompFactor = string.IsNullOrEmpty(split[7]) ? 0 : int.Parse(split[7]),
+                                    GCode = string.IsNullOrEmpty(split[8]) ? 0 : int.Parse(split[8])
+                                });
+                        }
+
+                        if (aType == 1 || aType == 2 || aType == 6 || aType == 7 || aType == 5)
+                        {
+                            // commands
+                            this._listeCommands.Add(
+                                new LiCommands
+                                {
+                                    AType = string.IsNullOrEmpty(split[0]) ? 0 : int.Parse(split[0]),
+                                    Type = aType,
+                                    Name = split[2],
+                                    VList = split[3],
+                                    Help = split[4],
+                                    VType = string.IsNullOrEmpty(split[5]) ? 0 : int.Parse(split[5]),
+                                    Min = string.IsNullOrEmpty(split[6]) ? 0 : int.Parse(split[6]),
+                                    Max = string.IsNullOrEmpty(split[7]) ? 0 : int.Parse(split[7]),
+                                    GCode = string.IsNullOrEmpty(split[8]) ? 0 : int.Parse(split[8])
+                                });
+
+                            var pos1 = this._listeCommands[this._listeCommands.Count - 1];
+
+                            if (pos1.Type == 5)
+                            {
+                                pos1.Name = pos1.Help;
+                                pos1.Help = "";
+                                pos1.IsComment = true;
+                            }
+
+                            if (pos1.Type == 1)
+                            {
+                                pos1.Options = pos1.VList.Split(this.stringSeparators, StringSplitOptions.None);
+                                pos1.NoOfOptions = pos1.Options.Length;
+                            }
+
+                            if (pos1.GCode < 0) // for correct cast to ushort
+                            {
+                                pos1.GCode &= 65535;
+                            }
+                        }
+
+                        if (aType == 10)
+                        {
+                            var tempGCODE =
+                                (byte)(string.IsNullOrEmpty(split[7]) ? 0 : int.Parse(split[7]));
+                            this._listeStatusInfo.Add(
+                                new LiStatusinfo
+                                {
+                                    AType = string.IsNullOrEmpty(split[0]) ? 0 : int.Parse(split[0]),
+                                    Type = aType,
+                                    Name = split[2],
+                                    Help = split[4],
+                                    BIndex =
+                                        (byte)(string.IsNullOrEmpty(split[6]) ? 0 : int.Parse(split[6])),
+                                    BActive = Convert.ToBoolean(tempGCODE & 0x01), // 1
+                                    BInvers = Convert.ToBoolean((tempGCODE & 0x02) >> 1), // 2
+                                    BColor = (byte)((tempGCODE & 0x0C) >> 2) // 12
+                                });
+                        }
+
+                        if (aType == 11)
+                        {
+                            this._RemoteControlCapable = true;
+                            if (split[2] == "RC:M")
+                            {
+                                if (split[4] != "")
+                                {
+                                    this.AnalogRcNames = split[4].Split(semicolon);
+                                    this.AnalogRcNames = this.AnalogRcNames.Where(
+                                            x => !string.IsNullOrEmpty(x))
+                                        .ToArray();
+                                    if (this.AnalogRcNames.Count() > 0)
+                                    {
+                                        includePinFunction = true;
+                                    }
+                                }
+                            }
+                            else if (split[2] == "RC:S")
+                            {
+                                if (split[4] != "")
+                                {
+                                    this.DigitalRcNames = split[4].Split(semicolon);
+                                    for (var i = 0; i < this.DigitalRcNames.Length; i++)
+                                    {
+                                        if (this.DigitalRcNames[i] != "")
+                                        {
+                                            this._listeRCio.Add(
+                                                new LiRCio
+                                                {
+                                                    AType = 3,
+                                                    Type = 11,
+                                                    Name = this.DigitalRcNames[i],
+                                                    State = false,
+                                                    BitPosition = (byte)Math.Pow(2, i)
+                                                });
+                                        }
+                                    }
+
+                                    includeIo = true;
+                                }
+                            }
+                            else if (split[2] == "RC:K")
+                            {
+                                var lastpos = 0;
+                                var separator1 = 0;
+                                var separator2 = 0;
+                                for (var i = 0; i < split[4].Length; i++)
+                                {
+                                    if (split[4][i] == '#' && lastpos == 0)
+                                    {
+                                        lastpos = i;
+                                    }
+
+                                    if (split[4][i] != '#' && lastpos > 0 && separator1 == 0)
+                                    {
+                                        separator1 = i;
+                                    }
+
+                                    if (split[4][i] == '#' && lastpos > 0 && separator1 > 0)
+                                    {
+                                        separator2 = i;
+                                        break;
+                                    }
+                                }
+
+                                this.DigitalRcHeaders[0] = split[4].Substring(0, lastpos);
+                                this.DigitalRcHeaders[1] = split[4].Substring(separator1, separator2 - separator1);
+
+                                this.DigitalRcNoOfBoxes1 = separator1 - lastpos;
+                                this.DigitalRcNoOfBoxes2 = split[4].Length - separator2;
+                            }
+                            else
+                            {
+                                // Version 3 (<3.5.x)
+                                this._listeRemote.Add(
+                                    new LiRemotecontrol
+                                    {
+                                        AType = string.IsNullOrEmpty(split[0]) ? 0 : int.Parse(split[0]),
+                                        Type = aType,
+                                        Name = split[2],
+                                        Help = string.IsNullOrEmpty(split[4]) ? "" : split[4],
+                                        VType = string.IsNullOrEmpty(split[5]) ? 0 : int.Parse(split[5]),
+                                        Min = string.IsNullOrEmpty(split[6]) ? 0 : int.Parse(split[6]),
+                                        Max = string.IsNullOrEmpty(split[7]) ? 0 : int.Parse(split[7]),
+                                    });
+                            }
+                        }
+
+                        readout = readout.Substring(pos + 2, readout.Length - pos - 2);
+                    }
+                }
+
+                if (this._RemoteControlCapable)
+                {
+                    if (!includePinFunction)
+                    {
+                        var bRCnames = new[] { "PIN 9/10", "PIN 14", "PIN 15" };
+                        this.AnalogRcNames = bRCnames;
+                    }
+
+                    if (!includeIo)
+                    {
+                        var bRCnames =
+                            new[]
+                                {
+                                    "Pin 8 (Enable)", "Pin 7 (START/RUN)", "Pin 5", "Pin 6 (Enable B for PAM)",
+                                    "Pin 13", "Pin 14", "Pin 15 (Enable for PAM)", "free"
+                                };
+                        for (var i = 0; i < 8; i++)
+                        {
+                            this._listeRCio.Add(
+                                new LiRCio
+                                {
+                                    AType = 3,
+                                    Type = 11,
+                                    Name = bRCnames[i],
+                                    State = false,
+                                    BitPosition = (byte)Math.Pow(2, i)
+                                });
+                        }
+                    }
+
+                    var analogCnt = 0;
+
+                    // Pin FUNctions
+                    foreach (var rc in this._listeRemote)
+                    {
+                        if (this.AnalogRcNames.Count() > analogCnt)
+                        {
+                            rc.AnzName = this.AnalogRcNames[analogCnt++];
+                        }
+                    }
+                }
+            }
+            catch (Exception e)
+            {
+                var messageBoxMessage = LanguageDictionary.Current.Translate<string>(
+                    "BelroDexMsgerrorreadout",
+                    "Message");
+                var messageBoxTitle = LanguageDictionary.Current.Translate<string>(
+                    "BelroDexMsgerrorreadout",
+                    "Title");
+                MessageBox.Show(messageBoxMessage.Replace("\\n", "\n") + e.Message, messageBoxTitle, MessageBoxButton.OK, MessageBoxImage.Hand);
+            }
+        }
+
+        public void QueeryCCValues(LiCommands ccParameter)
+        {
+            string answer;
+            var i = 0;
+            ccParameter.TextPara = "characteristic curve";
+            ccParameter.Points.Clear();
+            i = ccParameter.Min / 1000;
+            string[] others;
+            for (var j = i; j <= 10; j++)
+            {
+                answer = this.SendCommand(ccParameter.Name + ":" + j);
+                others = answer.Split(this.stringSeparators_2space, StringSplitOptions.RemoveEmptyEntries);
+                ccParameter.Points.Add(
+                    new LiPoints
+                    {
+                        Name = ccParameter.Name + ":" + j,
+                        Xpoint = short.Parse(others[1]),
+                        Ypoint = short.Parse(others[2])
+                    });
+            }
+        }
+
+        /// <summary>
+        /// Handler for incoming serial data events
+        /// </summary>
+        /// <param name="sender">Port which received data</param>
+        /// <param name="e">event args</param>
+        private void DataReceivedHandler(object sender, SerialDataReceivedEventArgs e)
+        {
+            var sp = (SerialPort)sender;
+
+            var timeBuffer = string.Empty;
+
+            if (this._flgAutobaud)
+            {
+                var ka = sp.ReadExisting();
+                this._inbuf = this._inbuf + ka;
+            }
+            else if (this._shellMode)
+            {
+                if (!this._halfDuplex)
+                {
+                    timeBuffer = sp.ReadExisting();
+
+                    timeBuffer = timeBuffer.Replace("\n\n\r", "");
+                    timeBuffer = timeBuffer.Replace("\n", "");
+                    this.ByteReceived(this, new ByteReceivedEventArgs(timeBuffer));
+                }
+                else
+                {
+                    this._inbuf = sp.ReadExisting();
+
+                    if (this._inbuf.Length == 1 && !string.IsNullOrEmpty(this._HdOutString))
+                    {
+                        // the general detection of Terminal input
+                        this._HdOutString = "";
+                        this._HdRecieved = true;
+                    }
+                    else
+                    {
+                        var x = this._inbuf.IndexOf(this._HdOutString);
+                        this._inbuf = x < 0 ? this._inbuf : this._inbuf.Remove(x, this._HdOutString.Length);
+
+                        this.ByteReceived(this, new ByteReceivedEventArgs(this._inbuf));
+                        this._HdRecieved = true;
+                    }
+                }
+            }
+            else if (this._commandMode)
+            {
+                if (this._HdPreCommand)
+                {
+                    // preheader before a command
+                    this._inbuf = this._inbuf + sp.ReadExisting();
+                    if (this._inbuf.Length == 2)
+                    {
+                        if (this._inbuf[0] == this._HdOutChar && this._inbuf[1] == this._HdOutChar)
+                        {
+                            this._HdRecieved = true;
+                            this._inbuf = "";
+                        }
+                    }
+                    else if (this._inbuf.Length > 2)
+                    {
+                        this.HdGarbage = true;
+                    }
+                }
+                else
+                {
+                    if (!this.HdGarbage)
+                    {
+                        this._inbuf = this._inbuf + sp.ReadExisting();
+
+                        if (this._inbuf.Contains("\r\n>") || this._inbuf.Contains("CMD>"))
+                        {
+                            this._inbuf = this._inbuf.Replace("CMD>", "");
+
+                            if (this._inbuf.Contains(this._ActualCommand) && !this._halfDuplex)
+                            {
+                                timeBuffer = this._inbuf.Replace(this._ActualCommand, "");
+                                if (this._ActualCommand == "ACODE" && timeBuffer.Trim().StartsWith("command error!"))
+                                {
+                                    timeBuffer = "2147483647";
+                                }
+
+                                timeBuffer = timeBuffer.Replace("\r\n>", "");
+                            }
+                            else
+                            {
+                                timeBuffer = this._inbuf.Replace("\r\n>", "");
+                            }
+
+                            this._inbuf = "";
+                            this._returnbuf = string.Copy(timeBuffer.Trim());
+                            this._waitingForAnswer = false;
+                        }
+                    }
+                    else
+                    {
+                        this._returnbuf = "";
+                        this._inbuf = "";
+                        this.HdGarbage = false;
+                    }
+                }
+            }
+            else if (this._readoutMode)
+            {
+                if (this._HdPreCommand)
+                {
+                    // preheader before a command
+                    this._inbuf = sp.ReadExisting();
+                    var x = this._inbuf.IndexOf(this._HdOutChar);
+                    this._inbuf = x < 0 ? this._inbuf : this._inbuf.Remove(x, 1);
+                    this._HdRecieved = true;
+                }
+                else
+                {
+                    try
+                    {
+                        this._inbuf = this._inbuf + sp.ReadExisting();
+                        if (this._inbuf.Contains("\r\n>") || this._inbuf.Contains("CMD>"))
+                        {
+                            this._inbuf = this._inbuf.Replace("CMD>", "");
+
+                            this._NoOfObjects = 0; // reset number of objects every readout cycle
+                            timeBuffer = "";
+
+                            this.DigitalRcNoOfBoxes1 = 0;
+
+                            if (this._halfDuplex)
+                            {
+                                timeBuffer = this._inbuf.Replace("\r\n\r", "");
+                            }
+                            else
+                            {
+                                // replace empty lines:
+                                if (this._inbuf.IndexOf("\n\r\r") >= 0)
+                                {
+                                    this._inbuf = this._inbuf.Replace("\n\r\r", "\n\r");
+                                }
+
+                                if (this._inbuf.IndexOf("\r\n\r") >= 0)
+                                {
+                                    this._inbuf = this._inbuf.Replace("\r\n\r", "\r\n");
+                                }
+
+                                var ind = this._inbuf.IndexOf("READOUT\n\r");
+                                timeBuffer = this._inbuf.Substring(9 + ind, this._inbuf.Length - 9 - ind);
+                            }
+
+                            this.ReadOut = timeBuffer;
+                            this._returnbuf = string.Copy("READOUT DONE!");
+                            this._inbuf = "";
+                            this._waitingForAnswer = false;
+                        }
+                    }
+                    catch (Exception except)
+                    {
+                        var messageBoxMessage = LanguageDictionary.Current.Translate<string>(
+                            "BelroDexMsgerrorreadout",
+                            "Message");
+                        var messageBoxTitle = LanguageDictionary.Current.Translate<string>(
+                            "BelroDexMsgerrorreadout",
+                            "Title");
+                        MessageBox.Show(messageBoxMessage.Replace("\\n", "\n") + except.Message, messageBoxTitle, MessageBoxButton.OK, MessageBoxImage.Hand);
+                    }
+                }
+            }
+            else if (this._fwUpdateMode)
+            {
+                if (this._HdPreCommand)
+                {
+                    this._inbuf = this._inbuf + sp.ReadExisting();
+                    if (this._inbuf.Length == 2)
+                    {
+                        // send two bytes
+                        if (this._inbuf[0] == this._HdOutChar && this._inbuf[1] == this._HdOutChar)
+                        {
+                            this._HdRecieved = true;
+                            this._inbuf = "";
+                        }
+                    }
+                    else if (this._inbuf.Length > 2)
+                    {
+                        this.HdGarbage = true;
+                        this._HdRecieved = true;
+                    }
+                    else if (this._inbuf == "\r")
+                    {
+                        // have to flash in normal firmware
+                        this.HdGarbage = true;
+                        this._HdRecieved = true;
+                    }
+                }
+                else
+                {
+                    if (this._fwUflashing && this._halfDuplex)
+                    {
+                        sp.ReadExisting(); // flush reading pipe
+                        this._inbuf = ".";
+                    }
+                    else
+                    {
+                        this._inbuf = sp.ReadExisting();
+                    }
+
+                    this.FwUByteReceived.Invoke(this, new ByteReceivedEventArgs(this._inbuf));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Handler for autobaudrate timeouts
+        /// </summary>
+        /// <param name="source">Originating autobaudtimer</param>
+        /// <param name="e">argumtents</param>
+        private void OnAutobaudTimeoutEvent(object source, ElapsedEventArgs e)
+        {
+            this._flgTimeoutAutoB = true;
+        }
+
+        /// <summary>
+        /// Handler for Communication timeouts
+        /// </summary>
+        /// <param name="source">Originating Comtimer</param>
+        /// <param name="e">argumtents</param>
+        private void OnComTimeoutEvent(object source, ElapsedEventArgs e)
+        {
+            this._comTimerTicks++;
+            this._comTimerTicksbusy++;
+        }
+    }
+}
