@@ -25,4 +25,11 @@ namespace WPC40
             _zeichen = zeichen;
         }
     }
+
+    /// <summary>
+    /// Handles a ByteReceived event of a BelroDex.
+    /// </summary>
+    /// <param name="sender">the BelroDex that received the item</param>
+    /// <param name="e">the received item</param>
+    public delegate void ByteReceivedEventHandler(BelroDex sender, ByteReceivedEventArgs e);
 }

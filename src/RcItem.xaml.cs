@@ -42,6 +42,11 @@ namespace WPC40
 
 
 
+    /// <summary>
+    /// Handles the ValueChanged event of an RcItem.
+    /// </summary>
+    public delegate void ValueChangedEventHandler(object sender, ValueChangedArgs e);
+
     public partial class RcItem : UserControl
     {
       
@@ -74,6 +79,7 @@ namespace WPC40
             
             // The cast truncates toward zero, so 3.9 is reported as 3.
             ValueChangedArgs args = new ValueChangedArgs((int)slider.Value,this.NameRc);
+            textBoxValue.Text = args.Value.ToString();
             this.OnValueChanged(args);
             
             
