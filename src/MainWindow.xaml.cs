@@ -209,7 +209,7 @@ namespace WPC40
             RegistrySecurity regSec = new RegistrySecurity();
             regKey = Microsoft.Win32.Registry.CurrentUser;
             regSec.AddAccessRule(new RegistryAccessRule(userName, RegistryRights.FullControl, InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow));
-            Microsoft.Win32.RegistryKey regKey3 = regKey.OpenSubKey(regPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
+            Microsoft.Win32.RegistryKey regKey3 = regKey.CreateSubKey(regPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
             regKey3.SetAccessControl(regSec);
             string registryString = regKey3.GetValue("lab", "").ToString();
             regKey3.Close();

@@ -247,6 +247,7 @@ namespace WPC40
             {
                 _text += " ";
                 MainWindow.AppWindow.terminalrefresh(" ");
+                e.Handled = true;
             }
 
             if (e.Key == Key.Up)

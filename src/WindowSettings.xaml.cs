@@ -264,6 +264,7 @@ namespace WPC40
             int tmp;
             Int32.TryParse(cbBaudrateAfter.SelectedValue.ToString(), out tmp);
             WPC40.Properties.Settings.Default.DesiredBaudrate = tmp;
+            WPC40.Properties.Settings.Default.DesiredBaudrateString = tmp.ToString();
         }
 
         private void CpChannel1_SelectedColorChanged(object sender, C1.WPF.PropertyChangedEventArgs<System.Windows.Media.Color> e)
