@@ -197,9 +197,8 @@ namespace C1.WPF.Chart
             }
             info.ChartElement = C1.Chart.ChartElement.PlotArea;
             info.Series = Series.FirstOrDefault(s => s.GetPoints().Length > 0);
-            Point[] all = Series.SelectMany(s => s.GetPoints()).ToArray();
             double xMin, xMax;
-            Range(AxisX, all.Select(p => p.X), out xMin, out xMax);
+            RangeX(out xMin, out xMax);
             info.X = xMin + (xMax - xMin) * point.X / ActualWidth;
             if (info.Series != null)
             {
@@ -240,9 +239,8 @@ namespace C1.WPF.Chart
         protected override void OnRender(DrawingContext dc)
         {
             dc.DrawRectangle(Background ?? Brushes.White, null, new Rect(0, 0, ActualWidth, ActualHeight));
-            Point[] all = Series.SelectMany(s => s.GetPoints()).ToArray();
             double xMin, xMax;
-            Range(AxisX, all.Select(p => p.X), out xMin, out xMax);
+            RangeX(out xMin, out xMax);
             if (AxisX.MajorGrid && AxisX.MajorGridStyle != null && AxisX.MajorUnit > 0)
             {
                 var pen = new Pen(AxisX.MajorGridStyle.Stroke ?? Brushes.Gray, AxisX.MajorGridStyle.StrokeThickness);
@@ -270,6 +268,14 @@ namespace C1.WPF.Chart
         private Point ToScreen(Point p, double xMin, double xMax, double yMin, double yMax)
         {
             return new Point((p.X - xMin) / (xMax - xMin) * ActualWidth, (yMax - p.Y) / (yMax - yMin) * ActualHeight);
+        }
+
+        /// <summary>
+        /// The x axis range, taken from the x values of all series where the axis leaves it open.
+        /// </summary>
+        private void RangeX(out double min, out double max)
+        {
+            Range(AxisX, Series.SelectMany(s => s.GetPoints()).Select(p => p.X), out min, out max);
         }
 
         private static void Range(Axis axis, System.Collections.Generic.IEnumerable<double> values, out double min, out double max)
