@@ -640,14 +640,7 @@ namespace WPC40
                         pos.AinPara[0] = short.Parse(loe.FirstChild.Attributes["A"]?.InnerText);
                         pos.AinPara[1] = short.Parse(loe.FirstChild.Attributes["B"]?.InnerText);
                         pos.AinPara[2] = short.Parse(loe.FirstChild.Attributes["C"]?.InnerText);
-                        if (loe.FirstChild.Attributes["X"]?.InnerText == "0")
-                        {
-                            pos.AinMode = "V";
-                        }
-                        else
-                        {
-                            pos.AinMode = "C";
-                        }
+                        pos.AinMode = loe.FirstChild.Attributes["X"]?.InnerText;
 
                         pos.TextPara = loe.FirstChild.Attributes["A"]?.InnerText + "  "
                                        + loe.FirstChild.Attributes["B"]?.InnerText + "  "

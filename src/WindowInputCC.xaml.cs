@@ -189,16 +189,15 @@ namespace WPC40
 
         /// <summary>
         /// Rounds to the nearest multiple of 100, with a remainder of 50 or more rounding up.
-        /// Results above 10000 become 10000, and results below globalLower become 0. For example,
-        /// 1234 gives 1200, 1250 gives 1300 and 10060 gives 10000.
+        /// Results above 10000 become 10000, and results below globalLower become globalLower. For
+        /// example, 1234 gives 1200, 1250 gives 1300, -170 gives -200 and 10060 gives 10000.
         /// </summary>
         public int RundeAuf100(int zahl)
         {
             int erg;
-            // In C# the remainder takes the sign of zahl, so a negative input is always below 50
-            // here. For example, -170 gives a remainder of -70 and a result of -100, so negatives
-            // move toward zero.
-            erg = zahl % 100;
+            // In C# the remainder takes the sign of zahl, so it is shifted into 0..99. For example,
+            // -170 gives a remainder of 30 and a result of -200.
+            erg = ((zahl % 100) + 100) % 100;
             if (erg < 50)
             {
                 if (((zahl - erg) <= 10000) && ((zahl - erg) >= globalLower))
@@ -214,7 +213,7 @@ namespace WPC40
                     else
                         if ((zahl - erg) < globalLower)
                         {
-                            return 0;
+                            return globalLower;
                         }
 
                 }
@@ -235,7 +234,7 @@ namespace WPC40
                     else
                         if ((zahl + (100 - erg)) < globalLower)
                         {
-                            return 0;
+                            return globalLower;
                         }
 
                 }

@@ -381,13 +381,11 @@ namespace WPC40
                                 }
                                 else if (var.Type == 7)
                                 {
-                                    // Type 7 sends the three AinPara values separated by spaces,
-                                    // with AinMode appended straight after the third value and no
-                                    // space between them.
+                                    // Type 7 sends the three AinPara values and AinMode separated by spaces.
                                     response = MainWindow.cBelroDex.SendCommand(var.Name + " " + var.AinPara[0].ToString()
                                                                                         + " " + var.AinPara[1].ToString()
                                                                                         + " " + var.AinPara[2].ToString()
-                                                                                        + var.AinMode);
+                                                                                        + " " + var.AinMode);
                                 }
                                 else if (var.Type == 6)
                                 {
@@ -449,7 +447,7 @@ namespace WPC40
                                     response = MainWindow.cBelroDex.SendCommand(var.Name + " " + var.AinPara[0].ToString()
                                                                                         + " " + var.AinPara[1].ToString()
                                                                                         + " " + var.AinPara[2].ToString()
-                                                                                        + var.AinMode);
+                                                                                        + " " + var.AinMode);
                                 }
                                 else if (var.Type == 6)
                                 {

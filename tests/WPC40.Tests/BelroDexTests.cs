@@ -17,8 +17,8 @@ namespace WPC40.Tests
                 "<CCmd Name=\"SPEED\" Type=\"2\" AType=\"1\" VList=\"\" VType=\"0\" GCode=\"3\" Min=\"0\" Max=\"100\" Help=\"speed\"><Para Val=\"42\" /></CCmd>" +
                 "<CCmd Name=\"MODE\" Type=\"1\" AType=\"1\" VList=\"ON|OFF|AUTO\" VType=\"0\" GCode=\"3\" Min=\"0\" Max=\"2\" Help=\"mode\"><Para Txt=\"OFF\" /></CCmd>" +
                 "<CCmd Name=\"CURVE\" Type=\"6\" AType=\"2\" VList=\"\" VType=\"0\" GCode=\"3\" Min=\"-2000\" Max=\"10000\" Help=\"curve\"><Para " + curve + " /></CCmd>" +
-                "<CCmd Name=\"AIN1\" Type=\"7\" AType=\"2\" VList=\"\" VType=\"0\" GCode=\"3\" Min=\"0\" Max=\"10000\" Help=\"ain\"><Para A=\"10\" B=\"20\" C=\"30\" X=\"0\" /></CCmd>" +
-                "<CCmd Name=\"AIN2\" Type=\"7\" AType=\"2\" VList=\"\" VType=\"0\" GCode=\"3\" Min=\"0\" Max=\"10000\" Help=\"ain\"><Para A=\"1\" B=\"2\" C=\"3\" X=\"1\" /></CCmd>" +
+                "<CCmd Name=\"AIN1\" Type=\"7\" AType=\"2\" VList=\"\" VType=\"0\" GCode=\"3\" Min=\"0\" Max=\"10000\" Help=\"ain\"><Para A=\"10\" B=\"20\" C=\"30\" X=\"V\" /></CCmd>" +
+                "<CCmd Name=\"AIN2\" Type=\"7\" AType=\"2\" VList=\"\" VType=\"0\" GCode=\"3\" Min=\"0\" Max=\"10000\" Help=\"ain\"><Para A=\"1\" B=\"2\" C=\"3\" X=\"C\" /></CCmd>" +
                 "</Commands>" +
                 "<ProzessData><PCmd Name=\"I\" Type=\"0\" AType=\"1\" PhysUnit=\"mA\" VType=\"0\" GCode=\"1\" CompFactor=\"10\" Help=\"current\" /></ProzessData>" +
                 "<StatusInfo><SCmd Name=\"ERR\" Type=\"10\" AType=\"1\" GCode=\"1\" BIndex=\"3\" BActive=\"True\" BInvers=\"False\" BColor=\"2\" Help=\"error\" /></StatusInfo>" +
@@ -59,7 +59,7 @@ namespace WPC40.Tests
 
             Assert.Equal(new short[] { 10, 20, 30 }, belroDex.ListeCommands[3].AinPara);
             Assert.Equal("V", belroDex.ListeCommands[3].AinMode);
-            Assert.Equal("10  20  30  0", belroDex.ListeCommands[3].TextPara);
+            Assert.Equal("10  20  30  V", belroDex.ListeCommands[3].TextPara);
             Assert.Equal("C", belroDex.ListeCommands[4].AinMode);
 
             LiProzessdaten prozess = Assert.Single(belroDex.ListeProzessData);
