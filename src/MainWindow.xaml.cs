@@ -849,7 +849,7 @@ namespace WPC40
                 {
                     LiPorts p = new LiPorts();
                     p = (LiPorts)cbPortsID.SelectedValue;
-                    _ChosenPort = p.Port;
+                    _ChosenPort = p.Port.Trim();
                 }
 
             Application.Current.Dispatcher.Invoke(() =>
@@ -2064,8 +2064,8 @@ namespace WPC40
                 LiPorts p = new LiPorts();
                 p = (LiPorts)cbPortsID.SelectedValue;
                 sbiPort.Content = p.Port;
-                Properties.Settings.Default.Port = p.Port;
-                _ChosenPort = p.Port;
+                Properties.Settings.Default.Port = p.Port.Trim();
+                _ChosenPort = p.Port.Trim();
             }
             catch (Exception)
             {

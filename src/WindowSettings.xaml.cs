@@ -52,10 +52,14 @@ namespace WPC40
             this.fwUpdateEraseAnzTimer = new System.Windows.Threading.DispatcherTimer();
             this.fwUpdateEraseAnzTimer.Tick += new EventHandler(OnfwUpdateEraseAnzTimerTimeoutEvent);
             this.fwUpdateEraseAnzTimer.Interval = new TimeSpan(0, 0, 0, 0, 250);
+            // RbFullDuplex_Checked preselects 19200, which must not replace the stored fixed baud rate.
+            int baudrate = WPC40.Properties.Settings.Default.Baudrate;
             rbFullDuplex.IsChecked = !WPC40.Properties.Settings.Default.HalfDuplex;
+            WPC40.Properties.Settings.Default.Baudrate = baudrate;
             rbHalfDuplex.IsChecked = WPC40.Properties.Settings.Default.HalfDuplex;
             rbFixBaud.IsChecked = !WPC40.Properties.Settings.Default.AutoBaud;
             rbAutoBaud.IsChecked = WPC40.Properties.Settings.Default.AutoBaud;
+            tbFwuPath.Text = WPC40.Properties.Settings.Default.LastFwPath;
         }
 
         private void bgwFwUAutoProg_RunWorkerCompleted(object sender, System.ComponentModel.RunWorkerCompletedEventArgs e)
