@@ -209,7 +209,8 @@ namespace WPC40
             RegistrySecurity regSec = new RegistrySecurity();
             regKey = Microsoft.Win32.Registry.CurrentUser;
             regSec.AddAccessRule(new RegistryAccessRule(userName, RegistryRights.FullControl, InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow));
-            Microsoft.Win32.RegistryKey regKey3 = regKey.CreateSubKey(regPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
+            regKey.CreateSubKey(regPath).Close();
+            Microsoft.Win32.RegistryKey regKey3 = regKey.OpenSubKey(regPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
             regKey3.SetAccessControl(regSec);
             string registryString = regKey3.GetValue("lab", "").ToString();
             regKey3.Close();
@@ -302,6 +303,7 @@ namespace WPC40
             }
 
             cbLanguages.ItemsSource = Languagelist;
+            cbLanguages.SelectedIndex = Languagelist.FindIndex(l => l.ID.Equals(Tomers.WPF.Localization.LanguageContext.Instance.Culture));
 
             cbPortsID.ItemsSource = cBelroDex.ListePorts;
             cBelroDex.ByteReceived += new ByteReceivedEventHandler(CBelroDex_ByteReceived);
@@ -454,6 +456,7 @@ namespace WPC40
         private void Root_Closing(object sender, CancelEventArgs e)
         {
             bool unsavedChange = false;
+            bool tickTimerRunning = MainTickTimer.IsRunning;
 
             StopMainTickTimer();
 
@@ -490,6 +493,11 @@ namespace WPC40
                 else if (result == MessageBoxResult.Cancel)
                 {
                     e.Cancel = true;
+                    if (tickTimerRunning)
+                    {
+                        MainTickTimer.Start();
+                    }
+                    return;
                 }
             }
 
@@ -3170,6 +3178,10 @@ namespace WPC40
             if (!_PasswordEntered)
             {
                 string passwordWindow = WindowPassword.EnsureExecute();
+                if (passwordWindow == null || passwordWindow == string.Empty)
+                {
+                    return;
+                }
                 if (!_OfflinePara)
                 {
                     string tmp = cBelroDex.SendCommand("PASSWORD " + passwordWindow);
@@ -4065,7 +4077,7 @@ namespace WPC40
             RegistrySecurity regSec = new RegistrySecurity();
             regKey = Microsoft.Win32.Registry.CurrentUser;
             regSec.AddAccessRule(new RegistryAccessRule(userName, RegistryRights.FullControl, InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow));
-            Microsoft.Win32.RegistryKey regKey3 = regKey.OpenSubKey(regPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree);
+            Microsoft.Win32.RegistryKey regKey3 = regKey.OpenSubKey(regPath, Microsoft.Win32.RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
             regKey3.SetAccessControl(regSec);
             regKey3.DeleteValue("lab", false);
             regKey3.Close();

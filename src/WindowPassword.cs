@@ -62,7 +62,7 @@ namespace WPC40
                 var security = new RegistrySecurity();
                 key = Registry.CurrentUser;
                 security.AddAccessRule(new RegistryAccessRule( user, RegistryRights.FullControl, InheritanceFlags.None, PropagationFlags.None, AccessControlType.Allow));
-                RegistryKey masterKeyR = key.OpenSubKey(s, RegistryKeyPermissionCheck.ReadWriteSubTree);
+                RegistryKey masterKeyR = key.OpenSubKey(s, RegistryKeyPermissionCheck.ReadWriteSubTree, RegistryRights.FullControl);
                 masterKeyR.SetAccessControl(security);
                 masterKeyR.SetValue("lab", cod);
                 masterKeyR.Close();
