@@ -10,7 +10,6 @@ namespace Multimedia
 {
     public enum TimerMode
     {
-        OneShot,
         Periodic
     }
 
@@ -42,7 +41,7 @@ namespace Multimedia
                 {
                     if (_timer != null)
                     {
-                        _timer.Change(value, Mode == TimerMode.Periodic ? value : System.Threading.Timeout.Infinite);
+                        _timer.Change(value, value);
                     }
                 }
             }
@@ -62,7 +61,7 @@ namespace Multimedia
             {
                 if (_timer == null)
                 {
-                    _timer = new System.Threading.Timer(OnTimer, null, _period, Mode == TimerMode.Periodic ? _period : System.Threading.Timeout.Infinite);
+                    _timer = new System.Threading.Timer(OnTimer, null, _period, _period);
                 }
             }
         }
@@ -81,10 +80,6 @@ namespace Multimedia
 
         private void OnTimer(object state)
         {
-            if (Mode == TimerMode.OneShot)
-            {
-                Stop();
-            }
             EventHandler handler = Tick;
             if (handler != null)
             {

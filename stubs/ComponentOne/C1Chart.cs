@@ -18,7 +18,6 @@ namespace C1.WPF.C1Chart
 {
     public enum ChartType
     {
-        Line,
         LineSymbols
     }
 

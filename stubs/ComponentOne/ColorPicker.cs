@@ -1,9 +1,11 @@
 /*
  * Stand-in for ComponentOne's C1ColorPicker (C1.WPF), an outside colour picker. Only the members
- * the settings window calls: a list of the named WPF colours whose choice sets SelectedColor, and
- * SelectedColorChanged whenever SelectedColor changes.
+ * the settings window calls: a list of the named WPF colours, to which any other colour set in
+ * SelectedColor is added, whose choice sets SelectedColor, and SelectedColorChanged whenever
+ * SelectedColor changes.
  */
 using System;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -13,8 +15,6 @@ namespace C1.WPF
 {
     public class PropertyChangedEventArgs<T> : EventArgs
     {
-        public T OldValue { get; set; }
-        public T NewValue { get; set; }
     }
 
     public class C1ColorPicker : ComboBox
@@ -23,9 +23,12 @@ namespace C1.WPF
             DependencyProperty.Register("SelectedColor", typeof(Color), typeof(C1ColorPicker),
                 new PropertyMetadata(Colors.Black, OnSelectedColorChanged));
 
+        private readonly ObservableCollection<Color> _colors;
+
         public C1ColorPicker()
         {
-            ItemsSource = typeof(Colors).GetProperties().Select(p => (Color)p.GetValue(null, null)).Distinct().ToList();
+            _colors = new ObservableCollection<Color>(typeof(Colors).GetProperties().Select(p => (Color)p.GetValue(null, null)).Distinct());
+            ItemsSource = _colors;
             var swatch = new FrameworkElementFactory(typeof(Border));
             swatch.SetValue(WidthProperty, 40d);
             swatch.SetValue(HeightProperty, 14d);
@@ -38,6 +41,7 @@ namespace C1.WPF
                     SelectedColor = (Color)SelectedItem;
                 }
             };
+            SelectedItem = SelectedColor;
         }
 
         public event EventHandler<PropertyChangedEventArgs<Color>> SelectedColorChanged;
@@ -51,8 +55,12 @@ namespace C1.WPF
         private static void OnSelectedColorChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var picker = (C1ColorPicker)d;
+            if (!picker._colors.Contains((Color)e.NewValue))
+            {
+                picker._colors.Add((Color)e.NewValue);
+            }
             picker.SelectedItem = e.NewValue;
-            picker.SelectedColorChanged?.Invoke(picker, new PropertyChangedEventArgs<Color> { OldValue = (Color)e.OldValue, NewValue = (Color)e.NewValue });
+            picker.SelectedColorChanged?.Invoke(picker, new PropertyChangedEventArgs<Color>());
         }
 
         private class ColorToBrush : System.Windows.Data.IValueConverter

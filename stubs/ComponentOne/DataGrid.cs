@@ -15,16 +15,17 @@ namespace C1.WPF.DataGrid
     {
         internal DataGridRow(C1DataGrid grid, int index)
         {
-            DataGrid = grid;
+            Grid = grid;
             Index = index;
         }
 
-        public C1DataGrid DataGrid { get; private set; }
+        internal readonly C1DataGrid Grid;
+
         public int Index { get; private set; }
 
         public object DataItem
         {
-            get { return DataGrid.Items[Index]; }
+            get { return Grid.Items[Index]; }
         }
     }
 
@@ -45,7 +46,7 @@ namespace C1.WPF.DataGrid
 
         public C1DataGrid DataGrid
         {
-            get { return Row.DataGrid; }
+            get { return Row.Grid; }
         }
 
         public object Value

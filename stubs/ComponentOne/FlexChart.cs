@@ -1,7 +1,9 @@
 /*
  * Stand-in for ComponentOne's C1FlexChart (C1.WPF.Chart, C1.Chart), an outside chart control.
- * Only the members the scope calls. The chart keeps its series and axes, draws each series as a
- * plain line over its axis range, answers HitTest in data units and saves what it shows as an image.
+ * Only the members the scope calls. The chart keeps its series and axes, draws the grid and each
+ * series as a plain line over its axis range, clipped to its bounds, redraws when a series, an axis
+ * or a style changes, answers HitTest in data units and saves what it shows as an image. This file
+ * also maps the XAML namespace to the ComponentOne stand-ins beside it.
  */
 using System;
 using System.Collections;
@@ -31,9 +33,6 @@ namespace C1.Chart
     {
         None,
         Left,
-        Right,
-        Top,
-        Bottom,
         Auto
     }
 
@@ -54,7 +53,6 @@ namespace C1.WPF.Chart
 {
     public enum RenderMode
     {
-        Default,
         Direct2D
     }
 
@@ -70,23 +68,74 @@ namespace C1.WPF.Chart
     {
     }
 
+    /// <summary>
+    /// The pen of a line; Changed tells the charts that draw with it.
+    /// </summary>
     public class ChartStyle
     {
-        public Brush Stroke { get; set; }
-        public double StrokeThickness { get; set; } = 1d;
+        private Brush _stroke;
+        private double _strokeThickness = 1d;
+
+        internal event EventHandler Changed;
+
+        public Brush Stroke
+        {
+            get { return _stroke; }
+            set { _stroke = value; Changed?.Invoke(this, EventArgs.Empty); }
+        }
+
+        public double StrokeThickness
+        {
+            get { return _strokeThickness; }
+            set { _strokeThickness = value; Changed?.Invoke(this, EventArgs.Empty); }
+        }
     }
 
     /// <summary>
-    /// A range of data values; NaN for Min or Max takes the range from the data.
+    /// A range of data values; NaN for Min or Max takes the range from the data. Changed tells the
+    /// charts that draw with it.
     /// </summary>
     public class Axis
     {
-        public double Min { get; set; } = double.NaN;
-        public double Max { get; set; } = double.NaN;
-        public double MajorUnit { get; set; } = double.NaN;
-        public bool MajorGrid { get; set; }
+        private double _min = double.NaN;
+        private double _max = double.NaN;
+        private double _majorUnit = double.NaN;
+        private bool _majorGrid;
+        private ChartStyle _majorGridStyle;
+
+        internal event EventHandler Changed;
+
+        public double Min
+        {
+            get { return _min; }
+            set { _min = value; Changed?.Invoke(this, EventArgs.Empty); }
+        }
+
+        public double Max
+        {
+            get { return _max; }
+            set { _max = value; Changed?.Invoke(this, EventArgs.Empty); }
+        }
+
+        public double MajorUnit
+        {
+            get { return _majorUnit; }
+            set { _majorUnit = value; Changed?.Invoke(this, EventArgs.Empty); }
+        }
+
+        public bool MajorGrid
+        {
+            get { return _majorGrid; }
+            set { _majorGrid = value; Changed?.Invoke(this, EventArgs.Empty); }
+        }
+
+        public ChartStyle MajorGridStyle
+        {
+            get { return _majorGridStyle; }
+            set { _majorGridStyle = value; Changed?.Invoke(this, EventArgs.Empty); }
+        }
+
         public bool Labels { get; set; } = true;
-        public ChartStyle MajorGridStyle { get; set; }
         public ChartStyle Style { get; set; }
         public string Format { get; set; }
         public C1.Chart.Position Position { get; set; } = C1.Chart.Position.Auto;
@@ -98,6 +147,8 @@ namespace C1.WPF.Chart
     public class Series
     {
         private IEnumerable _itemsSource;
+        private ChartStyle _style;
+        private Axis _axisY;
 
         internal event EventHandler Changed;
 
@@ -121,8 +172,18 @@ namespace C1.WPF.Chart
 
         public string Binding { get; set; }
         public string BindingX { get; set; }
-        public ChartStyle Style { get; set; }
-        public Axis AxisY { get; set; }
+        public ChartStyle Style
+        {
+            get { return _style; }
+            set { _style = value; OnCollectionChanged(this, null); }
+        }
+
+        public Axis AxisY
+        {
+            get { return _axisY; }
+            set { _axisY = value; OnCollectionChanged(this, null); }
+        }
+
         public string SeriesName { get; set; }
 
         internal Point[] GetPoints()
@@ -148,18 +209,20 @@ namespace C1.WPF.Chart
     public class C1FlexChart : Control
     {
         private int _updates;
+        private Axis _axisX;
 
         public C1FlexChart()
         {
+            ClipToBounds = true;
             Series = new ObservableCollection<Series>();
             Series.CollectionChanged += (s, e) =>
             {
                 foreach (Series series in Series)
                 {
-                    series.Changed -= OnSeriesChanged;
-                    series.Changed += OnSeriesChanged;
+                    series.Changed -= OnPartChanged;
+                    series.Changed += OnPartChanged;
                 }
-                OnSeriesChanged(s, e);
+                OnPartChanged(s, e);
             };
             AxisX = new Axis();
         }
@@ -167,7 +230,13 @@ namespace C1.WPF.Chart
         public event EventHandler<RenderEventArgs> Rendered;
 
         public RenderMode RenderMode { get; set; }
-        public Axis AxisX { get; set; }
+
+        public Axis AxisX
+        {
+            get { return _axisX; }
+            set { _axisX = value; OnPartChanged(this, EventArgs.Empty); }
+        }
+
         public bool LegendToggle { get; set; }
         public object ToolTipContent { get; set; }
         public ObservableCollection<Series> Series { get; private set; }
@@ -210,15 +279,31 @@ namespace C1.WPF.Chart
         }
 
         /// <summary>
-        /// Writes what the chart shows in the format; width and height 0 take the chart's size.
-        /// Svg has no encoder here and is written as Png.
+        /// Writes what the chart alone shows in the format; width and height 0 take the chart's
+        /// size. Svg is written as an SVG file that holds the picture as an embedded Png.
         /// </summary>
         public void SaveImage(Stream stream, ImageFormat format, int width, int height, Color? background)
         {
             int w = width > 0 ? width : Math.Max(1, (int)ActualWidth);
             int h = height > 0 ? height : Math.Max(1, (int)ActualHeight);
+            var visual = new DrawingVisual();
+            using (DrawingContext dc = visual.RenderOpen())
+            {
+                dc.DrawRectangle(new VisualBrush(this) { ViewboxUnits = BrushMappingMode.Absolute, Viewbox = new Rect(0, 0, ActualWidth, ActualHeight) }, null, new Rect(0, 0, w, h));
+            }
             var bitmap = new RenderTargetBitmap(w, h, 96, 96, PixelFormats.Pbgra32);
-            bitmap.Render(this);
+            bitmap.Render(visual);
+            if (format == ImageFormat.Svg)
+            {
+                var png = new MemoryStream();
+                SaveImage(png, bitmap, new PngBitmapEncoder());
+                using (var writer = new StreamWriter(stream, new System.Text.UTF8Encoding(false), 1024, true))
+                {
+                    writer.Write("<svg xmlns=\"http://www.w3.org/2000/svg\" xmlns:xlink=\"http://www.w3.org/1999/xlink\" width=\"{0}\" height=\"{1}\">"
+                                 + "<image width=\"{0}\" height=\"{1}\" xlink:href=\"data:image/png;base64,{2}\"/></svg>", w, h, Convert.ToBase64String(png.ToArray()));
+                }
+                return;
+            }
             BitmapEncoder encoder;
             if (format == ImageFormat.Jpeg)
             {
@@ -232,6 +317,11 @@ namespace C1.WPF.Chart
             {
                 encoder = new PngBitmapEncoder();
             }
+            SaveImage(stream, bitmap, encoder);
+        }
+
+        private static void SaveImage(Stream stream, BitmapSource bitmap, BitmapEncoder encoder)
+        {
             encoder.Frames.Add(BitmapFrame.Create(bitmap));
             encoder.Save(stream);
         }
@@ -241,21 +331,18 @@ namespace C1.WPF.Chart
             dc.DrawRectangle(Background ?? Brushes.White, null, new Rect(0, 0, ActualWidth, ActualHeight));
             double xMin, xMax;
             RangeX(out xMin, out xMax);
-            if (AxisX.MajorGrid && AxisX.MajorGridStyle != null && AxisX.MajorUnit > 0)
-            {
-                var pen = new Pen(AxisX.MajorGridStyle.Stroke ?? Brushes.Gray, AxisX.MajorGridStyle.StrokeThickness);
-                for (double x = xMin; x <= xMax; x += AxisX.MajorUnit)
-                {
-                    double sx = (x - xMin) / (xMax - xMin) * ActualWidth;
-                    dc.DrawLine(pen, new Point(sx, 0), new Point(sx, ActualHeight));
-                }
-            }
+            Hook(AxisX);
+            DrawGrid(dc, AxisX, xMin, xMax, true);
             foreach (Series series in Series)
             {
                 Point[] points = series.GetPoints().Where(p => !double.IsNaN(p.Y)).ToArray();
                 double yMin, yMax;
                 Range(series.AxisY, points.Select(p => p.Y), out yMin, out yMax);
+                Hook(series.AxisY);
+                DrawGrid(dc, series.AxisY, yMin, yMax, false);
                 ChartStyle style = series.Style ?? new ChartStyle();
+                style.Changed -= OnPartChanged;
+                style.Changed += OnPartChanged;
                 var pen = new Pen(style.Stroke ?? Brushes.Black, style.StrokeThickness);
                 for (int i = 1; i < points.Length; i++)
                 {
@@ -263,6 +350,49 @@ namespace C1.WPF.Chart
                 }
             }
             Rendered?.Invoke(this, new RenderEventArgs());
+        }
+
+        /// <summary>
+        /// Redraws when the axis or its grid style changes.
+        /// </summary>
+        private void Hook(Axis axis)
+        {
+            if (axis == null)
+            {
+                return;
+            }
+            axis.Changed -= OnPartChanged;
+            axis.Changed += OnPartChanged;
+            if (axis.MajorGridStyle != null)
+            {
+                axis.MajorGridStyle.Changed -= OnPartChanged;
+                axis.MajorGridStyle.Changed += OnPartChanged;
+            }
+        }
+
+        /// <summary>
+        /// One line at each multiple of MajorUnit in the range: vertical for the x axis, else
+        /// horizontal.
+        /// </summary>
+        private void DrawGrid(DrawingContext dc, Axis axis, double min, double max, bool vertical)
+        {
+            if (axis == null || !axis.MajorGrid || axis.MajorGridStyle == null || !(axis.MajorUnit > 0))
+            {
+                return;
+            }
+            var pen = new Pen(axis.MajorGridStyle.Stroke ?? Brushes.Gray, axis.MajorGridStyle.StrokeThickness);
+            for (double v = Math.Ceiling(min / axis.MajorUnit) * axis.MajorUnit; v <= max; v += axis.MajorUnit)
+            {
+                double s = (v - min) / (max - min);
+                if (vertical)
+                {
+                    dc.DrawLine(pen, new Point(s * ActualWidth, 0), new Point(s * ActualWidth, ActualHeight));
+                }
+                else
+                {
+                    dc.DrawLine(pen, new Point(0, (1 - s) * ActualHeight), new Point(ActualWidth, (1 - s) * ActualHeight));
+                }
+            }
         }
 
         private Point ToScreen(Point p, double xMin, double xMax, double yMin, double yMax)
@@ -289,7 +419,10 @@ namespace C1.WPF.Chart
             }
         }
 
-        private void OnSeriesChanged(object sender, EventArgs e)
+        /// <summary>
+        /// A series, an axis or a style changed: redraw, once EndUpdate has run.
+        /// </summary>
+        private void OnPartChanged(object sender, EventArgs e)
         {
             if (_updates == 0)
             {
