@@ -962,6 +962,7 @@ namespace WPC40
                 }
                 catch (Exception)
                 {
+                    this._flgAutobaud = false;
                     return -2;
                 }
 
