@@ -53,7 +53,7 @@ namespace WPC40
 
         private bool _HdRecieved;
 
-        private string _HdOutString;
+        private string _HdOutString = "";
 
         private bool _HdPreCommand;
 
@@ -297,6 +297,11 @@ namespace WPC40
                                 node = candidate;
                                 break;
                             }
+                        }
+
+                        if (node == null)
+                        {
+                            continue;
                         }
 
                         el = (XmlElement)node;
@@ -584,6 +589,11 @@ namespace WPC40
             xDocument.Load(path);
 
             var xw5 = xDocument.DocumentElement.ChildNodes[ModuleIndex];
+            if (xw5 == null)
+            {
+                return string.Empty;
+            }
+
             var xw4 = xw5.FirstChild;
             var xw3 = xw4.NextSibling;
             var xw2 = xw3.NextSibling;
@@ -926,6 +936,7 @@ namespace WPC40
                                 {
                                     this.myserP.Close();
                                     this._flgAutobaud = false;
+                                    this._flgTimeoutAutoB = false;
                                     this._inbuf = "";
                                     return -5;
                                 }
@@ -962,6 +973,7 @@ namespace WPC40
                 }
                 catch (Exception)
                 {
+                    this.myserP.Close();
                     this._flgAutobaud = false;
                     return -2;
                 }
@@ -1119,6 +1131,10 @@ namespace WPC40
             {
                 return "ERROR!!";
             }
+            finally
+            {
+                this._waitingForAnswer = false;
+            }
         }
 
         /// <summary>
@@ -1129,20 +1145,32 @@ namespace WPC40
         public string SendCommandAndWaitForResul(string befehl)
         {
             this.myserP.DataReceived -= this.DataReceivedHandler;
-            this.myserP.Write(befehl);
             var timeBuffer = string.Empty;
-            while (true)
+            try
             {
-                var x = (char)this.myserP.ReadChar();
-                timeBuffer += x;
-
-                if (x == '>')
+                this.myserP.ReadTimeout = this._timeoutLimit * (int)this.Comtimer.Interval;
+                this.myserP.Write(befehl);
+                while (true)
                 {
-                    break;
+                    var x = (char)this.myserP.ReadChar();
+                    timeBuffer += x;
+
+                    if (x == '>')
+                    {
+                        break;
+                    }
                 }
             }
+            catch (Exception)
+            {
+                return "ERROR!!";
+            }
+            finally
+            {
+                this.myserP.ReadTimeout = SerialPort.InfiniteTimeout;
+                this.myserP.DataReceived += this.DataReceivedHandler;
+            }
 
-            this.myserP.DataReceived += this.DataReceivedHandler;
             return timeBuffer;
         }
 
@@ -1256,6 +1284,7 @@ namespace WPC40
             finally
             {
                 this.Comtimer.Enabled = false;
+                this._waitingForAnswer = false;
             }
         }
 
@@ -1347,14 +1376,17 @@ namespace WPC40
                 this.HdGarbage = false;
                 var chars = System.Text.Encoding.ASCII.GetBytes(c);
                 this._HdPreCommand = true;
+                this._timeoutLimitAct = this._timeoutLimit * 2;
+                this._comTimerTicks = 0;
+                this.Comtimer.Enabled = true;
                 for (var i = 0; i < c.Length; i++)
                 {
                     this._HdRecieved = false;
                     this._HdOutChar = (char)chars[i];
                     this.myserP.Write(chars, i, 1);
 
-                    // sending
-                    while (this._HdRecieved == false)
+                    // sending, until the echo comes or the time for the whole string is up
+                    while (this._HdRecieved == false && this._comTimerTicks < this._timeoutLimitAct)
                     {
                         Thread.Sleep(5);
                     }
@@ -1362,6 +1394,7 @@ namespace WPC40
                     this._HdRecieved = false;
                 }
 
+                this.Comtimer.Enabled = false;
                 this._inbuf = "";
                 this._HdPreCommand = false;
             }
@@ -1429,6 +1462,11 @@ namespace WPC40
                             {
                                 answer = Regex.Replace(answer, @"\s+", " ");
                                 var tem = answer.Split(this.stringSeparators_space, StringSplitOptions.None);
+                                if (tem.Length < 4)
+                                {
+                                    continue;
+                                }
+
                                 if (int.TryParse(tem[0], out ergint))
                                 {
                                     cmd.AinPara[0] = (short)ergint;

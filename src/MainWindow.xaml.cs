@@ -1245,15 +1245,18 @@ namespace WPC40
         /// <param name="e"></param>
         private void CBelroDex_ByteReceived(BelroDex sender, ByteReceivedEventArgs e)
         {
-
-            if (e.Zeichen == "\b")
+            // The text is changed on the UI thread, in the order the bytes came.
+            Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
-                Recda.RecChar = Recda.RecChar.Substring(0, Recda.RecChar.Length - 1);
-            }
-            else
-            {
-                Recda.RecChar += e.Zeichen;
-            }
+                if (e.Zeichen == "\b")
+                {
+                    Recda.RecChar = Recda.RecChar.Substring(0, Recda.RecChar.Length - 1);
+                }
+                else
+                {
+                    Recda.RecChar += e.Zeichen;
+                }
+            }));
 
             if (e.Zeichen.Contains(">"))
             {
@@ -1440,7 +1443,7 @@ namespace WPC40
                     ClearODandResetUI();
 
                     ModuleId = cBelroDex.SendCommand("ID");  //with corrclCode and code page
-                    ModuleId.Replace("\n", "");
+                    ModuleId = ModuleId.Replace("\n", "");
 
                     if (ModuleId != "ERROR!!" && !ModuleId.Contains("GARRORIO Loader"))
                     {
@@ -1957,7 +1960,7 @@ namespace WPC40
                 isRunning = 0;
                 return;
             }
-            double[] values = new double[20];
+            double[] values = new double[listeProzessdatenAnz.Count];
             bool closeCome = false;
 
             await Task.Run(() =>
@@ -2898,8 +2901,10 @@ namespace WPC40
 
             if (result == true)
             {
-                StreamReader loadreader = new StreamReader(dlg.FileName);
-                Recda.RecChar = loadreader.ReadToEnd();
+                using (StreamReader loadreader = new StreamReader(dlg.FileName))
+                {
+                    Recda.RecChar = loadreader.ReadToEnd();
+                }
             }
         }
 
@@ -3592,6 +3597,11 @@ namespace WPC40
             catch (Exception)
             {
                 this.Cursor = Cursors.Arrow;
+                if (!_OfflinePara)
+                {
+                    // a failed writeback may have stopped the tick timer that it restarts at its end
+                    EnableMainTickTimer(true);
+                }
             }
             this.Cursor = Cursors.Arrow;
         }
@@ -3694,14 +3704,22 @@ namespace WPC40
             //Value type Constant
             if (se == 2)
             {
-                if (Command.Min > Int32.Parse(newvalue))
+                int numValue;
+                if (!Int32.TryParse(newvalue, out numValue))
+                {
+                    _Message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueNotValid", "Message");
+                    _Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueNotValid", "Title");
+                    MessageBox.Show(_Message.Replace("\\n", "\n"), _Title, MessageBoxButton.OK, MessageBoxImage.Hand);
+                    tbValue.Text = Command.TextPara.Trim();
+                }
+                else if (Command.Min > numValue)
                 {
                     _Message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueSmall", "Message");
                     _Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgMsgValueSmall", "Title");
                     MessageBox.Show(_Message.Replace("\\n", "\n"), _Title, MessageBoxButton.OK, MessageBoxImage.Hand);
                     tbValue.Text = Command.TextPara.Trim();
                 }
-                else if (Command.Max < Int32.Parse(newvalue))
+                else if (Command.Max < numValue)
                 {
                     _Message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueBig", "Message");
                     _Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueBig", "Title");
@@ -3714,7 +3732,10 @@ namespace WPC40
 
                     string rev = cBelroDex.SendCommand(comandName).Trim();
                     Command.TextPara = rev;
-                    Command.NumPara = Int32.Parse(rev);
+                    if (Int32.TryParse(rev, out numValue))
+                    {
+                        Command.NumPara = numValue;
+                    }
                     tbValue.Text = rev;
                 }
             }
@@ -3846,14 +3867,22 @@ namespace WPC40
             //Value type Consatnt
             if (se == 2)
             {
-                if (Command.Min > Int32.Parse(newvalue))
+                int numValue;
+                if (!Int32.TryParse(newvalue, out numValue))
+                {
+                    _Message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueNotValid", "Message");
+                    _Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueNotValid", "Title");
+                    MessageBox.Show(_Message.Replace("\\n", "\n"), _Title, MessageBoxButton.OK, MessageBoxImage.Hand);
+                    tbValue.Text = Command.TextPara.Trim();
+                }
+                else if (Command.Min > numValue)
                 {
                     _Message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueSmall", "Message");
                     _Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgMsgValueSmall", "Title");
                     MessageBox.Show(_Message.Replace("\\n", "\n"), _Title, MessageBoxButton.OK, MessageBoxImage.Hand);
                     tbValue.Text = Command.TextPara.Trim();
                 }
-                else if (Command.Max < Int32.Parse(newvalue))
+                else if (Command.Max < numValue)
                 {
                     _Message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueBig", "Message");
                     _Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueBig", "Title");
@@ -3865,7 +3894,7 @@ namespace WPC40
                     //Just a dummy to display the value
                     string rev = newvalue;
                     Command.TextPara = rev;
-                    Command.NumPara = Int32.Parse(rev);
+                    Command.NumPara = numValue;
                     tbValue.Text = rev;
                 }
             }

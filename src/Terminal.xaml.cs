@@ -124,7 +124,7 @@ namespace WPC40
                     _Commandssended.Remove(_text);
                     _Commandssended.Add(_text);
                     commandindex = _Commandssended.Count;
-                    
+                    _text = "";
                 }
                 else
                 {

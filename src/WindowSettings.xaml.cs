@@ -563,6 +563,13 @@ namespace WPC40
                             if (!blAlreadyStarted)
                             {
                                 int _result = EnterBootloader(FwuPort, FwuPath);
+                                if (_result != 0)
+                                {
+                                    message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("WinSETFWUMsgnoanswer", "Message");
+                                    title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("WinSETFWUMsgnoanswer", "Title");
+                                    System.Windows.MessageBox.Show(message.Replace("\\n", "\n"), title, MessageBoxButton.OK, MessageBoxImage.Error);
+                                    return;
+                                }
 
                             }
                             pBelroDex.FirmwareUpdateMode = true;
@@ -598,7 +605,7 @@ namespace WPC40
                     if (UpdatefileBytes[i] == 0x0a && !flg)
                     {
 
-                        if (UpdatefileBytes[i + 1] == 0x53 && UpdatefileBytes[i + 2] == 0x39 && UpdatefileBytes[i + 3] == 0x30)
+                        if (i + 3 < UpdatefileBytes.Length && UpdatefileBytes[i + 1] == 0x53 && UpdatefileBytes[i + 2] == 0x39 && UpdatefileBytes[i + 3] == 0x30)
                         {
                             flg = true;
                         }
@@ -688,6 +695,7 @@ namespace WPC40
                         title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("WinSETFWUMsgtimeoutbeforeprog", "Title");
                         System.Windows.MessageBox.Show(message.Replace("\\n", "\n"), title, MessageBoxButton.OK, MessageBoxImage.Error);
                         break;
+                    case -5:
                     case -1:
                         message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("WinSETFWUMsgtimeoutwhileprog", "Message");
                         title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("WinSETFWUMsgtimeoutwhileprog", "Title");
@@ -718,6 +726,9 @@ namespace WPC40
                     if (temp != 0)
                     {
                         ProgResultcode = -1;
+                        message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("WinSETFWUMsgnoanswer", "Message");
+                        title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("WinSETFWUMsgnoanswer", "Title");
+                        System.Windows.MessageBox.Show(message.Replace("\\n", "\n"), title, MessageBoxButton.OK, MessageBoxImage.Error);
                         return;
                     }
 
@@ -727,6 +738,9 @@ namespace WPC40
                 if (temp1 != 0)
                 {
                     ProgResultcode = -2;
+                    message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("WinSETFWUMsgtimeoutbeforeprog", "Message");
+                    title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("WinSETFWUMsgtimeoutbeforeprog", "Title");
+                    System.Windows.MessageBox.Show(message.Replace("\\n", "\n"), title, MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
                 //Activate Flash memory
@@ -743,6 +757,9 @@ namespace WPC40
                 if (_flgTimeoutFwU)
                 {
                     ProgResultcode = -3;
+                    message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("WinSETFWUMsgtimeoutbeforeprog", "Message");
+                    title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("WinSETFWUMsgtimeoutbeforeprog", "Title");
+                    System.Windows.MessageBox.Show(message.Replace("\\n", "\n"), title, MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
 
@@ -776,6 +793,9 @@ namespace WPC40
             }
             catch (Exception)
             {
+                message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("WinSETFWUMsgtimeoutbeforeprog", "Message");
+                title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("WinSETFWUMsgtimeoutbeforeprog", "Title");
+                System.Windows.MessageBox.Show(message.Replace("\\n", "\n"), title, MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {
@@ -869,7 +889,7 @@ namespace WPC40
                     if (UpdatefileBytes[i] == 0x0a && !flg)
                     {
 
-                        if (UpdatefileBytes[i + 1] == 0x53 && UpdatefileBytes[i + 2] == 0x39 && UpdatefileBytes[i + 3] == 0x30)
+                        if (i + 3 < UpdatefileBytes.Length && UpdatefileBytes[i + 1] == 0x53 && UpdatefileBytes[i + 2] == 0x39 && UpdatefileBytes[i + 3] == 0x30)
                         {
                             flg = true;
                         }
@@ -966,6 +986,7 @@ namespace WPC40
                         title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("WinSETFWUMsgtimeoutbeforeprog", "Title");
                         System.Windows.MessageBox.Show(message.Replace("\\n", "\n"), title, MessageBoxButton.OK, MessageBoxImage.Error);
                         break;
+                    case -5:
                     case -1:
                         message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("WinSETFWUMsgtimeoutwhileprog", "Message");
                         title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("WinSETFWUMsgtimeoutwhileprog", "Title");

@@ -85,6 +85,9 @@ namespace WPC40.Tests
             Assert.Empty(belroDex.ListeCommands);
             Assert.Empty(belroDex.ListeProzessData);
             Assert.Empty(belroDex.ListeRemote);
+
+            Assert.Equal(string.Empty, belroDex.ReadOffline(path, 2));
+            Assert.Empty(belroDex.ListeCommands);
         }
 
         [Fact]
@@ -96,6 +99,7 @@ namespace WPC40.Tests
             Assert.Equal(-2, belroDex.Open("/dev/wpc40-none", 0, true, false));
             Assert.False(belroDex.IsOpen);
             Assert.Equal(-1, belroDex.Close());
+            Assert.Equal("ERROR!!", belroDex.SendCommandAndWaitForResul("ID\r"));
         }
     }
 }
