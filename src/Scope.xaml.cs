@@ -365,7 +365,7 @@ namespace WPC40
             }
             else if (chart.Series.Count > 0)
             {
-                gridStyle.Stroke.Opacity = 20d;
+                gridStyle.Stroke.Opacity = 0.2;
                 chart.AxisX.MajorGridStyle = gridStyle;
                 series1.AxisY.MajorGridStyle = gridStyle;
                 series2.AxisY.MajorGridStyle = gridStyle;
@@ -557,6 +557,7 @@ namespace WPC40
                         {
                             x_value[1] = 1d;
                             chart.EndUpdate();
+                            scope_update = 0;
                         }
                     }
                     else if (scope_update == 1)
@@ -858,7 +859,7 @@ namespace WPC40
             {
                 using (Stream stream = saveDialog.OpenFile())
                 {
-                    string extension = saveDialog.SafeFileName.Split('.')[1];
+                    string extension = System.IO.Path.GetExtension(saveDialog.SafeFileName).TrimStart('.');
                     ImageFormat format = (ImageFormat)Enum.Parse(typeof(ImageFormat), extension, true);
                     chart.SaveImage(stream, format, 0, 0, null);
                 }
@@ -959,6 +960,7 @@ namespace WPC40
             OpenFileDialog openDialog = new OpenFileDialog() { Title = "Load scope data (CSV)", Filter = "CSV|*.csv" };
             if (openDialog.ShowDialog() == true)
             {
+                StreamReader reader = null;
                 try
                 {
                     Mouse.OverrideCursor = Cursors.Wait;
@@ -971,7 +973,7 @@ namespace WPC40
                     });
                     chart.Rendered += Chart_Rendered;
                     Stream stream = new FileStream(openDialog.FileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-                    StreamReader reader = new StreamReader(stream);
+                    reader = new StreamReader(stream);
                     CsvReader csv = new CsvReader(reader);
                     csv.Configuration.Delimiter = ";";
                     csv.Configuration.Comment = ' ';
@@ -1098,6 +1100,13 @@ namespace WPC40
                         }
                     });
                 }
+                finally
+                {
+                    if (reader != null)
+                    {
+                        reader.Dispose();
+                    }
+                }
             }
         }
 
@@ -1123,7 +1132,7 @@ namespace WPC40
             {
                 step = 0.5;
             }
-            if (majorUnit < 50d)
+            else if (majorUnit < 50d)
             {
                 step = 1d;
             }
@@ -1161,7 +1170,7 @@ namespace WPC40
                     do
                     {
                         axisMin += majorUnit;
-                    } while (axisMin > ChosenMin);
+                    } while (axisMin + majorUnit <= ChosenMin);
                 }
                 else
                 {
@@ -1187,7 +1196,7 @@ namespace WPC40
                     do
                     {
                         axisMin += majorUnit;
-                    } while (axisMin > ChosenMin);
+                    } while (axisMin + majorUnit <= ChosenMin);
                 }
                 else
                 {

@@ -1,8 +1,8 @@
 /*
  * Edits a command's three analog-input parameters A, B and C and its mode, which is one of a pair
  * of unit letters chosen by the mode the command already has. User mode leaves the fields
- * editable, while the Volt and Current buttons lock them and write fixed presets into the command
- * at once. On OK each field must parse as an integer from -10000 to 10000, and a bad field is
+ * editable, while the Volt and Current buttons lock them and write fixed presets into the fields,
+ * which reach the command only on OK. On OK each field must parse as an integer from -10000 to 10000, and a bad field is
  * reset to its stored value with a message while the dialog stays open. Valid values are written
  * back with a combined text, and the dialog returns true only if that text differs from the
  * starting one.
@@ -251,8 +251,8 @@ namespace WPC40
         }
 
         /// <summary>
-        /// Locks the inputs and writes the preset 1000, 1000, 0 straight into the command's
-        /// parameters, before OK or Cancel. OK then re-reads the fields and counts the preset as a
+        /// Locks the inputs and writes the preset 1000, 1000, 0 into the fields only, so Cancel
+        /// leaves the command as it was. OK then re-reads the fields and counts the preset as a
         /// change if the combined text differs.
         /// </summary>
         private void RbVolt_Checked(object sender, RoutedEventArgs e)
@@ -261,12 +261,9 @@ namespace WPC40
             tbValueB.IsEnabled = false;
             tbValueC.IsEnabled = false;
             cbX.IsEnabled = false;
-            _command.AinPara[0] = 1000;
-            _command.AinPara[1] = 1000;
-            _command.AinPara[2] = 0;
-            tbValueA.Text = _command.AinPara[0].ToString();
-            tbValueB.Text = _command.AinPara[1].ToString();
-            tbValueC.Text = _command.AinPara[2].ToString();
+            tbValueA.Text = "1000";
+            tbValueB.Text = "1000";
+            tbValueC.Text = "0";
             // Picks the letter from whichever pair the constructor loaded: V if present, otherwise
             // U.
             if (cbX.Items.Contains("V"))
@@ -283,12 +280,9 @@ namespace WPC40
             tbValueB.IsEnabled = false;
             tbValueC.IsEnabled = false;
             cbX.IsEnabled = false;
-            _command.AinPara[0] = 1250;
-            _command.AinPara[1] = 1000;
-            _command.AinPara[2] = 2000;
-            tbValueA.Text = _command.AinPara[0].ToString();
-            tbValueB.Text = _command.AinPara[1].ToString();
-            tbValueC.Text = _command.AinPara[2].ToString();
+            tbValueA.Text = "1250";
+            tbValueB.Text = "1000";
+            tbValueC.Text = "2000";
             if (cbX.Items.Contains("C"))
             {
                 cbX.SelectedValue = "C";

@@ -52,9 +52,12 @@ namespace WPC40
             Root.Title = LanguageDictionary.Current.Translate<string>("WinCCroot", "Title");
             c1Chart1.Data.Children.Clear();
             _command = command;
-            // The dialog works on the command's own collection, not a copy, so drags and grid
-            // edits change the command whichever button closes the dialog.
-            _points = _command.Points;
+            // The dialog works on a copy of the command's points, which OK hands to the command,
+            // so Cancel discards drags and grid edits.
+            foreach (LiPoints point in _command.Points)
+            {
+                _points.Add(new LiPoints() { Name = point.Name, Xpoint = point.Xpoint, Ypoint = point.Ypoint });
+            }
 
             lbHelp.Content = _command.Help;
 
@@ -254,11 +257,12 @@ namespace WPC40
 
 
         /// <summary>
-        /// Setting DialogResult closes a window shown with ShowDialog and makes the call return
-        /// true.
+        /// Hands the edited points to the command. Setting DialogResult closes a window shown with
+        /// ShowDialog and makes the call return true.
         /// </summary>
         private void BtOK_Click(object sender, RoutedEventArgs e)
         {
+            _command.Points = _points;
             DialogResult = true;                // OK in das Window-Flag                           
         }
         /// <summary>

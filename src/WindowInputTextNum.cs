@@ -54,7 +54,7 @@ namespace WPC40
                 this.cbValue.ItemsSource = _command.Options;
                 this.cbValue.SelectedValue = _command.TextPara.Trim();
                 this.cbValue.Focus();
-                this.originalValue = this.cbValue.SelectedValue.ToString();
+                this.originalValue = Convert.ToString(this.cbValue.SelectedValue);
             }
         }
 

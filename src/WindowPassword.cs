@@ -84,7 +84,7 @@ namespace WPC40
                     check = false;
                     return;
                 }
-                check = true;
+                check = cb.IsChecked == true;
             }
             catch (Exception ex)
             {

@@ -232,8 +232,8 @@ namespace WPC40
         }
         /// <summary>
         /// Rebuilds the module list from a parameter file. Every child of the file's last top-level
-        /// node is one module, listed by its ID attribute with line breaks removed. Notes are
-        /// collected only from modules that carry a Note attribute. Selecting index 0 raises
+        /// node is one module, listed by its ID attribute with line breaks removed. Each module
+        /// adds its Note, or an empty note when it has no Note attribute. Selecting index 0 raises
         /// SelectionChanged. Id takes the selected text up to the first "(", so "AB-12 (x)" gives
         /// "AB-12 " with its trailing space.
         /// </summary>
@@ -250,10 +250,7 @@ namespace WPC40
                 string temp = Regex.Replace(module_node.Attributes["ID"].Value, @"\r\n?|\n", "");
 
                 cbModules.Items.Add(temp);
-                if (module_node.Attributes["Note"] != null)
-                {
-                    notes.Add(module_node.Attributes["Note"].Value);
-                }
+                notes.Add(module_node.Attributes["Note"] != null ? module_node.Attributes["Note"].Value : "");
             }
             if (notes.Count > 0)
             {
@@ -356,12 +353,14 @@ namespace WPC40
                     // Wait cursor while the commands are sent one after another through
                     // SendCommand.
                     this.Cursor = System.Windows.Input.Cursors.Wait;
-                    // Commands of Type 5 are never sent. Each reply is checked for "error", and
-                    // the names of failing commands are collected in the failure box.
+                    // Commands of Type 5 are never sent. Each reply is checked for "error" (for
+                    // Type 6 the replies of all its points), and the names of failing commands
+                    // are collected in the failure box.
                     foreach (var var in MainWindow.cBelroDex.ListeCommands)
                     {
                         if (var.Type != 5)
                         {
+                            response = "";
                             // For FUNCTION, only a reply containing "command error!" is kept; any
                             // other reply is cleared so it cannot count as a failure.
                             if (var.Name == "FUNCTION")
@@ -400,7 +399,7 @@ namespace WPC40
                                     {
                                         if (i >= index)
                                         {
-                                            MainWindow.cBelroDex.SendCommand(var.Name + ":" + i.ToString() + " " + var.Points[counter].Xpoint.ToString() + " " + var.Points[counter].Ypoint.ToString());
+                                            response += MainWindow.cBelroDex.SendCommand(var.Name + ":" + i.ToString() + " " + var.Points[counter].Xpoint.ToString() + " " + var.Points[counter].Ypoint.ToString());
                                             counter++;
                                         }
                                     }
@@ -427,6 +426,7 @@ namespace WPC40
                     {
                         if (var.Type != 5)
                         {
+                            response = "";
                             if (var.Name == "FUNCTION")
                             {
                                 response = MainWindow.cBelroDex.SendCommand(var.Name + " " + var.TextPara);
@@ -458,7 +458,7 @@ namespace WPC40
                                     {
                                         if (i >= index)
                                         {
-                                            MainWindow.cBelroDex.SendCommand(var.Name + ":" + i.ToString() + " " + var.Points[counter].Xpoint.ToString() + " " + var.Points[counter].Ypoint.ToString());
+                                            response += MainWindow.cBelroDex.SendCommand(var.Name + ":" + i.ToString() + " " + var.Points[counter].Xpoint.ToString() + " " + var.Points[counter].Ypoint.ToString());
                                             counter++;
                                         }
                                     }
@@ -541,6 +541,7 @@ namespace WPC40
                     _reloadRequired = true;
                     _actualModuleIndex = 0;
                     _FilenameAndPath = saveFileDialog1.FileName;
+                    Filename = System.IO.Path.GetFileName(_FilenameAndPath);
                 }
 
                 else
@@ -550,14 +551,14 @@ namespace WPC40
                 }
 
                 // An existing module is reused only if its ID (line breaks removed) equals Id and
-                // its Note equals the notes text. The index counts the modules before the match,
+                // its Note (empty when missing) equals the notes text. The index counts the modules before the match,
                 // so a match in the third module gives index 2.
                 XmlNode modul_node = doc_off.LastChild;
                 foreach (XmlNode module_node in modul_node)
                 {
                     if (Regex.Replace(module_node.Attributes["ID"].Value, @"\r\n?|\n", "") == Id)
                     {
-                        if (module_node.Attributes["Note"].Value == tbNotes.Text)
+                        if ((module_node.Attributes["Note"] != null ? module_node.Attributes["Note"].Value : "") == tbNotes.Text)
                         {
                             flagexists = true;
                             break;
