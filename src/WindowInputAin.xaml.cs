@@ -2,10 +2,10 @@
  * Edits a command's three analog-input parameters A, B and C and its mode, which is one of a pair
  * of unit letters chosen by the mode the command already has. User mode leaves the fields
  * editable, while the Volt and Current buttons lock them and write fixed presets into the fields,
- * which reach the command only on OK. On OK each field must parse as an integer from -10000 to 10000, and a bad field is
- * reset to its stored value with a message while the dialog stays open. Valid values are written
- * back with a combined text, and the dialog returns true only if that text differs from the
- * starting one.
+ * which reach the command only on OK. On OK each field must parse as an integer from -10000 to
+ * 10000, and a bad field is reset to its stored value with a message while the dialog stays open.
+ * Valid values are written back with a combined text, and the dialog returns true only if that
+ * text differs from the starting one.
  */
 using System;
 using System.Windows;
