@@ -261,33 +261,26 @@ namespace WPC40
             xDocument.XmlResolver = null;
             xDocument.Load(path);
 
-            var tpl = xDocument["GARRORIO-ModulCmdList"];
+            var root = xDocument["GARRORIO-ModulCmdList"];
 
-            if (tpl != null && tpl.ChildNodes.Count > 0)
+            if (root != null && root.ChildNodes.Count > 0)
             {
-                while (tpl.ChildNodes.Count > 0)
+                while (root.ChildNodes.Count > 0)
                 {
-                    tpl.RemoveChild(tpl.FirstChild);
+                    root.RemoveChild(root.FirstChild);
                 }
             }
 
             if (xDocument.DocumentElement.ChildNodes[moduleIndex] != null)
             {
                 // modul exists
-                var np4 = xDocument.DocumentElement.ChildNodes[moduleIndex];
-                var np3 = np4.FirstChild;
-                var np2 = np3.NextSibling;
-                var np1 = np2.NextSibling;
-                var np0 = np1.NextSibling;
-                var npr = np0.NextSibling;
-
-                var el = (XmlElement)np4;
+                var el = (XmlElement)xDocument.DocumentElement.ChildNodes[moduleIndex];
                 el.SetAttribute("ID", id);
                 el.SetAttribute("Note", comment);
 
                 foreach (var command in MainWindow.cBelroDex.ListeCommands)
                 {
-                    if (command.Type != 5)
+                    if (command.Type != Constants.NOPARA)
                     {
                         XmlNode node = null;
                         foreach (XmlElement candidate in xDocument.DocumentElement.ChildNodes[moduleIndex].FirstChild.SelectNodes("descendant::CCmd"))
@@ -307,7 +300,7 @@ namespace WPC40
                         el = (XmlElement)node;
                         var el2 = (XmlElement)node.FirstChild;
 
-                        if (command.Type == 2 || command.Type == 1)
+                        if (command.Type == Constants.NUMPARA || command.Type == Constants.TEXTPARA)
                         {
                             el.SetAttribute("Name", command.Name);
                             el.SetAttribute("AType", command.AType.ToString());
@@ -319,19 +312,19 @@ namespace WPC40
                             el.SetAttribute("Min", command.Min.ToString());
                             el.SetAttribute("Max", command.Max.ToString());
                             el.SetAttribute("GCode", command.GCode.ToString());
-                            if (command.Type == 2)
+                            if (command.Type == Constants.NUMPARA)
                                 el2.SetAttribute("Val", command.TextPara);
-                            if (command.Type == 1)
+                            if (command.Type == Constants.TEXTPARA)
                                 el2.SetAttribute("Txt", command.TextPara);
                         }
-                        else if (command.Type == 7)
+                        else if (command.Type == Constants.AINPARA)
                         {
                             el2.SetAttribute("A", command.AinPara[0].ToString());
                             el2.SetAttribute("B", command.AinPara[1].ToString());
                             el2.SetAttribute("C", command.AinPara[2].ToString());
                             el2.SetAttribute("X", command.AinMode);
                         }
-                        else if (command.Type == 6)
+                        else if (command.Type == Constants.CCPARA)
                         {
                             var n = command.Min / 1000;
                             var j = 0;
@@ -360,77 +353,77 @@ namespace WPC40
             }
             else
             {
-                XmlElement em1 = xDocument.CreateElement("Modul");
-                var em1Attribute = xDocument.CreateAttribute("Note");
-                em1Attribute.Value = comment;
-                em1.Attributes.Append(em1Attribute);
-                em1Attribute = xDocument.CreateAttribute("ID");
-                em1Attribute.Value = id + "(" + moduleIndex + ")";
-                em1.Attributes.Append(em1Attribute);
+                XmlElement modulElement = xDocument.CreateElement("Modul");
+                var attribute = xDocument.CreateAttribute("Note");
+                attribute.Value = comment;
+                modulElement.Attributes.Append(attribute);
+                attribute = xDocument.CreateAttribute("ID");
+                attribute.Value = id + "(" + moduleIndex + ")";
+                modulElement.Attributes.Append(attribute);
 
-                XmlElement em2 = xDocument.CreateElement("Commands");
+                XmlElement commandsElement = xDocument.CreateElement("Commands");
                 foreach (var command in MainWindow.cBelroDex.ListeCommands)
                 {
-                    if (command.Type != 5)
+                    if (command.Type != Constants.NOPARA)
                     {
-                        XmlElement em3 = xDocument.CreateElement("CCmd");
-                        em1Attribute = xDocument.CreateAttribute("Name");
-                        em1Attribute.Value = command.Name;
-                        em3.Attributes.Append(em1Attribute);
-                        em1Attribute = xDocument.CreateAttribute("Type");
-                        em1Attribute.Value = command.Type.ToString();
-                        em3.Attributes.Append(em1Attribute);
-                        em1Attribute = xDocument.CreateAttribute("AType");
-                        em1Attribute.Value = command.AType.ToString();
-                        em3.Attributes.Append(em1Attribute);
-                        em1Attribute = xDocument.CreateAttribute("VList");
-                        em1Attribute.Value = command.VList;
-                        em3.Attributes.Append(em1Attribute);
-                        em1Attribute = xDocument.CreateAttribute("VType");
-                        em1Attribute.Value = command.VType.ToString();
-                        em3.Attributes.Append(em1Attribute);
-                        em1Attribute = xDocument.CreateAttribute("GCode");
-                        em1Attribute.Value = command.GCode.ToString();
-                        em3.Attributes.Append(em1Attribute);
-                        em1Attribute = xDocument.CreateAttribute("Min");
-                        em1Attribute.Value = command.Min.ToString();
-                        em3.Attributes.Append(em1Attribute);
-                        em1Attribute = xDocument.CreateAttribute("Max");
-                        em1Attribute.Value = command.Max.ToString();
-                        em3.Attributes.Append(em1Attribute);
-                        em1Attribute = xDocument.CreateAttribute("Help");
-                        em1Attribute.Value = command.Help;
-                        em3.Attributes.Append(em1Attribute);
+                        XmlElement cCmdElement = xDocument.CreateElement("CCmd");
+                        attribute = xDocument.CreateAttribute("Name");
+                        attribute.Value = command.Name;
+                        cCmdElement.Attributes.Append(attribute);
+                        attribute = xDocument.CreateAttribute("Type");
+                        attribute.Value = command.Type.ToString();
+                        cCmdElement.Attributes.Append(attribute);
+                        attribute = xDocument.CreateAttribute("AType");
+                        attribute.Value = command.AType.ToString();
+                        cCmdElement.Attributes.Append(attribute);
+                        attribute = xDocument.CreateAttribute("VList");
+                        attribute.Value = command.VList;
+                        cCmdElement.Attributes.Append(attribute);
+                        attribute = xDocument.CreateAttribute("VType");
+                        attribute.Value = command.VType.ToString();
+                        cCmdElement.Attributes.Append(attribute);
+                        attribute = xDocument.CreateAttribute("GCode");
+                        attribute.Value = command.GCode.ToString();
+                        cCmdElement.Attributes.Append(attribute);
+                        attribute = xDocument.CreateAttribute("Min");
+                        attribute.Value = command.Min.ToString();
+                        cCmdElement.Attributes.Append(attribute);
+                        attribute = xDocument.CreateAttribute("Max");
+                        attribute.Value = command.Max.ToString();
+                        cCmdElement.Attributes.Append(attribute);
+                        attribute = xDocument.CreateAttribute("Help");
+                        attribute.Value = command.Help;
+                        cCmdElement.Attributes.Append(attribute);
 
-                        XmlElement em4 = xDocument.CreateElement("Para");
-                        if (command.Type == 2)
+                        XmlElement paraElement = xDocument.CreateElement("Para");
+                        if (command.Type == Constants.NUMPARA)
                         {
-                            em1Attribute = xDocument.CreateAttribute("Val");
-                            em1Attribute.Value = command.TextPara;
-                            em4.Attributes.Append(em1Attribute);
+                            attribute = xDocument.CreateAttribute("Val");
+                            attribute.Value = command.TextPara;
+                            paraElement.Attributes.Append(attribute);
                         }
-                        else if (command.Type == 1)
+                        else if (command.Type == Constants.TEXTPARA)
                         {
-                            em1Attribute = xDocument.CreateAttribute("Txt");
-                            em1Attribute.Value = command.TextPara;
-                            em4.Attributes.Append(em1Attribute);
+                            attribute = xDocument.CreateAttribute("Txt");
+                            attribute.Value = command.TextPara;
+                            paraElement.Attributes.Append(attribute);
                         }
-                        else if (command.Type == 7)
+                        else if (command.Type == Constants.AINPARA)
                         {
-                            em1Attribute = xDocument.CreateAttribute("A");
-                            em1Attribute.Value = command.AinPara[0].ToString();
-                            em4.Attributes.Append(em1Attribute);
-                            em1Attribute = xDocument.CreateAttribute("B");
-                            em1Attribute.Value = command.AinPara[1].ToString();
-                            em4.Attributes.Append(em1Attribute);
-                            em1Attribute = xDocument.CreateAttribute("C");
-                            em1Attribute.Value = command.AinPara[2].ToString();
-                            em4.Attributes.Append(em1Attribute);
-                            em1Attribute = xDocument.CreateAttribute("X");
-                            em1Attribute.Value = command.AinMode;
-                            em4.Attributes.Append(em1Attribute);
+                            attribute = xDocument.CreateAttribute("A");
+                            attribute.Value = command.AinPara[0].ToString();
+                            paraElement.Attributes.Append(attribute);
+                            attribute = xDocument.CreateAttribute("B");
+                            attribute.Value = command.AinPara[1].ToString();
+                            paraElement.Attributes.Append(attribute);
+                            attribute = xDocument.CreateAttribute("C");
+                            attribute.Value = command.AinPara[2].ToString();
+                            paraElement.Attributes.Append(attribute);
+                            attribute = xDocument.CreateAttribute("X");
+                            attribute.Value = command.AinMode;
+                            paraElement.Attributes.Append(attribute);
                         }
-                        else if (command.Type == 6)
+                        else if (command.Type == Constants.CCPARA)
                         {
                             var n = command.Min / 1000;
                             var j = 0;
@@ -448,125 +441,125 @@ namespace WPC40
                                     iy = 0;
                                 }
 
-                                em1Attribute = xDocument.CreateAttribute("X" + j);
-                                em1Attribute.Value = ix.ToString();
-                                em4.Attributes.Append(em1Attribute);
+                                attribute = xDocument.CreateAttribute("X" + j);
+                                attribute.Value = ix.ToString();
+                                paraElement.Attributes.Append(attribute);
 
-                                em1Attribute = xDocument.CreateAttribute("Y" + j);
-                                em1Attribute.Value = iy.ToString();
-                                em4.Attributes.Append(em1Attribute);
+                                attribute = xDocument.CreateAttribute("Y" + j);
+                                attribute.Value = iy.ToString();
+                                paraElement.Attributes.Append(attribute);
 
                                 j++;
                             }
                         }
 
-                        em3.AppendChild(em4);
-                        em2.AppendChild(em3);
+                        cCmdElement.AppendChild(paraElement);
+                        commandsElement.AppendChild(cCmdElement);
                     }
                 }
 
-                em1.AppendChild(em2);
+                modulElement.AppendChild(commandsElement);
 
-                XmlElement em5 = xDocument.CreateElement("ProzessData");
+                XmlElement prozessDataElement = xDocument.CreateElement("ProzessData");
                 foreach (var prozData in MainWindow.cBelroDex.ListeProzessData)
                 {
-                    XmlElement em6 = xDocument.CreateElement("PCmd");
-                    em1Attribute = xDocument.CreateAttribute("Name");
-                    em1Attribute.Value = prozData.Name;
-                    em6.Attributes.Append(em1Attribute);
-                    em1Attribute = xDocument.CreateAttribute("Type");
-                    em1Attribute.Value = prozData.Type.ToString();
-                    em6.Attributes.Append(em1Attribute);
-                    em1Attribute = xDocument.CreateAttribute("AType");
-                    em1Attribute.Value = prozData.AType.ToString();
-                    em6.Attributes.Append(em1Attribute);
-                    em1Attribute = xDocument.CreateAttribute("PhysUnit");
-                    em1Attribute.Value = prozData.PhysUnit;
-                    em6.Attributes.Append(em1Attribute);
-                    em1Attribute = xDocument.CreateAttribute("VType");
-                    em1Attribute.Value = prozData.VType.ToString();
-                    em6.Attributes.Append(em1Attribute);
-                    em1Attribute = xDocument.CreateAttribute("GCode");
-                    em1Attribute.Value = prozData.GCode.ToString();
-                    em6.Attributes.Append(em1Attribute);
-                    em1Attribute = xDocument.CreateAttribute("CompFactor");
-                    em1Attribute.Value = prozData.CompFactor.ToString();
-                    em6.Attributes.Append(em1Attribute);
-                    em1Attribute = xDocument.CreateAttribute("Help");
-                    em1Attribute.Value = prozData.Help;
-                    em6.Attributes.Append(em1Attribute);
+                    XmlElement pCmdElement = xDocument.CreateElement("PCmd");
+                    attribute = xDocument.CreateAttribute("Name");
+                    attribute.Value = prozData.Name;
+                    pCmdElement.Attributes.Append(attribute);
+                    attribute = xDocument.CreateAttribute("Type");
+                    attribute.Value = prozData.Type.ToString();
+                    pCmdElement.Attributes.Append(attribute);
+                    attribute = xDocument.CreateAttribute("AType");
+                    attribute.Value = prozData.AType.ToString();
+                    pCmdElement.Attributes.Append(attribute);
+                    attribute = xDocument.CreateAttribute("PhysUnit");
+                    attribute.Value = prozData.PhysUnit;
+                    pCmdElement.Attributes.Append(attribute);
+                    attribute = xDocument.CreateAttribute("VType");
+                    attribute.Value = prozData.VType.ToString();
+                    pCmdElement.Attributes.Append(attribute);
+                    attribute = xDocument.CreateAttribute("GCode");
+                    attribute.Value = prozData.GCode.ToString();
+                    pCmdElement.Attributes.Append(attribute);
+                    attribute = xDocument.CreateAttribute("CompFactor");
+                    attribute.Value = prozData.CompFactor.ToString();
+                    pCmdElement.Attributes.Append(attribute);
+                    attribute = xDocument.CreateAttribute("Help");
+                    attribute.Value = prozData.Help;
+                    pCmdElement.Attributes.Append(attribute);
 
-                    em5.AppendChild(em6);
+                    prozessDataElement.AppendChild(pCmdElement);
                 }
 
-                em1.AppendChild(em5);
+                modulElement.AppendChild(prozessDataElement);
 
-                XmlElement em7 = xDocument.CreateElement("StatusInfo");
+                XmlElement statusInfoElement = xDocument.CreateElement("StatusInfo");
                 foreach (var statusInfo in MainWindow.cBelroDex.ListeStatusInfo)
                 {
-                    XmlElement em8 = xDocument.CreateElement("SCmd");
-                    em1Attribute = xDocument.CreateAttribute("Name");
-                    em1Attribute.Value = statusInfo.Name;
-                    em8.Attributes.Append(em1Attribute);
-                    em1Attribute = xDocument.CreateAttribute("Type");
-                    em1Attribute.Value = statusInfo.Type.ToString();
-                    em8.Attributes.Append(em1Attribute);
-                    em1Attribute = xDocument.CreateAttribute("AType");
-                    em1Attribute.Value = statusInfo.AType.ToString();
-                    em8.Attributes.Append(em1Attribute);
-                    em1Attribute = xDocument.CreateAttribute("GCode");
-                    em1Attribute.Value = statusInfo.GCode.ToString();
-                    em8.Attributes.Append(em1Attribute);
-                    em1Attribute = xDocument.CreateAttribute("BIndex");
-                    em1Attribute.Value = statusInfo.BIndex.ToString();
-                    em8.Attributes.Append(em1Attribute);
-                    em1Attribute = xDocument.CreateAttribute("BActive");
-                    em1Attribute.Value = statusInfo.BActive.ToString();
-                    em8.Attributes.Append(em1Attribute);
-                    em1Attribute = xDocument.CreateAttribute("BInvers");
-                    em1Attribute.Value = statusInfo.BInvers.ToString();
-                    em8.Attributes.Append(em1Attribute);
-                    em1Attribute = xDocument.CreateAttribute("BColor");
-                    em1Attribute.Value = statusInfo.BColor.ToString();
-                    em8.Attributes.Append(em1Attribute);
-                    em1Attribute = xDocument.CreateAttribute("Help");
-                    em1Attribute.Value = statusInfo.Help;
-                    em8.Attributes.Append(em1Attribute);
+                    XmlElement sCmdElement = xDocument.CreateElement("SCmd");
+                    attribute = xDocument.CreateAttribute("Name");
+                    attribute.Value = statusInfo.Name;
+                    sCmdElement.Attributes.Append(attribute);
+                    attribute = xDocument.CreateAttribute("Type");
+                    attribute.Value = statusInfo.Type.ToString();
+                    sCmdElement.Attributes.Append(attribute);
+                    attribute = xDocument.CreateAttribute("AType");
+                    attribute.Value = statusInfo.AType.ToString();
+                    sCmdElement.Attributes.Append(attribute);
+                    attribute = xDocument.CreateAttribute("GCode");
+                    attribute.Value = statusInfo.GCode.ToString();
+                    sCmdElement.Attributes.Append(attribute);
+                    attribute = xDocument.CreateAttribute("BIndex");
+                    attribute.Value = statusInfo.BIndex.ToString();
+                    sCmdElement.Attributes.Append(attribute);
+                    attribute = xDocument.CreateAttribute("BActive");
+                    attribute.Value = statusInfo.BActive.ToString();
+                    sCmdElement.Attributes.Append(attribute);
+                    attribute = xDocument.CreateAttribute("BInvers");
+                    attribute.Value = statusInfo.BInvers.ToString();
+                    sCmdElement.Attributes.Append(attribute);
+                    attribute = xDocument.CreateAttribute("BColor");
+                    attribute.Value = statusInfo.BColor.ToString();
+                    sCmdElement.Attributes.Append(attribute);
+                    attribute = xDocument.CreateAttribute("Help");
+                    attribute.Value = statusInfo.Help;
+                    sCmdElement.Attributes.Append(attribute);
 
-                    em7.AppendChild(em8);
+                    statusInfoElement.AppendChild(sCmdElement);
                 }
 
-                em1.AppendChild(em7);
+                modulElement.AppendChild(statusInfoElement);
 
-                XmlElement em9 = xDocument.CreateElement("RemoteCtrl");
+                XmlElement remoteCtrlElement = xDocument.CreateElement("RemoteCtrl");
                 foreach (var remotecontrol in MainWindow.cBelroDex.ListeRemote)
                 {
-                    XmlElement emA = xDocument.CreateElement("RCmd");
-                    em1Attribute = xDocument.CreateAttribute("Name");
-                    em1Attribute.Value = remotecontrol.Name;
-                    emA.Attributes.Append(em1Attribute);
-                    em1Attribute = xDocument.CreateAttribute("Type");
-                    em1Attribute.Value = remotecontrol.Type.ToString();
-                    emA.Attributes.Append(em1Attribute);
-                    em1Attribute = xDocument.CreateAttribute("AType");
-                    em1Attribute.Value = remotecontrol.AType.ToString();
-                    emA.Attributes.Append(em1Attribute);
-                    em1Attribute = xDocument.CreateAttribute("VType");
-                    em1Attribute.Value = remotecontrol.VType.ToString();
-                    emA.Attributes.Append(em1Attribute);
-                    em1Attribute = xDocument.CreateAttribute("GCode");
-                    em1Attribute.Value = remotecontrol.GCode.ToString();
-                    emA.Attributes.Append(em1Attribute);
-                    em1Attribute = xDocument.CreateAttribute("Help");
-                    em1Attribute.Value = remotecontrol.Help;
-                    emA.Attributes.Append(em1Attribute);
+                    XmlElement rCmdElement = xDocument.CreateElement("RCmd");
+                    attribute = xDocument.CreateAttribute("Name");
+                    attribute.Value = remotecontrol.Name;
+                    rCmdElement.Attributes.Append(attribute);
+                    attribute = xDocument.CreateAttribute("Type");
+                    attribute.Value = remotecontrol.Type.ToString();
+                    rCmdElement.Attributes.Append(attribute);
+                    attribute = xDocument.CreateAttribute("AType");
+                    attribute.Value = remotecontrol.AType.ToString();
+                    rCmdElement.Attributes.Append(attribute);
+                    attribute = xDocument.CreateAttribute("VType");
+                    attribute.Value = remotecontrol.VType.ToString();
+                    rCmdElement.Attributes.Append(attribute);
+                    attribute = xDocument.CreateAttribute("GCode");
+                    attribute.Value = remotecontrol.GCode.ToString();
+                    rCmdElement.Attributes.Append(attribute);
+                    attribute = xDocument.CreateAttribute("Help");
+                    attribute.Value = remotecontrol.Help;
+                    rCmdElement.Attributes.Append(attribute);
 
-                    em9.AppendChild(emA);
+                    remoteCtrlElement.AppendChild(rCmdElement);
                 }
 
-                em1.AppendChild(em9);
+                modulElement.AppendChild(remoteCtrlElement);
 
-                xDocument.DocumentElement.AppendChild(em1);
+                xDocument.DocumentElement.AppendChild(modulElement);
             }
 
             xDocument.Save(path);
@@ -588,22 +581,22 @@ namespace WPC40
             xDocument.XmlResolver = null;
             xDocument.Load(path);
 
-            var xw5 = xDocument.DocumentElement.ChildNodes[ModuleIndex];
-            if (xw5 == null)
+            var moduleNode = xDocument.DocumentElement.ChildNodes[ModuleIndex];
+            if (moduleNode == null)
             {
                 return string.Empty;
             }
 
-            var xw4 = xw5.FirstChild;
-            var xw3 = xw4.NextSibling;
-            var xw2 = xw3.NextSibling;
-            var xw1 = xw2.NextSibling;
-            var xw0 = xw1.NextSibling;
+            var commandsNode = moduleNode.FirstChild;
+            var prozessDataNode = commandsNode.NextSibling;
+            var statusInfoNode = prozessDataNode.NextSibling;
+            var remoteCtrlNode = statusInfoNode.NextSibling;
+            var rcIoNode = remoteCtrlNode.NextSibling;
 
             var sid = string.Empty;
-            if (xw5 != null)
+            if (moduleNode != null)
             {
-                sid = ((XmlElement)xw5).Attributes["ID"].Value;
+                sid = ((XmlElement)moduleNode).Attributes["ID"].Value;
 
                 if (sid.Reverse().FirstOrDefault() == ')')
                 {
@@ -612,53 +605,53 @@ namespace WPC40
                 }
             }
 
-            foreach (XmlNode loe in xw4.ChildNodes)
+            foreach (XmlNode cCmd in commandsNode.ChildNodes)
             {
-                if (loe.Attributes.Count > 0)
+                if (cCmd.Attributes.Count > 0)
                 {
                     this._listeCommands.Add(new LiCommands
                     {
-                        AType = int.Parse(loe.Attributes["AType"]?.InnerText),
-                        Type = int.Parse(loe.Attributes["Type"]?.InnerText),
-                        Name = loe.Attributes["Name"]?.InnerText,
-                        VList = loe.Attributes["VList"]?.InnerText,
-                        Help = loe.Attributes["Help"]?.InnerText,
-                        VType = int.Parse(loe.Attributes["VType"]?.InnerText),
-                        Min = int.Parse(loe.Attributes["Min"]?.InnerText), // Min and Max have to be re-casted to int when readoutting
-                        Max = int.Parse(loe.Attributes["Max"]?.InnerText),
-                        GCode = int.Parse(loe.Attributes["GCode"]?.InnerText)
+                        AType = int.Parse(cCmd.Attributes["AType"]?.InnerText),
+                        Type = int.Parse(cCmd.Attributes["Type"]?.InnerText),
+                        Name = cCmd.Attributes["Name"]?.InnerText,
+                        VList = cCmd.Attributes["VList"]?.InnerText,
+                        Help = cCmd.Attributes["Help"]?.InnerText,
+                        VType = int.Parse(cCmd.Attributes["VType"]?.InnerText),
+                        Min = int.Parse(cCmd.Attributes["Min"]?.InnerText), // Min and Max have to be re-casted to int when readoutting
+                        Max = int.Parse(cCmd.Attributes["Max"]?.InnerText),
+                        GCode = int.Parse(cCmd.Attributes["GCode"]?.InnerText)
                     });
                     var pos = this._listeCommands[this._listeCommands.Count - 1];
 
-                    if (pos.Type == 2)
+                    if (pos.Type == Constants.NUMPARA)
                     {
                         int res;
-                        int.TryParse(loe.FirstChild.Attributes["Val"]?.InnerText, out res);
+                        int.TryParse(cCmd.FirstChild.Attributes["Val"]?.InnerText, out res);
                         pos.NumPara = res;
-                        pos.TextPara = loe.FirstChild.Attributes["Val"]?.InnerText;
+                        pos.TextPara = cCmd.FirstChild.Attributes["Val"]?.InnerText;
                     }
 
-                    if (pos.Type == 1)
+                    if (pos.Type == Constants.TEXTPARA)
                     {
-                        pos.TextPara = loe.FirstChild.Attributes["Txt"]?.InnerText;
+                        pos.TextPara = cCmd.FirstChild.Attributes["Txt"]?.InnerText;
                         pos.Options = pos.VList.Split(this.stringSeparators, StringSplitOptions.None);
                         pos.NoOfOptions = pos.Options.Length;
                     }
 
-                    if (pos.Type == 7)
+                    if (pos.Type == Constants.AINPARA)
                     {
-                        pos.AinPara[0] = short.Parse(loe.FirstChild.Attributes["A"]?.InnerText);
-                        pos.AinPara[1] = short.Parse(loe.FirstChild.Attributes["B"]?.InnerText);
-                        pos.AinPara[2] = short.Parse(loe.FirstChild.Attributes["C"]?.InnerText);
-                        pos.AinMode = loe.FirstChild.Attributes["X"]?.InnerText;
+                        pos.AinPara[0] = short.Parse(cCmd.FirstChild.Attributes["A"]?.InnerText);
+                        pos.AinPara[1] = short.Parse(cCmd.FirstChild.Attributes["B"]?.InnerText);
+                        pos.AinPara[2] = short.Parse(cCmd.FirstChild.Attributes["C"]?.InnerText);
+                        pos.AinMode = cCmd.FirstChild.Attributes["X"]?.InnerText;
 
-                        pos.TextPara = loe.FirstChild.Attributes["A"]?.InnerText + "  "
-                                       + loe.FirstChild.Attributes["B"]?.InnerText + "  "
-                                       + loe.FirstChild.Attributes["C"]?.InnerText + "  "
-                                       + loe.FirstChild.Attributes["X"]?.InnerText;
+                        pos.TextPara = cCmd.FirstChild.Attributes["A"]?.InnerText + "  "
+                                       + cCmd.FirstChild.Attributes["B"]?.InnerText + "  "
+                                       + cCmd.FirstChild.Attributes["C"]?.InnerText + "  "
+                                       + cCmd.FirstChild.Attributes["X"]?.InnerText;
                     }
 
-                    if (pos.Type == 6)
+                    if (pos.Type == Constants.CCPARA)
                     {
                         var n = pos.Min / 1000;
                         for (var i = -10; i <= 10; i++)
@@ -671,11 +664,11 @@ namespace WPC40
                                         Name = pos.Name + ":" + i,
                                         Xpoint =
                                             short.Parse(
-                                                loe.FirstChild.Attributes["X" + (i + 10)]
+                                                cCmd.FirstChild.Attributes["X" + (i + 10)]
                                                    ?.InnerText),
                                         Ypoint =
                                             short.Parse(
-                                                loe.FirstChild.Attributes["Y" + (i + 10)]?.InnerText)
+                                                cCmd.FirstChild.Attributes["Y" + (i + 10)]?.InnerText)
                                     });
                             }
                         }
@@ -685,64 +678,64 @@ namespace WPC40
                 }
             }
 
-            foreach (XmlNode loe2 in xw3.ChildNodes)
+            foreach (XmlNode pCmd in prozessDataNode.ChildNodes)
             {
                 this._listeProzessData.Add(
                     new LiProzessdaten
                     {
-                        AType = int.Parse(loe2.Attributes["AType"]?.InnerText),
-                        Type = int.Parse(loe2.Attributes["Type"]?.InnerText),
-                        Name = loe2.Attributes["Name"]?.InnerText,
-                        PhysUnit = loe2.Attributes["PhysUnit"]?.InnerText,
-                        Help = loe2.Attributes["Help"]?.InnerText,
-                        VType = int.Parse(loe2.Attributes["VType"]?.InnerText),
-                        CompFactor = int.Parse(loe2.Attributes["CompFactor"]?.InnerText),
+                        AType = int.Parse(pCmd.Attributes["AType"]?.InnerText),
+                        Type = int.Parse(pCmd.Attributes["Type"]?.InnerText),
+                        Name = pCmd.Attributes["Name"]?.InnerText,
+                        PhysUnit = pCmd.Attributes["PhysUnit"]?.InnerText,
+                        Help = pCmd.Attributes["Help"]?.InnerText,
+                        VType = int.Parse(pCmd.Attributes["VType"]?.InnerText),
+                        CompFactor = int.Parse(pCmd.Attributes["CompFactor"]?.InnerText),
                         GCode = 65468,
                         Value = 0
                     });
             }
 
-            foreach (XmlNode loe3 in xw2.ChildNodes)
+            foreach (XmlNode sCmd in statusInfoNode.ChildNodes)
             {
                 this._listeStatusInfo.Add(
                     new LiStatusinfo
                     {
-                        AType = int.Parse(loe3.Attributes["AType"]?.InnerText),
-                        Type = int.Parse(loe3.Attributes["Type"]?.InnerText),
-                        Name = loe3.Attributes["Name"]?.InnerText,
-                        BIndex = byte.Parse(loe3.Attributes["BIndex"]?.InnerText),
-                        BActive = bool.Parse(loe3.Attributes["BActive"]?.InnerText),
-                        BInvers = bool.Parse(loe3.Attributes["BInvers"]?.InnerText),
-                        BColor = byte.Parse(loe3.Attributes["BColor"]?.InnerText),
-                        Help = loe3.Attributes["Help"]?.InnerText
+                        AType = int.Parse(sCmd.Attributes["AType"]?.InnerText),
+                        Type = int.Parse(sCmd.Attributes["Type"]?.InnerText),
+                        Name = sCmd.Attributes["Name"]?.InnerText,
+                        BIndex = byte.Parse(sCmd.Attributes["BIndex"]?.InnerText),
+                        BActive = bool.Parse(sCmd.Attributes["BActive"]?.InnerText),
+                        BInvers = bool.Parse(sCmd.Attributes["BInvers"]?.InnerText),
+                        BColor = byte.Parse(sCmd.Attributes["BColor"]?.InnerText),
+                        Help = sCmd.Attributes["Help"]?.InnerText
                     });
             }
 
-            foreach (XmlNode loe4 in xw1.ChildNodes)
+            foreach (XmlNode rCmd in remoteCtrlNode.ChildNodes)
             {
                 this._listeRemote.Add(
                     new LiRemotecontrol
                     {
-                        AType = int.Parse(loe4.Attributes["AType"]?.InnerText),
-                        Type = int.Parse(loe4.Attributes["Type"]?.InnerText),
-                        Name = loe4.Attributes["Name"]?.InnerText,
-                        VType = int.Parse(loe4.Attributes["VType"]?.InnerText),
-                        Help = loe4.Attributes["Help"]?.InnerText
+                        AType = int.Parse(rCmd.Attributes["AType"]?.InnerText),
+                        Type = int.Parse(rCmd.Attributes["Type"]?.InnerText),
+                        Name = rCmd.Attributes["Name"]?.InnerText,
+                        VType = int.Parse(rCmd.Attributes["VType"]?.InnerText),
+                        Help = rCmd.Attributes["Help"]?.InnerText
                     });
             }
 
-            if (xw0 != null)
+            if (rcIoNode != null)
             {
-                foreach (XmlNode loe5 in xw0.ChildNodes)
+                foreach (XmlNode ioCmd in rcIoNode.ChildNodes)
                 {
                     this._listeRCio.Add(
                         new LiRCio
                         {
-                            AType = int.Parse(loe5.Attributes["AType"]?.InnerText),
-                            Type = int.Parse(loe5.Attributes["Type"]?.InnerText),
-                            Name = loe5.Attributes["Name"]?.InnerText,
-                            VType = int.Parse(loe5.Attributes["VType"]?.InnerText),
-                            Help = loe5.Attributes["Help"]?.InnerText
+                            AType = int.Parse(ioCmd.Attributes["AType"]?.InnerText),
+                            Type = int.Parse(ioCmd.Attributes["Type"]?.InnerText),
+                            Name = ioCmd.Attributes["Name"]?.InnerText,
+                            VType = int.Parse(ioCmd.Attributes["VType"]?.InnerText),
+                            Help = ioCmd.Attributes["Help"]?.InnerText
                         });
                 }
             }
@@ -853,7 +846,6 @@ namespace WPC40
 
                         if (this._inbuf.Contains("\r\n"))
                         {
-                            var c = this.myserP.BaudRate;
                             this._halfDuplex = false;
 
                             if (autoID)
@@ -896,12 +888,11 @@ namespace WPC40
 
                             if (this.myserP.BaudRate != chosenBaudRate && chosenBaudRate > 0)
                             {
-                                var tempBaudRate = c / 9600;
                                 this.myserP.Close();
                                 this.myserP.Open();
                                 this._inbuf = "";
                                 this.myserP.DiscardInBuffer();
-                                tempBaudRate = chosenBaudRate / 9600;
+                                var tempBaudRate = chosenBaudRate / 9600;
                                 this.myserP.Write("BR " + tempBaudRate + "\r");
 
                                 this.autobaudtimer.Start();
@@ -1337,14 +1328,7 @@ namespace WPC40
             this._commandMode = false;
             if (!this._halfDuplex)
             {
-                try
-                {
-                    this.myserP.Write(c);
-                }
-                catch (Exception)
-                {
-                    throw;
-                }
+                this.myserP.Write(c);
             }
             else
             {
@@ -1436,19 +1420,18 @@ namespace WPC40
         public int QueeryAllValues(bool DontLookForMode)
         {
             string answer;
-            var ModeFound = false;
-            ModeFound = DontLookForMode;
+            var ModeFound = DontLookForMode;
             try
             {
                 int ergint;
                 foreach (var cmd in this._listeCommands)
                 {
-                    if (cmd.Type != 5)
+                    if (cmd.Type != Constants.NOPARA)
                     {
                         answer = this.SendCommand(cmd.Name);
                         cmd.TextPara = answer.Trim();
 
-                        if (cmd.Type == 2)
+                        if (cmd.Type == Constants.NUMPARA)
                         {
                             if (int.TryParse(answer, out ergint))
                             {
@@ -1456,7 +1439,7 @@ namespace WPC40
                             }
                         }
 
-                        if (cmd.Type == 7)
+                        if (cmd.Type == Constants.AINPARA)
                         {
                             if (answer != String.Empty)
                             {
@@ -1487,7 +1470,7 @@ namespace WPC40
                             }
                         }
 
-                        if (cmd.Type == 6)
+                        if (cmd.Type == Constants.CCPARA)
                         {
                             this.QueeryCCValues(cmd);
                         }
@@ -1506,7 +1489,7 @@ namespace WPC40
                         new LiCommands
                         {
                             AType = 3,
-                            Type = 1,
+                            Type = Constants.TEXTPARA,
                             Name = "MODE",
                             VList = answer,
                             Help = "",
@@ -1534,7 +1517,7 @@ namespace WPC40
             var inbuf = string.Empty;
             int pos;
             string[] split;
-            int aType;
+            int type;
             var includeIo = false;
             var includePinFunction = false;
             var semicolon = ' ';
@@ -1578,16 +1561,16 @@ namespace WPC40
                         // [7] Max
                         // [8] GCode
                         // [9] CompFactor
-                        aType = string.IsNullOrEmpty(split[1]) ? 0 : int.Parse(split[1]);
+                        type = string.IsNullOrEmpty(split[1]) ? 0 : int.Parse(split[1]);
 
-                        if (aType == 0)
+                        if (type == Constants.PROZESSPARA)
                         {
                             // process data
                             this._listeProzessData.Add(
                                 new LiProzessdaten
                                 {
                                     AType = string.IsNullOrEmpty(split[0]) ? 0 : int.Parse(split[0]),
-                                    Type = aType,
+                                    Type = type,
                                     Name = split[2],
                                     PhysUnit = split[3],
                                     Help = split[4],
@@ -1597,14 +1580,14 @@ namespace WPC40
                                 });
                         }
 
-                        if (aType == 1 || aType == 2 || aType == 6 || aType == 7 || aType == 5)
+                        if (type == Constants.TEXTPARA || type == Constants.NUMPARA || type == Constants.CCPARA || type == Constants.AINPARA || type == Constants.NOPARA)
                         {
                             // commands
                             this._listeCommands.Add(
                                 new LiCommands
                                 {
                                     AType = string.IsNullOrEmpty(split[0]) ? 0 : int.Parse(split[0]),
-                                    Type = aType,
+                                    Type = type,
                                     Name = split[2],
                                     VList = split[3],
                                     Help = split[4],
@@ -1616,14 +1599,14 @@ namespace WPC40
 
                             var pos1 = this._listeCommands[this._listeCommands.Count - 1];
 
-                            if (pos1.Type == 5)
+                            if (pos1.Type == Constants.NOPARA)
                             {
                                 pos1.Name = pos1.Help;
                                 pos1.Help = "";
                                 pos1.IsComment = true;
                             }
 
-                            if (pos1.Type == 1)
+                            if (pos1.Type == Constants.TEXTPARA)
                             {
                                 pos1.Options = pos1.VList.Split(this.stringSeparators, StringSplitOptions.None);
                                 pos1.NoOfOptions = pos1.Options.Length;
@@ -1635,7 +1618,7 @@ namespace WPC40
                             }
                         }
 
-                        if (aType == 10)
+                        if (type == Constants.INFOPARA)
                         {
                             var tempGCODE =
                                 (byte)(string.IsNullOrEmpty(split[7]) ? 0 : int.Parse(split[7]));
@@ -1643,7 +1626,7 @@ namespace WPC40
                                 new LiStatusinfo
                                 {
                                     AType = string.IsNullOrEmpty(split[0]) ? 0 : int.Parse(split[0]),
-                                    Type = aType,
+                                    Type = type,
                                     Name = split[2],
                                     Help = split[4],
                                     BIndex =
@@ -1654,7 +1637,7 @@ namespace WPC40
                                 });
                         }
 
-                        if (aType == 11)
+                        if (type == Constants.RCPARA)
                         {
                             this._RemoteControlCapable = true;
                             if (split[2] == "RC:M")
@@ -1684,7 +1667,7 @@ namespace WPC40
                                                 new LiRCio
                                                 {
                                                     AType = 3,
-                                                    Type = 11,
+                                                    Type = Constants.RCPARA,
                                                     Name = this.DigitalRcNames[i],
                                                     State = false,
                                                     BitPosition = (byte)Math.Pow(2, i)
@@ -1732,7 +1715,7 @@ namespace WPC40
                                     new LiRemotecontrol
                                     {
                                         AType = string.IsNullOrEmpty(split[0]) ? 0 : int.Parse(split[0]),
-                                        Type = aType,
+                                        Type = type,
                                         Name = split[2],
                                         Help = string.IsNullOrEmpty(split[4]) ? "" : split[4],
                                         VType = string.IsNullOrEmpty(split[5]) ? 0 : int.Parse(split[5]),
@@ -1768,7 +1751,7 @@ namespace WPC40
                                 new LiRCio
                                 {
                                     AType = 3,
-                                    Type = 11,
+                                    Type = Constants.RCPARA,
                                     Name = bRCnames[i],
                                     State = false,
                                     BitPosition = (byte)Math.Pow(2, i)
@@ -1835,8 +1818,7 @@ namespace WPC40
 
             if (this._flgAutobaud)
             {
-                var ka = sp.ReadExisting();
-                this._inbuf = this._inbuf + ka;
+                this._inbuf = this._inbuf + sp.ReadExisting();
             }
             else if (this._shellMode)
             {

@@ -2345,7 +2345,7 @@ namespace WPC40
                 se = byte.Parse(myProperties[1].GetValue(listViewPara.SelectedItem, null).ToString());
 
                 //Value type Constant
-                if (se == 2)
+                if (se == Constants.NUMPARA)
                 {
                     lbValues.Visibility = Visibility.Visible;
                     tbValue.Visibility = Visibility.Visible;
@@ -2357,7 +2357,7 @@ namespace WPC40
                 }
 
                 //Value type option 
-                if (se == 1)
+                if (se == Constants.TEXTPARA)
                 {
                     lbValues.Visibility = Visibility.Visible;
                     tbValue.Visibility = Visibility.Hidden;
@@ -2379,7 +2379,7 @@ namespace WPC40
                 }
 
                 //Value type Ain
-                if (se == 7)
+                if (se == Constants.AINPARA)
                 {
                     lbValues.Visibility = Visibility.Visible;
                     tbValue.Visibility = Visibility.Hidden;
@@ -2389,7 +2389,7 @@ namespace WPC40
                 }
 
                 //Value type CC
-                if (se == 6)
+                if (se == Constants.CCPARA)
                 {
                     lbValues.Visibility = Visibility.Hidden;
                     tbValue.Visibility = Visibility.Hidden;
@@ -3516,7 +3516,7 @@ namespace WPC40
                 se = byte.Parse(myProperties[1].GetValue(listViewPara.SelectedItem, null).ToString());
                 LiCommands comm = listViewPara.Items[listViewPara.SelectedIndex] as LiCommands;
 
-                if (se == 2 || se == 1)
+                if (se == Constants.NUMPARA || se == Constants.TEXTPARA)
                 {
                     WindowInputTextNum InputWindow = new WindowInputTextNum((LiCommands)listViewPara.SelectedItem);
                     InputWindow.Owner = this;
@@ -3534,7 +3534,7 @@ namespace WPC40
                     }
                 }
 
-                if (se == 7)
+                if (se == Constants.AINPARA)
                 {
                     WindowInputAin InputWindow = new WindowInputAin((LiCommands)listViewPara.SelectedItem);
                     InputWindow.Owner = this;
@@ -3552,7 +3552,7 @@ namespace WPC40
                     }
                 }
 
-                if (se == 6)
+                if (se == Constants.CCPARA)
                 {
                     LiCommands adItem = (LiCommands)listViewPara.SelectedItem;
                     this.Cursor = Cursors.Wait;
@@ -3622,7 +3622,7 @@ namespace WPC40
             se = byte.Parse(findItemCommands.Type.ToString());
 
             //Value type Constant
-            if (se == 2)
+            if (se == Constants.NUMPARA)
             {
                 string rev = cBelroDex.SendCommand(comandName).Trim();
                 findItemCommands.TextPara = rev;
@@ -3638,7 +3638,7 @@ namespace WPC40
             }
 
             //Value type option 
-            if (se == 1)
+            if (se == Constants.TEXTPARA)
             {
                 string rev = cBelroDex.SendCommand(comandName).Trim();
                 findItemCommands.TextPara = rev;
@@ -3653,7 +3653,7 @@ namespace WPC40
             }
 
             //Value type Ain
-            if (se == 7)
+            if (se == Constants.AINPARA)
             {
                 string rev = cBelroDex.SendCommand(comandName);
                 if (rev != "")
@@ -3702,7 +3702,7 @@ namespace WPC40
             se = byte.Parse((string)myProperties[1].GetValue(listViewPara.SelectedItem, null).ToString());
 
             //Value type Constant
-            if (se == 2)
+            if (se == Constants.NUMPARA)
             {
                 int numValue;
                 if (!Int32.TryParse(newvalue, out numValue))
@@ -3741,7 +3741,7 @@ namespace WPC40
             }
 
             //Value type option 
-            if (se == 1)
+            if (se == Constants.TEXTPARA)
             {
                 StopMainTickTimer();
                 if (comandName == "FUNCTION")
@@ -3764,7 +3764,7 @@ namespace WPC40
             }
 
             //Value type AIN 
-            if (se == 7)
+            if (se == Constants.AINPARA)
             {
                 cBelroDex.SendCommand(comandName + " " + newvalue);
 
@@ -3792,7 +3792,7 @@ namespace WPC40
             }
 
             //Value type cc  
-            if (se == 6)
+            if (se == Constants.CCPARA)
             {
                 foreach (LiPoints item in cBelroDex.ListeCommands[PositionCommandDeviceDB].Points)
                 {
@@ -3865,7 +3865,7 @@ namespace WPC40
 
             se = byte.Parse((string)myProperties[1].GetValue(listViewPara.SelectedItem, null).ToString());
             //Value type Consatnt
-            if (se == 2)
+            if (se == Constants.NUMPARA)
             {
                 int numValue;
                 if (!Int32.TryParse(newvalue, out numValue))
@@ -3899,7 +3899,7 @@ namespace WPC40
                 }
             }
 
-            if (se == 1)
+            if (se == Constants.TEXTPARA)
             {
                 //Just a dummy to display the value
                 string rev = newvalue;
@@ -3907,7 +3907,7 @@ namespace WPC40
                 cbValue.SelectedItem = rev;
             }
 
-            if (se == 7)
+            if (se == Constants.AINPARA)
             {
                 //Just a dummy to display the value
                 string rev = newvalue;

@@ -23,7 +23,7 @@ namespace WPC40
             this.Icon = BitmapFrame.Create(uriSource);
             _command = command;
 
-            if (_command.Type == 2)
+            if (_command.Type == Constants.NUMPARA)
             {
                 Root.Title = LanguageDictionary.Current.Translate<string>("WinITNroot", "Title2") + " " + _command.Name;
                 this.cbValue.Visibility = Visibility.Hidden;
@@ -41,7 +41,7 @@ namespace WPC40
                 this.originalValue = this.tbValue.Text;
             }
 
-            else if (_command.Type == 1)
+            else if (_command.Type == Constants.TEXTPARA)
             {
                 Root.Title = LanguageDictionary.Current.Translate<string>("WinITNroot", "Title1") + " " + _command.Name;
                 this.cbValue.Visibility = Visibility.Visible;
@@ -65,12 +65,12 @@ namespace WPC40
 
         private void BtOK_Click(object sender, RoutedEventArgs e)
         {
-            if (_command.Type == 2)
+            if (_command.Type == Constants.NUMPARA)
             {
                 CheckNumValue();
             }
 
-            else if (_command.Type == 1)
+            else if (_command.Type == Constants.TEXTPARA)
             {
                 _command.TextPara = cbValue.Text;
                 if (cbValue.Text == originalValue)

@@ -358,7 +358,7 @@ namespace WPC40
                     // are collected in the failure box.
                     foreach (var var in MainWindow.cBelroDex.ListeCommands)
                     {
-                        if (var.Type != 5)
+                        if (var.Type != Constants.NOPARA)
                         {
                             response = "";
                             // For FUNCTION, only a reply containing "command error!" is kept; any
@@ -374,11 +374,11 @@ namespace WPC40
                             else
                             {
                                 // Types 1 and 2 send the name followed by the text parameter.
-                                if ((var.Type == 2) || (var.Type == 1))
+                                if ((var.Type == Constants.NUMPARA) || (var.Type == Constants.TEXTPARA))
                                 {
                                     response = MainWindow.cBelroDex.SendCommand(var.Name + " " + var.TextPara);
                                 }
-                                else if (var.Type == 7)
+                                else if (var.Type == Constants.AINPARA)
                                 {
                                     // Type 7 sends the three AinPara values and AinMode separated by spaces.
                                     response = MainWindow.cBelroDex.SendCommand(var.Name + " " + var.AinPara[0].ToString()
@@ -386,7 +386,7 @@ namespace WPC40
                                                                                         + " " + var.AinPara[2].ToString()
                                                                                         + " " + var.AinMode);
                                 }
-                                else if (var.Type == 6)
+                                else if (var.Type == Constants.CCPARA)
                                 {
                                     // Type 6 sends one point per step, with the step after a ":",
                                     // from Min/1000 up to 10, and a start below -10 is clipped to
@@ -424,7 +424,7 @@ namespace WPC40
                     // same failure list, so a command that fails in both passes appears twice.
                     foreach (var var in MainWindow.cBelroDex.ListeCommands)
                     {
-                        if (var.Type != 5)
+                        if (var.Type != Constants.NOPARA)
                         {
                             response = "";
                             if (var.Name == "FUNCTION")
@@ -438,18 +438,18 @@ namespace WPC40
                             }
                             else
                             {
-                                if ((var.Type == 2) || (var.Type == 1))
+                                if ((var.Type == Constants.NUMPARA) || (var.Type == Constants.TEXTPARA))
                                 {
                                     response = MainWindow.cBelroDex.SendCommand(var.Name + " " + var.TextPara);
                                 }
-                                else if (var.Type == 7)
+                                else if (var.Type == Constants.AINPARA)
                                 {
                                     response = MainWindow.cBelroDex.SendCommand(var.Name + " " + var.AinPara[0].ToString()
                                                                                         + " " + var.AinPara[1].ToString()
                                                                                         + " " + var.AinPara[2].ToString()
                                                                                         + " " + var.AinMode);
                                 }
-                                else if (var.Type == 6)
+                                else if (var.Type == Constants.CCPARA)
                                 {
 
                                     int index = (var.Min / 1000);
