@@ -177,26 +177,26 @@ namespace WPC40
 
             XmlDocument DESettings = new XmlDocument();
             DESettings.Load(_AppDir + "/WpcSettings.xml");
-            XmlNode node3 = DESettings.LastChild;
-            string actManID = node3.Attributes["ChosenMan"].Value;
+            XmlNode settingsRoot = DESettings.LastChild;
+            string actManID = settingsRoot.Attributes["ChosenMan"].Value;
             string expression = "descendant::Manufacturer[@ID='" + actManID + "']";
-            XmlNode documentElement = node3.SelectSingleNode(expression);
+            XmlNode manufacturerNode = settingsRoot.SelectSingleNode(expression);
 
             //Init Window
             Iconpath = _AppDir + "/manuicon.ico";
             Uri iconuri = new Uri(Iconpath);
             Icon = BitmapFrame.Create(iconuri);
 
-            _AppName = documentElement.Attributes["AppName"].Value;
-            _Manu = documentElement.Attributes["Manufacturer"].Value;
-            _Manufacturer = documentElement.Attributes["Name"].Value;
-            _ManufWebsite = documentElement.Attributes["website_de"].Value;
-            _FileName = documentElement.Attributes["FileType"].Value;
-            _ProductName = documentElement.Attributes["Productname"].Value;
+            _AppName = manufacturerNode.Attributes["AppName"].Value;
+            _Manu = manufacturerNode.Attributes["Manufacturer"].Value;
+            _Manufacturer = manufacturerNode.Attributes["Name"].Value;
+            _ManufWebsite = manufacturerNode.Attributes["website_de"].Value;
+            _FileName = manufacturerNode.Attributes["FileType"].Value;
+            _ProductName = manufacturerNode.Attributes["Productname"].Value;
             Title = _AppName + "  -" + Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("0", "Title") + "-  " + _Manufacturer;
-            EnableFwUpdate = bool.Parse(documentElement.LastChild.Attributes["EnableFirmwareupdate"].Value);   
+            EnableFwUpdate = bool.Parse(manufacturerNode.LastChild.Attributes["EnableFirmwareupdate"].Value);   
 
-            HideTerminal = bool.Parse(documentElement.LastChild.Attributes["HideTerminal"].Value);
+            HideTerminal = bool.Parse(manufacturerNode.LastChild.Attributes["HideTerminal"].Value);
 
             userPrefs = new Displaystates();
 
@@ -748,28 +748,28 @@ namespace WPC40
             myWidthAnimatedButtonStoryboard0to320.Children.Clear();
             myWidthAnimatedButtonStoryboard750to0.Children.Clear();
 
-            myDoubleAnimation320to750.From = (double)360;
+            myDoubleAnimation320to750.From = 360;
             myDoubleAnimation320to750.To = gridParaHelpWidth;
             myDoubleAnimation320to750.Duration = new Duration(TimeSpan.FromMilliseconds(500));
 
-            myDoubleAnimation320to750d.From = (double)360;
+            myDoubleAnimation320to750d.From = 360;
             myDoubleAnimation320to750d.To = gridParaHelpWidth;
             myDoubleAnimation320to750d.Duration = new Duration(TimeSpan.FromMilliseconds(0));
 
             myDoubleAnimation750to320.From = gridParaHelpWidth;
-            myDoubleAnimation750to320.To = (double)360;
+            myDoubleAnimation750to320.To = 360;
             myDoubleAnimation750to320.Duration = new Duration(TimeSpan.FromMilliseconds(500));
 
-            myDoubleAnimation320to0.From = (double)360;
-            myDoubleAnimation320to0.To = (double)0;
+            myDoubleAnimation320to0.From = 360;
+            myDoubleAnimation320to0.To = 0;
             myDoubleAnimation320to0.Duration = new Duration(TimeSpan.FromMilliseconds(500));
 
-            myDoubleAnimation0to320.From = (double)0;
-            myDoubleAnimation0to320.To = (double)360;
+            myDoubleAnimation0to320.From = 0;
+            myDoubleAnimation0to320.To = 360;
             myDoubleAnimation0to320.Duration = new Duration(TimeSpan.FromMilliseconds(500));
 
-            myDoubleAnimation750to0.From = (double)gridParaHelpWidth;
-            myDoubleAnimation750to0.To = (double)0;
+            myDoubleAnimation750to0.From = gridParaHelpWidth;
+            myDoubleAnimation750to0.To = 0;
             myDoubleAnimation750to0.Duration = new Duration(TimeSpan.FromMilliseconds(500));
 
             Storyboard.SetTargetName(myDoubleAnimation320to750, this.GridPara.Name);
@@ -855,8 +855,7 @@ namespace WPC40
                 cbPortsID.SelectedIndex = preselectedItem;
                 if (cbPortsID.SelectedValue != null)
                 {
-                    LiPorts p = new LiPorts();
-                    p = (LiPorts)cbPortsID.SelectedValue;
+                    LiPorts p = (LiPorts)cbPortsID.SelectedValue;
                     _ChosenPort = p.Port.Trim();
                 }
 
@@ -1521,7 +1520,7 @@ namespace WPC40
                         this.Cursor = Cursors.Arrow;
                         _Message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgModuleNoAnswer", "Message");
                         _Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgModuleNoAnswer", "Title");
-                        MessageBoxResult qr1 = MessageBox.Show(_Message.Replace("\\n", "\n"), _Title, MessageBoxButton.OK, MessageBoxImage.Hand);
+                        MessageBox.Show(_Message.Replace("\\n", "\n"), _Title, MessageBoxButton.OK, MessageBoxImage.Hand);
                         returnResult = -1;
                     }
 
@@ -1548,11 +1547,11 @@ namespace WPC40
         {
             Application.Current.Dispatcher.Invoke(new Action(() =>
             {
-                List<LiProzessdaten> stori = new List<LiProzessdaten>();
+                List<LiProzessdaten> previousSelection = new List<LiProzessdaten>();
 
                 if (ListeProzessdatenSelected.Any(r => r.Key.ToLower() == ModuleId.ToLower()))
                 {
-                    stori = ListeProzessdatenSelected.Where(r => r.Key.ToLower() == ModuleId.ToLower()).FirstOrDefault().Value;
+                    previousSelection = ListeProzessdatenSelected.Where(r => r.Key.ToLower() == ModuleId.ToLower()).FirstOrDefault().Value;
                 }
 
                 modulSupportPassword = true;
@@ -1590,11 +1589,11 @@ namespace WPC40
 
                 lblHelptext.Visibility = Visibility.Visible;
 
-                LiCommands adItem = listeCommandsAnz.Find(x => x.Name == "MODE");
+                LiCommands modeCommand = listeCommandsAnz.Find(x => x.Name == "MODE");
 
-                if (adItem != null)
+                if (modeCommand != null)
                 {
-                    foreach (string kat in adItem.Options)
+                    foreach (string kat in modeCommand.Options)
                     {
                         if (string.Compare(kat, "ALL") == 0)
                         {
@@ -1609,9 +1608,9 @@ namespace WPC40
                 }
                 short index = 0;
 
-                if (stori.Count > 0)
+                if (previousSelection.Count > 0)
                 {
-                    foreach (LiProzessdaten previousItem in stori)
+                    foreach (LiProzessdaten previousItem in previousSelection)
                     {
                         LiProzessdaten item = listeProzessdatenAnz.Where(r => r.Name == previousItem.Name).FirstOrDefault();
                         if (item == null)
@@ -1695,7 +1694,6 @@ namespace WPC40
 
                         StpDCleft.Children.Add(newRcDiItem);
                     }
-                    int f1 = i;
                     Label IoHeadR = new Label();
                     IoHeadR.Content = cBelroDex.DigitalRcHeaders[1];
 
@@ -1791,8 +1789,8 @@ namespace WPC40
                 }
             }
 
-            ICollectionView listCollectionView3333 = CollectionViewSource.GetDefaultView(listeCommandsAnz);
-            listCollectionView3333.Refresh();
+            ICollectionView listCollectionView = CollectionViewSource.GetDefaultView(listeCommandsAnz);
+            listCollectionView.Refresh();
             lblHelptext.Visibility = Visibility.Visible;
         }
 
@@ -1807,8 +1805,8 @@ namespace WPC40
             listeCommandsAnz.Clear();
             listeProzessdatenAnz.Clear();
 
-            ICollectionView listCollectionView3333 = CollectionViewSource.GetDefaultView(listeCommandsAnz);
-            listCollectionView3333.Refresh();
+            ICollectionView listCollectionView = CollectionViewSource.GetDefaultView(listeCommandsAnz);
+            listCollectionView.Refresh();
             lblHelptext.Visibility = Visibility.Visible;
 
             MyMon.wpMonitor.Children.Clear();
@@ -1884,7 +1882,7 @@ namespace WPC40
 
                                     if (cBelroDex.DigitalRcHeaders[0] != null)
                                     {
-                                        RcDiItem dat = new RcDiItem();
+                                        RcDiItem dat;
                                         for (int i = 0; i < StpDCleft.Children.Count; i++)
                                         {
                                             if (StpDCleft.Children[i] is RcDiItem)
@@ -2072,8 +2070,7 @@ namespace WPC40
                     sbiPort.Content = "Port not selected";
                     return;
                 }
-                LiPorts p = new LiPorts();
-                p = (LiPorts)cbPortsID.SelectedValue;
+                LiPorts p = (LiPorts)cbPortsID.SelectedValue;
                 sbiPort.Content = p.Port;
                 Properties.Settings.Default.Port = p.Port.Trim();
                 _ChosenPort = p.Port.Trim();
@@ -2226,9 +2223,9 @@ namespace WPC40
                                button_parameters_help.Background = new SolidColorBrush(Color.FromArgb(255, 185, 209, 234));
                            }
 
-                           string tmp = cBelroDex.SendCommand("PASSWORD MAD");
+                           cBelroDex.SendCommand("PASSWORD MAD");
 
-                           tmp = cBelroDex.SendCommand("ACODE").Trim();
+                           string tmp = cBelroDex.SendCommand("ACODE").Trim();
                            _ActualAcode = Int32.Parse(tmp);
                            cBelroDex.QueeryAllValues(true);
                            ChoseParametersAcordingtoACODE(_ActualAcode);
@@ -2288,14 +2285,14 @@ namespace WPC40
         /// </summary>
         private void PreviousParameterSelectedSave()
         {
-            List<LiProzessdaten> item2 = new List<LiProzessdaten>();
+            List<LiProzessdaten> selectedProzessdaten = new List<LiProzessdaten>();
 
             foreach (MonitorItem mitem in MyMon.wpMonitor.Children)
             {
                 LiProzessdaten prozessdaten = (LiProzessdaten)mitem.cbChoose.SelectedItem;
                 if (prozessdaten.Name != "--")
                 {
-                    item2.Add(new LiProzessdaten
+                    selectedProzessdaten.Add(new LiProzessdaten
                     {
                         AType = prozessdaten.AType,
                         CompFactor = prozessdaten.CompFactor,
@@ -2313,10 +2310,10 @@ namespace WPC40
             if (ListeProzessdatenSelected.Any(r => r.Key.ToLower() == ModuleId.ToLower()))
             {
                 string key = ListeProzessdatenSelected.Where(r => r.Key.ToLower() == ModuleId.ToLower()).FirstOrDefault().Key;
-                ListeProzessdatenSelected[key] = item2;
+                ListeProzessdatenSelected[key] = selectedProzessdaten;
             }
             else
-                ListeProzessdatenSelected.Add(ModuleId, item2);
+                ListeProzessdatenSelected.Add(ModuleId, selectedProzessdaten);
         }
 
 
@@ -2341,8 +2338,7 @@ namespace WPC40
                 System.Reflection.PropertyInfo[] myProperties = myType.GetProperties();
                 lblHelptext.Content = myProperties[4].GetValue(listViewPara.SelectedItem, null).ToString();
 
-                byte se = 0;
-                se = byte.Parse(myProperties[1].GetValue(listViewPara.SelectedItem, null).ToString());
+                byte se = byte.Parse(myProperties[1].GetValue(listViewPara.SelectedItem, null).ToString());
 
                 //Value type Constant
                 if (se == Constants.NUMPARA)
@@ -2364,13 +2360,12 @@ namespace WPC40
                     cbValue.Visibility = Visibility.Visible;
                     lbAinvalues.Visibility = Visibility.Hidden;
                     cbValue.Items.Clear();
-                    string[] arr;
-                    arr = (string[])myProperties[15].GetValue(listViewPara.SelectedItem, null);
+                    string[] arr = (string[])myProperties[15].GetValue(listViewPara.SelectedItem, null);
 
                     for (int j = 0; j < arr.Length; j++)
                     {
                         cbValue.Items.Add(arr[j]);
-                        if (String.Compare(arr[j], (string)myProperties[10].GetValue(listViewPara.SelectedItem, null).ToString().Trim()) == 0)
+                        if (String.Compare(arr[j], myProperties[10].GetValue(listViewPara.SelectedItem, null).ToString().Trim()) == 0)
                         {
                             i = j;
                         }
@@ -2421,9 +2416,7 @@ namespace WPC40
             SolidColorBrush brushsendstart = new SolidColorBrush(Color.FromArgb(255, 185, 209, 234));
             SolidColorBrush brushsenddone = new SolidColorBrush(Color.FromArgb(255, 240, 240, 240));
 
-            Button wrapBut = new Button();
-
-            wrapBut = (Button)sender;
+            Button wrapBut = (Button)sender;
             SolidColorBrush brDo = (SolidColorBrush)wrapBut.Background;
 
             if (!ColorEquals(brDo, brushsendstart))
@@ -2459,7 +2452,7 @@ namespace WPC40
 
         private void DIOchanged(object sender, RoutedEventArgs e)
         {
-            RcDiItem ritem = new RcDiItem();
+            RcDiItem ritem;
             short buf = 0;
 
             if (cBelroDex.DigitalRcHeaders[0] != null)
@@ -2617,7 +2610,7 @@ namespace WPC40
         {
             if (!MainTickTimer.IsRunning)
             {
-                string test = cBelroDex.SendCommand("\r");
+                cBelroDex.SendCommand("\r");
                 MainTickTimer.Start();
             }
             SwitchGuiState(GuiStates.IdMonitor);
@@ -2629,7 +2622,7 @@ namespace WPC40
             {
                 if (!MainTickTimer.IsRunning)
                 {
-                    string test = cBelroDex.SendCommand("\r");
+                    cBelroDex.SendCommand("\r");
                     MainTickTimer.Start();
                 }
             }
@@ -2804,8 +2797,8 @@ namespace WPC40
                 item.UnsavedChange = false;
             }
 
-            ICollectionView listCollectionView3333 = CollectionViewSource.GetDefaultView(listeCommandsAnz);
-            listCollectionView3333.Refresh();
+            ICollectionView listCollectionView = CollectionViewSource.GetDefaultView(listeCommandsAnz);
+            listCollectionView.Refresh();
             _Message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgParamSaved", "Message");
             _Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgParamSaved", "Title");
             MessageBox.Show(_Message.Replace("\\n", "\n"), _Title, MessageBoxButton.OK, MessageBoxImage.Information);
@@ -2814,15 +2807,14 @@ namespace WPC40
 
         private void Button_load_Click(object sender, RoutedEventArgs e)
         {
-            GuiStates tempPara = new GuiStates();
-            tempPara = _StateofUI;
+            GuiStates tempPara = _StateofUI;
             _Message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgParamLoadRelease", "Message");
             _Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgParamLoadRelease", "Title");
             MessageBoxResult result = MessageBox.Show(_Message.Replace("\\n", "Loadback\n"), _Title, MessageBoxButton.OKCancel, MessageBoxImage.Exclamation);
             if (result == MessageBoxResult.OK)
             {
                 cBelroDex.SendCommand("LOADBACK");
-                int dorefresh = DoID();
+                DoID();
                 _Message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgParamLoad", "Message");
                 _Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgParamLoad", "Title");
                 SwitchGuiState(tempPara);
@@ -2852,8 +2844,7 @@ namespace WPC40
                 else return;
             }
 
-            GuiStates tempPara = new GuiStates();
-            tempPara = _StateofUI;
+            GuiStates tempPara = _StateofUI;
 
             List<LiCommands> compare = new List<LiCommands>(cBelroDex.ListeCommands);
 
@@ -2861,7 +2852,7 @@ namespace WPC40
             if (result == MessageBoxResult.OK)
             {
                 cBelroDex.SendCommand("DEFAULT");
-                int dorefresh = DoID();
+                DoID();
 
                 int i = 0;
                 foreach (LiCommands item in compare)
@@ -2875,7 +2866,6 @@ namespace WPC40
                     }
                     i++;
                 }
-                ICollectionView listCollectionView3333 = CollectionViewSource.GetDefaultView(listeCommandsAnz);
                 ChoseParametersAcordingtoACODE(_ActualAcode);
                 _Message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgParamDefault", "Message");
                 _Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgParamDefault", "Title");
@@ -2943,7 +2933,6 @@ namespace WPC40
                 return;
             }
 
-            System.Windows.Documents.FlowDocument doccu = new FlowDocument();
             System.Windows.Documents.FixedDocument fixDoc = new FixedDocument();
 
             fixDoc.DocumentPaginator.PageSize = new Size(printDlg.PrintableAreaWidth, printDlg.PrintableAreaHeight);
@@ -3083,10 +3072,8 @@ namespace WPC40
             else
                 MyOfflinewindow.Id = ModuleId;
 
-            bool warrahd = false;
-            int iwarindex = 0;
-            string autoFile = "";
-            bool warwrhad = false;
+            bool moduleFound = false;
+            int moduleIndex = 0;
             string Note = "";
 
             Microsoft.Win32.SaveFileDialog dlg = new Microsoft.Win32.SaveFileDialog();
@@ -3116,8 +3103,6 @@ namespace WPC40
                     new XAttribute("version", "1.1")));
                     xmldoc.Save(dlg.FileName);
                     newDoc.Load(dlg.FileName);
-                    warwrhad = true;
-                    autoFile = dlg.FileName;
                 }
                 else
                 {
@@ -3135,25 +3120,20 @@ namespace WPC40
                     {
                         if (xitem.Attributes["Note"].Value == Note)
                         {
-                            warrahd = true;
+                            moduleFound = true;
                             break;
                         }
                     }
-                    iwarindex++;
+                    moduleIndex++;
                 }
 
-                if (warrahd)
+                if (moduleFound)
                 {
-                    cBelroDex.WriteOffline(dlg.FileName, iwarindex, ModuleId, Note);
+                    cBelroDex.WriteOffline(dlg.FileName, moduleIndex, ModuleId, Note);
                 }
                 else
                 {
                     cBelroDex.WriteOffline(dlg.FileName, node.ChildNodes.Count, ModuleId, Note);
-                }
-
-                if (warwrhad)
-                {
-                    warwrhad = false;
                 }
             }
         }
@@ -3230,8 +3210,8 @@ namespace WPC40
                     _PasswordEntered = false;
                     var uri = new Uri("/WPC40;component/images/001-locked-padlock.png", UriKind.Relative);
                     imgPassord.Source = new BitmapImage(uri);
-                    string tmp = cBelroDex.SendCommand("PASSWORD MAD");
-                    var bb = new SolidColorBrush(Color.FromArgb(255, 240, 240, 240));
+                    cBelroDex.SendCommand("PASSWORD MAD");
+                    var unselectedBrush = new SolidColorBrush(Color.FromArgb(255, 240, 240, 240));
                     if (modulSupportPassword)
                     {
                         foreach (var item in Stp_Category.Children)
@@ -3239,11 +3219,11 @@ namespace WPC40
                             if (item is Button && ((Button)item).Content.ToString().ToLower() != "no")
                             {
                                 ((Button)item).Visibility = Visibility.Collapsed;
-                                ((Button)item).Background = bb;
+                                ((Button)item).Background = unselectedBrush;
                             }
                             else if (item is Button && ((Button)item).Content.ToString().ToLower() == "no")
                             {
-                                ((Button)item).Background = bb;
+                                ((Button)item).Background = unselectedBrush;
                                 ((Button)item).RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
                             }
                         }
@@ -3352,7 +3332,7 @@ namespace WPC40
             {
                 _Message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgLatencyError", "Message");
                 _Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgLatencyError", "Title");
-                MessageBoxResult result = MessageBox.Show(_Message.Replace("\\n", "\n") + "\n" + ex.ToString(), _Title, MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show(_Message.Replace("\\n", "\n") + "\n" + ex.ToString(), _Title, MessageBoxButton.OK, MessageBoxImage.Hand);
             }
         }
 
@@ -3362,13 +3342,13 @@ namespace WPC40
             {
                 _Message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgLatencySuccess", "Message");
                 _Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgLatencySuccsess", "Title");
-                MessageBoxResult result = MessageBox.Show(_Message.Replace("\\n", "\n"), _Title, MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show(_Message.Replace("\\n", "\n"), _Title, MessageBoxButton.OK, MessageBoxImage.Hand);
             }
             else
             {
                 _Message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgLatencyError", "Message");
                 _Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgLatencyError", "Title");
-                MessageBoxResult result = MessageBox.Show(_Message.Replace("\\n", "\n"), _Title, MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show(_Message.Replace("\\n", "\n"), _Title, MessageBoxButton.OK, MessageBoxImage.Hand);
             }
         }
         
@@ -3478,15 +3458,12 @@ namespace WPC40
         private void EditParameter()
         {
             byte se = 0;
-            string nam;
             WindowInputCC InputWindowCC = null;
             string[] stringSeparators = new string[] { " ", "  " };
             try
             {
                 System.Type myType = listViewPara.SelectedItem.GetType();
                 System.Reflection.PropertyInfo[] myProperties = myType.GetProperties();
-                nam = myProperties[2].GetValue(listViewPara.SelectedItem, null).ToString();
-
 
                 if (myProperties[2].GetValue(listViewPara.SelectedItem, null).ToString() != "LG" && myProperties[2].GetValue(listViewPara.SelectedItem, null).ToString() != "MODE")
                 {
@@ -3525,11 +3502,11 @@ namespace WPC40
                     {
                         if (!_OfflinePara)
                         {
-                            WritebackChangedParam((string)myProperties[10].GetValue(listViewPara.SelectedItem, null).ToString());
+                            WritebackChangedParam(myProperties[10].GetValue(listViewPara.SelectedItem, null).ToString());
                         }
                         else
                         {
-                            WritebackChangedParamOffline((string)myProperties[10].GetValue(listViewPara.SelectedItem, null).ToString());
+                            WritebackChangedParamOffline(myProperties[10].GetValue(listViewPara.SelectedItem, null).ToString());
                         }
                     }
                 }
@@ -3543,23 +3520,23 @@ namespace WPC40
                     {
                         if (!_OfflinePara)
                         {
-                            WritebackChangedParam((string)myProperties[10].GetValue(listViewPara.SelectedItem, null).ToString());
+                            WritebackChangedParam(myProperties[10].GetValue(listViewPara.SelectedItem, null).ToString());
                         }
                         else
                         {
-                            WritebackChangedParamOffline((string)myProperties[10].GetValue(listViewPara.SelectedItem, null).ToString());
+                            WritebackChangedParamOffline(myProperties[10].GetValue(listViewPara.SelectedItem, null).ToString());
                         }
                     }
                 }
 
                 if (se == Constants.CCPARA)
                 {
-                    LiCommands adItem = (LiCommands)listViewPara.SelectedItem;
+                    LiCommands ccCommand = (LiCommands)listViewPara.SelectedItem;
                     this.Cursor = Cursors.Wait;
 
                     if (!_OfflinePara)
                     {
-                        cBelroDex.QueeryCCValues(adItem);
+                        cBelroDex.QueeryCCValues(ccCommand);
                     }
 
                     InputWindowCC = new WindowInputCC((LiCommands)listViewPara.SelectedItem);
@@ -3573,11 +3550,11 @@ namespace WPC40
                         {
                             if (!_OfflinePara)
                             {
-                                WritebackChangedParam((string)myProperties[10].GetValue(listViewPara.SelectedItem, null).ToString());
+                                WritebackChangedParam(myProperties[10].GetValue(listViewPara.SelectedItem, null).ToString());
                             }
                             else
                             {
-                                WritebackChangedParamOffline((string)myProperties[10].GetValue(listViewPara.SelectedItem, null).ToString());
+                                WritebackChangedParamOffline(myProperties[10].GetValue(listViewPara.SelectedItem, null).ToString());
                             }
                         }
                     }
@@ -3610,16 +3587,12 @@ namespace WPC40
         internal void refreshParamList(string comandName)
         {
             LiCommands Command = listeCommandsAnz.FirstOrDefault(r => r.Name == comandName);
-            int PositionlistSelectedPara = this.listeCommandsAnz.IndexOf(Command);
 
             LiCommands findItemCommands = cBelroDex.ListeCommands.FirstOrDefault(r => r.Name == comandName);
             if (findItemCommands == null)
                 return;
-            int PositionCommandDeviceDB = cBelroDex.ListeCommands.IndexOf(findItemCommands);
 
-            int parai = findItemCommands.GCode;
-            byte se = 0;
-            se = byte.Parse(findItemCommands.Type.ToString());
+            byte se = byte.Parse(findItemCommands.Type.ToString());
 
             //Value type Constant
             if (se == Constants.NUMPARA)
@@ -3699,7 +3672,7 @@ namespace WPC40
             LiCommands findItemCommands = cBelroDex.ListeCommands.FirstOrDefault(r => r.Name == comandName);
             int PositionCommandDeviceDB = cBelroDex.ListeCommands.IndexOf(findItemCommands);
 
-            se = byte.Parse((string)myProperties[1].GetValue(listViewPara.SelectedItem, null).ToString());
+            se = byte.Parse(myProperties[1].GetValue(listViewPara.SelectedItem, null).ToString());
 
             //Value type Constant
             if (se == Constants.NUMPARA)
@@ -3826,7 +3799,7 @@ namespace WPC40
             else if ((exclCode & 0x3) == 0x3)
             {
                 //Because of dependencies refresh the parameters
-                int dorefresh = DoID();
+                DoID();
 
                 int i = 0;
                 foreach (LiCommands item in recheck)
@@ -3839,8 +3812,8 @@ namespace WPC40
                 }
             }
 
-            ICollectionView listCollectionView3333 = CollectionViewSource.GetDefaultView(listeCommandsAnz);
-            listCollectionView3333.Refresh();
+            ICollectionView listCollectionView = CollectionViewSource.GetDefaultView(listeCommandsAnz);
+            listCollectionView.Refresh();
 
             EnableMainTickTimer(true);
         }
@@ -3863,7 +3836,7 @@ namespace WPC40
             LiCommands findItemCommands = cBelroDex.ListeCommands.FirstOrDefault(r => r.Name == comandName);
             int PositionCommandDeviceDB = cBelroDex.ListeCommands.IndexOf(findItemCommands);
 
-            se = byte.Parse((string)myProperties[1].GetValue(listViewPara.SelectedItem, null).ToString());
+            se = byte.Parse(myProperties[1].GetValue(listViewPara.SelectedItem, null).ToString());
             //Value type Consatnt
             if (se == Constants.NUMPARA)
             {
@@ -3938,10 +3911,8 @@ namespace WPC40
             listeCommandsAnz[PositionlistCommands] = Command;
             cBelroDex.ListeCommands[PositionCommandDeviceDB] = Command;
 
-            List<LiCommands> recheck = new List<LiCommands>(cBelroDex.ListeCommands);
-           
-            ICollectionView listCollectionView3333 = CollectionViewSource.GetDefaultView(listeCommandsAnz);
-            listCollectionView3333.Refresh();
+            ICollectionView listCollectionView = CollectionViewSource.GetDefaultView(listeCommandsAnz);
+            listCollectionView.Refresh();
         }
 
         /// <summary>
@@ -3954,8 +3925,7 @@ namespace WPC40
             MyOfflinewindow.Filename = System.IO.Path.GetFileName(file);
 
             ClearODandResetUI();
-            string mod;
-            mod = cBelroDex.ReadOffline(file, nodeNr);
+            string mod = cBelroDex.ReadOffline(file, nodeNr);
             ModuleId = mod;
             DisplayOD();
             listViewPara.ItemsSource = listeCommandsAnz;
@@ -4057,7 +4027,7 @@ namespace WPC40
                 else
                 {
                     //a dialog windows will prevent the app to call the timer stop use. To avoid concurrency issues, this will be forced
-                    bool tmpor = MainTickTimer.IsRunning; // restore the timer state
+                    bool timerWasRunning = MainTickTimer.IsRunning; // restore the timer state
                     MainTickTimer.Stop();
                     // but a running task has to be terminated
                     int timeout = 0;
@@ -4078,7 +4048,7 @@ namespace WPC40
                     button_id.RaiseEvent(new System.Windows.RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
                     MyOfflinewindow.Close();
                     //if it was active - restart it
-                    if (tmpor)
+                    if (timerWasRunning)
                     {
                         isRunning = 0;
                         MainTickTimer.Start();
@@ -4129,10 +4099,8 @@ namespace WPC40
                 _ActualAcode = 0x7fffff7f;
             }
 
-            bool warrahd = false;
-            int iwarindex = 0;
-            string autoFile = "";
-            bool warwrhad = false;
+            bool moduleFound = false;
+            int moduleIndex = 0;
             string Note = "";
 
             Microsoft.Win32.SaveFileDialog dlg = new Microsoft.Win32.SaveFileDialog();
@@ -4162,8 +4130,6 @@ namespace WPC40
                            new XAttribute("version", "1.1")));
                     xmldoc.Save(dlg.FileName);
                     newDoc.Load(dlg.FileName);
-                    warwrhad = true;
-                    autoFile = dlg.FileName;
                 }
                 else
                 {
@@ -4181,25 +4147,20 @@ namespace WPC40
                     {
                         if (xitem.Attributes["Note"].Value == Note)
                         {
-                            warrahd = true;
+                            moduleFound = true;
                             break;
                         }
                     }
-                    iwarindex++;
+                    moduleIndex++;
                 }
 
-                if (warrahd)
+                if (moduleFound)
                 {
-                    cBelroDex.WriteOffline(dlg.FileName, iwarindex, ModuleId, Note);
+                    cBelroDex.WriteOffline(dlg.FileName, moduleIndex, ModuleId, Note);
                 }
                 else
                 {
                     cBelroDex.WriteOffline(dlg.FileName, node.ChildNodes.Count, ModuleId, Note);
-                }
-
-                if (warwrhad)
-                {
-                    warwrhad = false;
                 }
             }
         }
@@ -4263,12 +4224,11 @@ namespace WPC40
 
         private void ParameterSplitter_DragCompleted(object sender, System.Windows.Controls.Primitives.DragCompletedEventArgs e)
         {
-            double temp = GridPara.Width;
             GridParaHelpWidth += e.HorizontalChange;
             if (GridParaHelpWidth < 400)
                 GridParaHelpWidth = 400;
 
-            gvParameters_GridViewColumn_3.Width = GridParaHelpWidth - 360;
+            gvParametersHelpColumn.Width = GridParaHelpWidth - 360;
 
             InitAnimation(GridParaHelpWidth);
 

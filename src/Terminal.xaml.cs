@@ -56,7 +56,6 @@ namespace WPC40
         /// <param name="e"></param>
         private void TextBox_TextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
         {
-            ShellBuf = "";
             ShellBuf = e.Text.ToUpper();
 
             if (ShellBuf.Contains("\n") || ShellBuf.Contains("\r"))
@@ -193,12 +192,8 @@ namespace WPC40
         /// <returns></returns>
         private string CheckNumValue(string textcommand)
         {
-            string ret = "";
-
             string[] split = textcommand.Split(new Char[] { ' ' });
             string commandname = split[0];
-            int tempvalue;
-            bool success = Int32.TryParse(split[1], out tempvalue);
 
             if (MainWindow.cBelroDex.ListeCommands.Count == 0) MainWindow.cBelroDex.SendCommand("readout");
 
@@ -212,13 +207,11 @@ namespace WPC40
                     if (tempval < temp.Min)
                     {
                         string message = LanguageDictionary.Current.Translate<string>("MsgValueSmall", "Message");
-                        string title = LanguageDictionary.Current.Translate<string>("MsgValueSmall", "Title");
                         return message;
                     }
                     else if (tempval > temp.Max)
                     {
                         string message = LanguageDictionary.Current.Translate<string>("MsgValueBig", "Message");
-                        string title = LanguageDictionary.Current.Translate<string>("MsgValueBig", "Title");
                         return message;
                     }
                     else
@@ -230,7 +223,6 @@ namespace WPC40
                 else
                 {
                     string message = LanguageDictionary.Current.Translate<string>("MsgValueNotValid", "Message");
-                    string title = LanguageDictionary.Current.Translate<string>("MsgValueNotValid", "Title");
                     return message;
                 }
         }

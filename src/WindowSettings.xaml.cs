@@ -1036,7 +1036,6 @@ namespace WPC40
 
         private void TbFwuShell_TextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
         {
-            ShellBuf = "";
             MainWindow.EnableMainTickTimer(false);
             ShellBuf = e.Text;
             if (ShellBuf == "1")
@@ -1108,11 +1107,6 @@ namespace WPC40
                     fwUpdateEraseAnzTimer.Stop();
                 }
             }
-        }
-
-        private void cbAllTab_Checked(object sender, RoutedEventArgs e)
-        {
-
         }
     }
 }
