@@ -243,14 +243,13 @@ namespace WPC40
             doc_mod.Load(file);
             cbModules.Items.Clear();
             notes.Clear();
-            XmlNode modul_node = doc_mod.LastChild;
-            foreach (XmlNode module_node in modul_node)
+            XmlNode root = doc_mod.LastChild;
+            foreach (XmlNode moduleNode in root)
             {
-                ComboBoxItem newItem = new ComboBoxItem();
-                string temp = Regex.Replace(module_node.Attributes["ID"].Value, @"\r\n?|\n", "");
+                string temp = Regex.Replace(moduleNode.Attributes["ID"].Value, @"\r\n?|\n", "");
 
                 cbModules.Items.Add(temp);
-                notes.Add(module_node.Attributes["Note"] != null ? module_node.Attributes["Note"].Value : "");
+                notes.Add(moduleNode.Attributes["Note"] != null ? moduleNode.Attributes["Note"].Value : "");
             }
             if (notes.Count > 0)
             {
@@ -305,7 +304,7 @@ namespace WPC40
             {
                 string message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("OfflineWindowMsgNoConnection", "Message");
                 string caption = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("OfflineWindowMsgNoConnection", "Title");
-                MessageBoxResult msgresult = MessageBox.Show(message.Replace("\\n", "\n"), caption, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                MessageBox.Show(message.Replace("\\n", "\n"), caption, MessageBoxButton.OK, MessageBoxImage.Asterisk);
             }
             else
             {
@@ -313,7 +312,7 @@ namespace WPC40
                 {
                     string message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("OfflineWindowMsgNoData", "Message");
                     string caption = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("OfflineWindowMsgNoData", "Title");
-                    MessageBoxResult msgresult = MessageBox.Show(message.Replace("\\n", "\n"), caption, MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                    MessageBox.Show(message.Replace("\\n", "\n"), caption, MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 }
                 else
                 {
@@ -356,16 +355,16 @@ namespace WPC40
                     // Commands of Type 5 are never sent. Each reply is checked for "error" (for
                     // Type 6 the replies of all its points), and the names of failing commands
                     // are collected in the failure box.
-                    foreach (var var in MainWindow.cBelroDex.ListeCommands)
+                    foreach (var command in MainWindow.cBelroDex.ListeCommands)
                     {
-                        if (var.Type != Constants.NOPARA)
+                        if (command.Type != Constants.NOPARA)
                         {
                             response = "";
                             // For FUNCTION, only a reply containing "command error!" is kept; any
                             // other reply is cleared so it cannot count as a failure.
-                            if (var.Name == "FUNCTION")
+                            if (command.Name == "FUNCTION")
                             {
-                                response = MainWindow.cBelroDex.SendCommand(var.Name + " " + var.TextPara);
+                                response = MainWindow.cBelroDex.SendCommand(command.Name + " " + command.TextPara);
                                 if (!(response.Contains("command error!")))
                                 {
                                     response = "";
@@ -374,32 +373,32 @@ namespace WPC40
                             else
                             {
                                 // Types 1 and 2 send the name followed by the text parameter.
-                                if ((var.Type == Constants.NUMPARA) || (var.Type == Constants.TEXTPARA))
+                                if ((command.Type == Constants.NUMPARA) || (command.Type == Constants.TEXTPARA))
                                 {
-                                    response = MainWindow.cBelroDex.SendCommand(var.Name + " " + var.TextPara);
+                                    response = MainWindow.cBelroDex.SendCommand(command.Name + " " + command.TextPara);
                                 }
-                                else if (var.Type == Constants.AINPARA)
+                                else if (command.Type == Constants.AINPARA)
                                 {
                                     // Type 7 sends the three AinPara values and AinMode separated by spaces.
-                                    response = MainWindow.cBelroDex.SendCommand(var.Name + " " + var.AinPara[0].ToString()
-                                                                                        + " " + var.AinPara[1].ToString()
-                                                                                        + " " + var.AinPara[2].ToString()
-                                                                                        + " " + var.AinMode);
+                                    response = MainWindow.cBelroDex.SendCommand(command.Name + " " + command.AinPara[0].ToString()
+                                                                                        + " " + command.AinPara[1].ToString()
+                                                                                        + " " + command.AinPara[2].ToString()
+                                                                                        + " " + command.AinMode);
                                 }
-                                else if (var.Type == Constants.CCPARA)
+                                else if (command.Type == Constants.CCPARA)
                                 {
                                     // Type 6 sends one point per step, with the step after a ":",
                                     // from Min/1000 up to 10, and a start below -10 is clipped to
                                     // -10. With Min -5000 the start is -5, so steps -5 to 10 send
                                     // Points[0] to Points[15]. Integer division truncates toward
                                     // zero, so -5500 also starts at -5.
-                                    int index = (var.Min/1000);
+                                    int index = (command.Min/1000);
                                     int counter = 0;
                                     for (int i = -10; i <= 10; i++)
                                     {
                                         if (i >= index)
                                         {
-                                            response += MainWindow.cBelroDex.SendCommand(var.Name + ":" + i.ToString() + " " + var.Points[counter].Xpoint.ToString() + " " + var.Points[counter].Ypoint.ToString());
+                                            response += MainWindow.cBelroDex.SendCommand(command.Name + ":" + i.ToString() + " " + command.Points[counter].Xpoint.ToString() + " " + command.Points[counter].Ypoint.ToString());
                                             counter++;
                                         }
                                     }
@@ -411,25 +410,25 @@ namespace WPC40
                                 // failing command name then follows on its own line.
                                 if (!flagFail)
                                 {
-                                    tbfailure.Text = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("OfflineWindowTextFailure", "Text").Replace("\\n", "\n"); ;
+                                    tbfailure.Text = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("OfflineWindowTextFailure", "Text").Replace("\\n", "\n");
                                     flagFail = true;
                                 }
                                 
-                                tbfailure.Text += var.Name + "\n";
+                                tbfailure.Text += command.Name + "\n";
                             }
                             response = response.Trim();
                         }
                     }
                     // Second pass over the same command list with the same rules, adding to the
                     // same failure list, so a command that fails in both passes appears twice.
-                    foreach (var var in MainWindow.cBelroDex.ListeCommands)
+                    foreach (var command in MainWindow.cBelroDex.ListeCommands)
                     {
-                        if (var.Type != Constants.NOPARA)
+                        if (command.Type != Constants.NOPARA)
                         {
                             response = "";
-                            if (var.Name == "FUNCTION")
+                            if (command.Name == "FUNCTION")
                             {
-                                response = MainWindow.cBelroDex.SendCommand(var.Name + " " + var.TextPara);
+                                response = MainWindow.cBelroDex.SendCommand(command.Name + " " + command.TextPara);
                                 if (!(response.Contains("command error!")))
                                 {
                                     
@@ -438,27 +437,27 @@ namespace WPC40
                             }
                             else
                             {
-                                if ((var.Type == Constants.NUMPARA) || (var.Type == Constants.TEXTPARA))
+                                if ((command.Type == Constants.NUMPARA) || (command.Type == Constants.TEXTPARA))
                                 {
-                                    response = MainWindow.cBelroDex.SendCommand(var.Name + " " + var.TextPara);
+                                    response = MainWindow.cBelroDex.SendCommand(command.Name + " " + command.TextPara);
                                 }
-                                else if (var.Type == Constants.AINPARA)
+                                else if (command.Type == Constants.AINPARA)
                                 {
-                                    response = MainWindow.cBelroDex.SendCommand(var.Name + " " + var.AinPara[0].ToString()
-                                                                                        + " " + var.AinPara[1].ToString()
-                                                                                        + " " + var.AinPara[2].ToString()
-                                                                                        + " " + var.AinMode);
+                                    response = MainWindow.cBelroDex.SendCommand(command.Name + " " + command.AinPara[0].ToString()
+                                                                                        + " " + command.AinPara[1].ToString()
+                                                                                        + " " + command.AinPara[2].ToString()
+                                                                                        + " " + command.AinMode);
                                 }
-                                else if (var.Type == Constants.CCPARA)
+                                else if (command.Type == Constants.CCPARA)
                                 {
 
-                                    int index = (var.Min / 1000);
+                                    int index = (command.Min / 1000);
                                     int counter = 0;
                                     for (int i = -10; i <= 10; i++)
                                     {
                                         if (i >= index)
                                         {
-                                            response += MainWindow.cBelroDex.SendCommand(var.Name + ":" + i.ToString() + " " + var.Points[counter].Xpoint.ToString() + " " + var.Points[counter].Ypoint.ToString());
+                                            response += MainWindow.cBelroDex.SendCommand(command.Name + ":" + i.ToString() + " " + command.Points[counter].Xpoint.ToString() + " " + command.Points[counter].Ypoint.ToString());
                                             counter++;
                                         }
                                     }
@@ -473,7 +472,7 @@ namespace WPC40
                                     flagFail = true;
                                 }
                                 
-                                tbfailure.Text += var.Name + "\n";
+                                tbfailure.Text += command.Name + "\n";
                             }
                             response = response.Trim();
                         }
@@ -553,12 +552,12 @@ namespace WPC40
                 // An existing module is reused only if its ID (line breaks removed) equals Id and
                 // its Note (empty when missing) equals the notes text. The index counts the modules before the match,
                 // so a match in the third module gives index 2.
-                XmlNode modul_node = doc_off.LastChild;
-                foreach (XmlNode module_node in modul_node)
+                XmlNode root = doc_off.LastChild;
+                foreach (XmlNode moduleNode in root)
                 {
-                    if (Regex.Replace(module_node.Attributes["ID"].Value, @"\r\n?|\n", "") == Id)
+                    if (Regex.Replace(moduleNode.Attributes["ID"].Value, @"\r\n?|\n", "") == Id)
                     {
-                        if ((module_node.Attributes["Note"] != null ? module_node.Attributes["Note"].Value : "") == tbNotes.Text)
+                        if ((moduleNode.Attributes["Note"] != null ? moduleNode.Attributes["Note"].Value : "") == tbNotes.Text)
                         {
                             flagexists = true;
                             break;
@@ -576,7 +575,7 @@ namespace WPC40
                 }
                 else
                 {
-                    MainWindow.cBelroDex.WriteOffline(saveFileDialog1.FileName, modul_node.ChildNodes.Count, _id, tbNotes.Text);
+                    MainWindow.cBelroDex.WriteOffline(saveFileDialog1.FileName, root.ChildNodes.Count, _id, tbNotes.Text);
                 }
                 // Order matters here: the module list is rebuilt first, then the parameters are
                 // read and the remembered module reselected, which also turns download back on.
@@ -589,10 +588,6 @@ namespace WPC40
                     _enableBurnLocal = true;
                 }
             }
-        }
-
-        private void Button_exit_Click(object sender, RoutedEventArgs e)
-        {
         }
 
         /// <summary>
