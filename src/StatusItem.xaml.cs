@@ -61,23 +61,23 @@ namespace WPC40
             {
                 if (value && _BulbInvers)
                 {
-                    this.elipse.Fill = (Brush)ChosenColorOn;
+                    this.elipse.Fill = ChosenColorOn;
                     this.KreisOff.Visibility = System.Windows.Visibility.Hidden;
 
                 }
                 else if (value && !_BulbInvers)
                 {
-                    this.elipse.Fill = (Brush)ChosenColorOff;
+                    this.elipse.Fill = ChosenColorOff;
                     this.KreisOff.Visibility = System.Windows.Visibility.Visible;
                 }
                 else if (!value && _BulbInvers)
                 {
-                    this.elipse.Fill = (Brush)ChosenColorOff;
+                    this.elipse.Fill = ChosenColorOff;
                     this.KreisOff.Visibility = System.Windows.Visibility.Visible;
                 }
                 else if (!value && !_BulbInvers)
                 {
-                    this.elipse.Fill = (Brush)ChosenColorOn;
+                    this.elipse.Fill = ChosenColorOn;
                     this.KreisOff.Visibility = System.Windows.Visibility.Hidden;
                 }
              

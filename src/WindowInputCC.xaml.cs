@@ -164,8 +164,7 @@ namespace WPC40
                 // X.
                 if ((myPointLeft.X < myPointNew.X) && (myPointRight.X > myPointNew.X))
                 {
-                    string Str;
-                    Str = _points[currentPE.DataPoint.PointIndex].Name;
+                    string name = _points[currentPE.DataPoint.PointIndex].Name;
 
                     // Inner points move in X and Y. The first and last point keep their X and only
                     // change Y, so the curve always spans the full range.
@@ -174,12 +173,12 @@ namespace WPC40
                         // Assigning through the indexer replaces the item, and
                         // ObservableCollection then raises a replace notification that refreshes
                         // the chart and the grid. The point's Name is carried over.
-                        _points[currentPE.DataPoint.PointIndex] =  new LiPoints() { Name = Str, Xpoint = RundeAuf100((int)Math.Round(c1Chart1.View.PointToData(e.GetPosition(c1Chart1)).X)), Ypoint = RundeAuf100((int)Math.Round(c1Chart1.View.PointToData(e.GetPosition(c1Chart1)).Y)) };
+                        _points[currentPE.DataPoint.PointIndex] =  new LiPoints() { Name = name, Xpoint = RundeAuf100((int)Math.Round(c1Chart1.View.PointToData(e.GetPosition(c1Chart1)).X)), Ypoint = RundeAuf100((int)Math.Round(c1Chart1.View.PointToData(e.GetPosition(c1Chart1)).Y)) };
                     }
                     else
                     {
                         testX = _points[currentPE.DataPoint.PointIndex].Xpoint;
-                        _points[currentPE.DataPoint.PointIndex] = new LiPoints() { Name = Str, Xpoint =  testX, Ypoint = RundeAuf100((int)Math.Round(c1Chart1.View.PointToData(e.GetPosition(c1Chart1)).Y)) };
+                        _points[currentPE.DataPoint.PointIndex] = new LiPoints() { Name = name, Xpoint =  testX, Ypoint = RundeAuf100((int)Math.Round(c1Chart1.View.PointToData(e.GetPosition(c1Chart1)).Y)) };
                     }
 
 

@@ -91,9 +91,9 @@ namespace WPC40
             {
                 if (int.Parse(this.tbValue.Text) < _command.Min)
                 {
-                    string sz = LanguageDictionary.Current.Translate<string>("MsgValueSmall", "Message");
-                    string col = LanguageDictionary.Current.Translate<string>("MsgValueSmall", "Title");
-                    MessageBox.Show(sz.Replace("\\n", "\n"), col, MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    string message = LanguageDictionary.Current.Translate<string>("MsgValueSmall", "Message");
+                    string title = LanguageDictionary.Current.Translate<string>("MsgValueSmall", "Title");
+                    MessageBox.Show(message.Replace("\\n", "\n"), title, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     this.tbValue.Text = _command.NumPara.ToString();
                     this.tbValue.Focus();
                     this.tbValue.SelectAll();
@@ -101,9 +101,9 @@ namespace WPC40
 
                 else if (int.Parse(this.tbValue.Text) > _command.Max)
                 {
-                    string sz = LanguageDictionary.Current.Translate<string>("MsgValueBig", "Message");
-                    string col = LanguageDictionary.Current.Translate<string>("MsgValueBig", "Title");
-                    MessageBox.Show(sz.Replace("\\n", "\n"), col, MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                    string message = LanguageDictionary.Current.Translate<string>("MsgValueBig", "Message");
+                    string title = LanguageDictionary.Current.Translate<string>("MsgValueBig", "Title");
+                    MessageBox.Show(message.Replace("\\n", "\n"), title, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     this.tbValue.Text = _command.NumPara.ToString();
                     this.tbValue.Focus();
                     this.tbValue.SelectAll();
@@ -128,9 +128,9 @@ namespace WPC40
 
             else 
             {
-                string sz = LanguageDictionary.Current.Translate<string>("MsgValueNotValid", "Message");
-                string col = LanguageDictionary.Current.Translate<string>("MsgValueNotValid", "Title");
-                MessageBox.Show(sz.Replace("\\n", "\n"), col, MessageBoxButton.OK, MessageBoxImage.Exclamation);
+                string message = LanguageDictionary.Current.Translate<string>("MsgValueNotValid", "Message");
+                string title = LanguageDictionary.Current.Translate<string>("MsgValueNotValid", "Title");
+                MessageBox.Show(message.Replace("\\n", "\n"), title, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 this.tbValue.Text = _command.NumPara.ToString();
                 this.tbValue.Focus();
                 this.tbValue.SelectAll();
@@ -141,11 +141,6 @@ namespace WPC40
         {
             Regex textok = new Regex("[^0-9.,-]+");
             e.Handled = textok.IsMatch(e.Text);
-        }
-
-        private void tbValue_PreviewTextInput_1(object sender, TextCompositionEventArgs e)
-        {
-
         }
     }
 }
