@@ -1895,7 +1895,7 @@ namespace WPC40
                             }
 
                             this._inbuf = "";
-                            this._returnbuf = string.Copy(timeBuffer.Trim());
+                            this._returnbuf = timeBuffer.Trim();
                             this._waitingForAnswer = false;
                         }
                     }
@@ -1953,7 +1953,7 @@ namespace WPC40
                             }
 
                             this.ReadOut = timeBuffer;
-                            this._returnbuf = string.Copy("READOUT DONE!");
+                            this._returnbuf = "READOUT DONE!";
                             this._inbuf = "";
                             this._waitingForAnswer = false;
                         }
