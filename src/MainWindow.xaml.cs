@@ -3653,6 +3653,43 @@ namespace WPC40
                 }
             }
         }
+
+        /// <summary>
+        /// Parses the new value of a numeric parameter and checks it against the command's range.
+        /// A value that is not an integer or lies outside the range shows its message, puts the
+        /// command's text back into the value box and gives false.
+        /// </summary>
+        private bool CheckNumValue(string newvalue, LiCommands Command, out int numValue)
+        {
+            if (!Int32.TryParse(newvalue, out numValue))
+            {
+                _Message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueNotValid", "Message");
+                _Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueNotValid", "Title");
+                MessageBox.Show(_Message.Replace("\\n", "\n"), _Title, MessageBoxButton.OK, MessageBoxImage.Hand);
+                tbValue.Text = Command.TextPara.Trim();
+            }
+            else if (Command.Min > numValue)
+            {
+                _Message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueSmall", "Message");
+                _Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgMsgValueSmall", "Title");
+                MessageBox.Show(_Message.Replace("\\n", "\n"), _Title, MessageBoxButton.OK, MessageBoxImage.Hand);
+                tbValue.Text = Command.TextPara.Trim();
+            }
+            else if (Command.Max < numValue)
+            {
+                _Message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueBig", "Message");
+                _Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueBig", "Title");
+                MessageBox.Show(_Message.Replace("\\n", "\n"), _Title, MessageBoxButton.OK, MessageBoxImage.Hand);
+                tbValue.Text = Command.TextPara.Trim();
+            }
+            else
+            {
+                return true;
+            }
+
+            return false;
+        }
+
         private void WritebackChangedParam(string newvalue)
         {
             System.Type myType = listViewPara.SelectedItem.GetType();
@@ -3678,28 +3715,7 @@ namespace WPC40
             if (se == Constants.NUMPARA)
             {
                 int numValue;
-                if (!Int32.TryParse(newvalue, out numValue))
-                {
-                    _Message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueNotValid", "Message");
-                    _Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueNotValid", "Title");
-                    MessageBox.Show(_Message.Replace("\\n", "\n"), _Title, MessageBoxButton.OK, MessageBoxImage.Hand);
-                    tbValue.Text = Command.TextPara.Trim();
-                }
-                else if (Command.Min > numValue)
-                {
-                    _Message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueSmall", "Message");
-                    _Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgMsgValueSmall", "Title");
-                    MessageBox.Show(_Message.Replace("\\n", "\n"), _Title, MessageBoxButton.OK, MessageBoxImage.Hand);
-                    tbValue.Text = Command.TextPara.Trim();
-                }
-                else if (Command.Max < numValue)
-                {
-                    _Message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueBig", "Message");
-                    _Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueBig", "Title");
-                    MessageBox.Show(_Message.Replace("\\n", "\n"), _Title, MessageBoxButton.OK, MessageBoxImage.Hand);
-                    tbValue.Text = Command.TextPara.Trim();
-                }
-                else
+                if (CheckNumValue(newvalue, Command, out numValue))
                 {
                     cBelroDex.SendCommand(comandName + " " + newvalue);
 
@@ -3841,28 +3857,7 @@ namespace WPC40
             if (se == Constants.NUMPARA)
             {
                 int numValue;
-                if (!Int32.TryParse(newvalue, out numValue))
-                {
-                    _Message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueNotValid", "Message");
-                    _Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueNotValid", "Title");
-                    MessageBox.Show(_Message.Replace("\\n", "\n"), _Title, MessageBoxButton.OK, MessageBoxImage.Hand);
-                    tbValue.Text = Command.TextPara.Trim();
-                }
-                else if (Command.Min > numValue)
-                {
-                    _Message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueSmall", "Message");
-                    _Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgMsgValueSmall", "Title");
-                    MessageBox.Show(_Message.Replace("\\n", "\n"), _Title, MessageBoxButton.OK, MessageBoxImage.Hand);
-                    tbValue.Text = Command.TextPara.Trim();
-                }
-                else if (Command.Max < numValue)
-                {
-                    _Message = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueBig", "Message");
-                    _Title = Tomers.WPF.Localization.LanguageDictionary.Current.Translate<string>("MsgValueBig", "Title");
-                    MessageBox.Show(_Message.Replace("\\n", "\n"), _Title, MessageBoxButton.OK, MessageBoxImage.Hand);
-                    tbValue.Text = Command.TextPara.Trim();
-                }
-                else
+                if (CheckNumValue(newvalue, Command, out numValue))
                 {
                     //Just a dummy to display the value
                     string rev = newvalue;
