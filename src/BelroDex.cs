@@ -593,16 +593,11 @@ namespace WPC40
             var remoteCtrlNode = statusInfoNode.NextSibling;
             var rcIoNode = remoteCtrlNode.NextSibling;
 
-            var sid = string.Empty;
-            if (moduleNode != null)
+            var sid = ((XmlElement)moduleNode).Attributes["ID"].Value;
+            if (sid.Reverse().FirstOrDefault() == ')')
             {
-                sid = ((XmlElement)moduleNode).Attributes["ID"].Value;
-
-                if (sid.Reverse().FirstOrDefault() == ')')
-                {
-                    var j = sid.LastIndexOf("(");
-                    sid = sid.Substring(0, j);
-                }
+                var j = sid.LastIndexOf("(");
+                sid = sid.Substring(0, j);
             }
 
             foreach (XmlNode cCmd in commandsNode.ChildNodes)
