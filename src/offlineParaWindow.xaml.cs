@@ -550,8 +550,8 @@ namespace WPC40
                 }
 
                 // An existing module is reused only if its ID (line breaks removed) equals Id and
-                // its Note (empty when missing) equals the notes text. The index counts the modules before the match,
-                // so a match in the third module gives index 2.
+                // its Note (empty when missing) equals the notes text. The index counts the modules
+                // before the match, so a match in the third module gives index 2.
                 XmlNode root = doc_off.LastChild;
                 foreach (XmlNode moduleNode in root)
                 {
